@@ -1,0 +1,12 @@
+using System;
+
+namespace Brimelor.Data;
+
+/// <summary>
+/// 移行の適用が失敗したときの例外 (specs/schema.md §6.2)。
+/// </summary>
+public sealed class MigrationFailedException : Exception
+{
+    /// <summary>適用に失敗した移行の番号。</summary>
+    public int FailedVersion { get; }
+}

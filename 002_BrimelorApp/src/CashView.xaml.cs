@@ -1,0 +1,27 @@
+using System.CodeDom.Compiler;
+using System.Diagnostics.CodeAnalysis;
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace Brimelor.App;
+
+/// <summary>
+/// واجهة الصندوق: إيداع أو سحب.
+/// </summary>
+public class CashView : UserControl
+{
+    /// <summary>
+    /// Initializes a new instance of the <see cref="CashView"/> class.
+    /// </summary>
+    public CashView()
+    {
+        InitializeComponent();
+    }
+
+    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.6.0")]
+    [ExcludeFromCodeCoverage]
+    public void InitializeComponent(bool loadXaml = true)
+    {
+        if (loadXaml) AvaloniaXamlLoader.Load(this);
+    }
+}

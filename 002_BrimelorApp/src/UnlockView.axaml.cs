@@ -1,0 +1,13 @@
+using Avalonia.Controls;
+
+namespace Brimelor.App;
+
+public partial class UnlockView : UserControl
+{
+    public UnlockView()
+    {
+        // Loads markup whose bindings need Password, Error, UnlockCommand and ForgotCommand on the
+        // DataContext.
+        InitializeComponent();
+    }
+}
