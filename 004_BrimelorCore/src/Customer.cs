@@ -9,7 +9,7 @@ public sealed class Customer
     {
         // Stored ids start at 1.
         ArgumentOutOfRangeException.ThrowIfLessThan(id, 1);
-        BusinessCalendar.RequireUtc(createdAtUtc);
+        BusinessCalendar.RequireUtc(createdAtUtc, nameof(createdAtUtc));
 
         // This reuses CustomerRequest's rules, so stored and requested forms cannot drift apart.
         // An invalid name or phone throws from here.

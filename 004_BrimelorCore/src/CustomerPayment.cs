@@ -15,7 +15,7 @@ public sealed class CustomerPayment
         // The id is checked first, then every payment rule through the request, then the
         // timestamp. Any failure throws before a field is set.
         var request = new CustomerPaymentRequest(customerId, amount, method, transfer, note);
-        BusinessCalendar.RequireUtc(atUtc);
+        BusinessCalendar.RequireUtc(atUtc, nameof(atUtc));
 
         Id = id;
         // The fields come from the request, so Note holds the trimmed or null form, not the raw

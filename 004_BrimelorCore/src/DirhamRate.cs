@@ -11,10 +11,10 @@ public sealed class DirhamRate
 	{
 		ArgumentOutOfRangeException.ThrowIfLessThan(id, 1L);
 		ArgumentOutOfRangeException.ThrowIfLessThan(piastersPerDirham, 1L);
-		BusinessCalendar.RequireUtc(enteredAtUtc);
+		BusinessCalendar.RequireUtc(enteredAtUtc, nameof(enteredAtUtc));
 		// The time names its business day once, from the UTC time.
 		var businessDay = BusinessCalendar.DayOf(enteredAtUtc);
-		EntryNote.RequireNormalized(note);
+		EntryNote.RequireNormalized(note, nameof(note));
 		Id = id;
 		EnteredAtUtc = enteredAtUtc;
 		BusinessDay = businessDay;

@@ -26,7 +26,7 @@ public static class DirhamRates
 		DateTimeOffset nowUtc)
 	{
 		ArgumentOutOfRangeException.ThrowIfLessThan(piastersPerDirham, 1L);
-		BusinessCalendar.RequireUtc(nowUtc);
+		BusinessCalendar.RequireUtc(nowUtc, nameof(nowUtc));
 		var normalizedNote = EntryNote.Normalize(note);
 		var businessDay = BusinessCalendar.DayOf(nowUtc);
 		// Entry times never go backwards; an equal time is allowed. The note is normalized before

@@ -24,4 +24,8 @@ public enum PrinterKind
     Zpl,
     /// <summary>The platform's print subsystem.</summary>
     Windows,
+    /// <summary>The receipt's text on standard output.</summary>
+    Console,
+    /// <summary>The receipt's image written to a PNG file.</summary>
+    Preview,
 }

@@ -52,7 +52,7 @@ public sealed class PrinterDefinition
 
         // This is an explicit list, not Enum.IsDefined. A new PrinterKind member is refused here
         // until it is added to this list.
-        if (kind is not (PrinterKind.Bluetooth or PrinterKind.Windows or PrinterKind.Console or PrinterKind.Preview))
+        if (kind is not (PrinterKind.EscPos or PrinterKind.Windows or PrinterKind.Console or PrinterKind.Preview))
             throw new ArgumentOutOfRangeException(nameof(kind), kind, "The printer kind is undefined.");
 
         ArgumentNullException.ThrowIfNull(target);
@@ -83,7 +83,7 @@ public sealed class PrinterDefinition
 
         // Like the kind check, a new WindowsPageLayout member must be listed here before it is
         // accepted.
-        if (windowsLayout is not (WindowsPageLayout.ReceiptTop or WindowsPageLayout.ReceiptBottom))
+        if (windowsLayout is not (WindowsPageLayout.ReceiptTop or WindowsPageLayout.FullInvoice))
             throw new ArgumentOutOfRangeException(nameof(windowsLayout), windowsLayout, "The Windows page layout is undefined.");
 
         Name = name;

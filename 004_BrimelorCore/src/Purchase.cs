@@ -49,7 +49,7 @@ public sealed class Purchase
 	{
 		ArgumentOutOfRangeException.ThrowIfLessThan(id, 1L);
 		ArgumentOutOfRangeException.ThrowIfLessThan(itemId, 1L);
-		BusinessCalendar.RequireUtc(createdAtUtc);
+		BusinessCalendar.RequireUtc(createdAtUtc, nameof(createdAtUtc));
 		// A stored time has whole milliseconds. Purchases truncates to this before recording, for
 		// example 12:00:00.1234567 to 12:00:00.123.
 		if (createdAtUtc.UtcTicks % TimeSpan.TicksPerMillisecond != 0)
@@ -75,7 +75,7 @@ public sealed class Purchase
 				throw new ArgumentException("A pound purchase needs unitCostPiasters and no dirham fields.");
 			ArgumentOutOfRangeException.ThrowIfNegative(unitCostPiasters.Value);
 		}
-		EntryNote.RequireNormalized(note);
+		EntryNote.RequireNormalized(note, nameof(note));
 		// A take needs a positive quantity and a total of zero or more; the total is zero when the
 		// unit cost is zero. A reversal needs a negative quantity and a total of zero or less.
 		if (reversesId is null)

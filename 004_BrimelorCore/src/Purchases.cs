@@ -28,7 +28,7 @@ public static class Purchases
 		ArgumentOutOfRangeException.ThrowIfLessThan(itemId, 1L);
 		ArgumentOutOfRangeException.ThrowIfNegativeOrZero(quantity);
 		ArgumentOutOfRangeException.ThrowIfNegative(unitCostFils);
-		BusinessCalendar.RequireUtc(nowUtc);
+		BusinessCalendar.RequireUtc(nowUtc, nameof(nowUtc));
 		var normalizedNote = EntryNote.Normalize(note);
 		// Throws when the rate's business day is later than the purchase's business day.
 		var cost = DirhamRates.PurchaseCostAt(rate, nowUtc, quantity, unitCostFils);
@@ -64,7 +64,7 @@ public static class Purchases
 		ArgumentOutOfRangeException.ThrowIfLessThan(itemId, 1L);
 		ArgumentOutOfRangeException.ThrowIfNegativeOrZero(quantity);
 		ArgumentOutOfRangeException.ThrowIfNegative(unitCostPiasters);
-		BusinessCalendar.RequireUtc(nowUtc);
+		BusinessCalendar.RequireUtc(nowUtc, nameof(nowUtc));
 		var normalizedNote = EntryNote.Normalize(note);
 		var cost = checked(quantity * unitCostPiasters);
 		var stockAfter = new InventoryItem(stock.Quantity, stock.TotalCost);
@@ -105,7 +105,7 @@ public static class Purchases
 		// original's id.
 		if (alreadyReversed)
 			throw new EntryAlreadyReversedException(original.Id);
-		BusinessCalendar.RequireUtc(nowUtc);
+		BusinessCalendar.RequireUtc(nowUtc, nameof(nowUtc));
 		var normalizedNote = EntryNote.Normalize(note);
 		var stockAfter = new InventoryItem(stock.Quantity, stock.TotalCost);
 		// A take's quantity and total are never negative, so these are its own figures.
