@@ -168,12 +168,12 @@ public sealed class CashLedger
 
         long id = LedgerTransaction.Write(_database, connection =>
         {
-            UserAccount actor = UserDirectory.Authorize(connection, session, Permission.MoveCash);
+            UserAccount actor = UserDirectory.Authorize(connection, session, Permission.RecordOwnerMovement);
             (long savedId, CashMovementEntry entry) = RecordMovementWork(connection, kind, amount, note);
             // The audit row is written in the same transaction as the movement and carries the
             // movement's own instant and amount.
             AuditLog.Append(connection, new AuditRequest(
-                actor.Id, AuditAction.CashMovementRecorded, savedId, entry.Amount, null), entry.CreatedAtUtc);
+                actor.Id, AuditAction.OwnerMovementRecorded, savedId, entry.Amount, null), entry.CreatedAtUtc);
             return savedId;
         });
         // The result is read back from the database, so it reflects the stored row, including any
@@ -211,10 +211,10 @@ public sealed class CashLedger
 
         long id = LedgerTransaction.Write(_database, connection =>
         {
-            UserAccount actor = UserDirectory.Authorize(connection, session, Permission.ReverseCashMovement);
+            UserAccount actor = UserDirectory.Authorize(connection, session, Permission.ReverseOwnerMovement);
             (long savedId, CashMovementEntry entry) = ReverseMovementWork(connection, movementId, note);
             AuditLog.Append(connection, new AuditRequest(
-                actor.Id, AuditAction.CashMovementReversed, savedId, entry.Amount, null), entry.CreatedAtUtc);
+                actor.Id, AuditAction.OwnerMovementReversed, savedId, entry.Amount, null), entry.CreatedAtUtc);
             return savedId;
         });
         return Find(id) ?? throw new InvalidOperationException(
@@ -284,7 +284,7 @@ public sealed class CashLedger
     /// <summary>
     /// The drawer since the latest cash count, derived from the ledgers
     /// (ARCHITECTURE.md §15.3) - expected only, no count is recorded. Needs
-    /// <see cref="Permission.ViewSales" />.
+    /// <see cref="Permission.ViewCashPosition" />.
     /// </summary>
     public CashPosition Position(UserSession session)
     {
@@ -292,7 +292,7 @@ public sealed class CashLedger
         UserDirectory.RequireOpenSession(_database, session);
         return LedgerTransaction.Read(_database, connection =>
         {
-            UserDirectory.Authorize(connection, session, Permission.ViewSales);
+            UserDirectory.Authorize(connection, session, Permission.ViewCashPosition);
             return ReadPosition(connection);
         });
     }
@@ -315,10 +315,10 @@ public sealed class CashLedger
 
         long id = LedgerTransaction.Write(_database, connection =>
         {
-            UserAccount actor = UserDirectory.Authorize(connection, session, Permission.RecordCount);
+            UserAccount actor = UserDirectory.Authorize(connection, session, Permission.CountCash);
             (long savedId, CashCountEntry entry) = CountWork(connection, counted, note);
             AuditLog.Append(connection, new AuditRequest(
-                actor.Id, AuditAction.CashCountRecorded, savedId, entry.Difference, null), entry.CountedAtUtc);
+                actor.Id, AuditAction.CashCounted, savedId, entry.Difference, null), entry.CountedAtUtc);
             return savedId;
         });
         // Read back through the shared connection after the transaction has finished.
@@ -364,7 +364,7 @@ public sealed class CashLedger
         UserDirectory.RequireOpenSession(_database, session);
         return LedgerTransaction.Read(_database, connection =>
         {
-            UserDirectory.Authorize(connection, session, Permission.ViewSales);
+            UserDirectory.Authorize(connection, session, Permission.ViewCashPosition);
             return ReadLastCount(connection);
         });
     }

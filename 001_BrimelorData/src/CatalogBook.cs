@@ -123,7 +123,7 @@ public sealed class CatalogBook
             _database,
             connection =>
             {
-                var actor = UserDirectory.Authorize(connection, session, Permission.Catalog);
+                var actor = UserDirectory.Authorize(connection, session, Permission.ManageCatalog);
 
                 // The duplicate check runs in the same write as the insert, so no other write can
                 // claim the name or barcode in between.
@@ -137,7 +137,7 @@ public sealed class CatalogBook
                 var itemId = InsertInventory(connection);
                 InsertCatalog(connection, itemId, normalized, now);
                 AuditLog.Append(connection, new AuditRequest(
-                    actor.Id, AuditAction.CatalogAdded, itemId, normalized.SalePrice, normalized.Name), now);
+                    actor.Id, AuditAction.CatalogItemCreated, itemId, normalized.SalePrice, normalized.Name), now);
 
                 return itemId;
             });
@@ -174,7 +174,7 @@ public sealed class CatalogBook
             _database,
             connection =>
             {
-                var actor = UserDirectory.Authorize(connection, session, Permission.Catalog);
+                var actor = UserDirectory.Authorize(connection, session, Permission.ManageCatalog);
 
                 var current = ReadById(connection, itemId)
                     ?? throw new KeyNotFoundException("No catalog item has this id.");
@@ -199,7 +199,7 @@ public sealed class CatalogBook
                 var now = _database.Clock.GetUtcNow();
                 UpdateCatalog(connection, itemId, normalized);
                 AuditLog.Append(connection, new AuditRequest(
-                    actor.Id, AuditAction.CatalogUpdated, itemId, normalized.SalePrice, normalized.Name), now);
+                    actor.Id, AuditAction.CatalogItemChanged, itemId, normalized.SalePrice, normalized.Name), now);
 
                 return true;
             });
@@ -221,7 +221,7 @@ public sealed class CatalogBook
             _database,
             connection =>
             {
-                var actor = UserDirectory.Authorize(connection, session, Permission.Catalog);
+                var actor = UserDirectory.Authorize(connection, session, Permission.ManageCatalog);
 
                 var current = ReadById(connection, itemId)
                     ?? throw new KeyNotFoundException("No catalog item has this id.");
@@ -236,7 +236,7 @@ public sealed class CatalogBook
                 UpdateArchived(connection, itemId, archived);
                 // The audit amount records the new state: 1 for archived, 0 for restored.
                 AuditLog.Append(connection, new AuditRequest(
-                    actor.Id, AuditAction.CatalogArchived, itemId, archived ? 1 : 0, null), now);
+                    actor.Id, AuditAction.CatalogItemArchiveChanged, itemId, archived ? 1 : 0, null), now);
 
                 return true;
             });
@@ -344,7 +344,7 @@ public sealed class CatalogBook
             _database,
             connection =>
             {
-                UserDirectory.Authorize(connection, session, Permission.Inventory);
+                UserDirectory.Authorize(connection, session, Permission.ViewReports);
 
                 using var command = connection.CreateCommand();
                 command.CommandText = SelectAllSql;
@@ -384,7 +384,7 @@ public sealed class CatalogBook
             _database,
             connection =>
             {
-                UserDirectory.Authorize(connection, session, Permission.Catalog);
+                UserDirectory.Authorize(connection, session, Permission.ManageCatalog);
 
                 var item = ReadById(connection, itemId)
                     ?? throw new KeyNotFoundException("No catalog item has this id.");

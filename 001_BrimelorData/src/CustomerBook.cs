@@ -66,7 +66,7 @@ public sealed class CustomerBook
 
         var id = LedgerTransaction.Write(_database, connection =>
         {
-            UserDirectory.Authorize(connection, session, Permission.ManageCustomers);
+            UserDirectory.Authorize(connection, session, Permission.Sell);
             using (var nameCheck = connection.CreateCommand())
             {
                 nameCheck.CommandText = NameUsedSql; // exact, case-sensitive (CON-17)
@@ -101,7 +101,7 @@ public sealed class CustomerBook
 
         LedgerTransaction.Write(_database, connection =>
         {
-            UserDirectory.Authorize(connection, session, Permission.ApproveWholesale);
+            UserDirectory.Authorize(connection, session, Permission.ManageCustomers);
             using var command = connection.CreateCommand();
             command.CommandText = SetWholesaleSql;
             command.Parameters.Add("$value", SqliteType.Integer).Value = approved ? 1L : 0L;
@@ -169,7 +169,7 @@ public sealed class CustomerBook
 
         var id = LedgerTransaction.Write(_database, connection =>
         {
-            UserDirectory.Authorize(connection, session, Permission.ManageCustomers);
+            UserDirectory.Authorize(connection, session, Permission.Sell);
             using (var exists = connection.CreateCommand())
             {
                 exists.CommandText = "SELECT EXISTS (SELECT 1 FROM customers WHERE id = $id);";
@@ -308,7 +308,7 @@ public sealed class CustomerBook
             using var reader = command.ExecuteReader();
             while (reader.Read())
             {
-                entries.Add(CashLedger.ReadSaleRow(reader, invalidated: invalidated));
+                entries.Add(CashLedger.ReadSaleRow(reader, isVoid: invalidated));
             }
         }
 

@@ -62,7 +62,7 @@ public static class DatabaseFiles
             var created = new CreatedDatabase(new BrimelorDatabase(connection, dataKey, keysPath), formatted);
             // Last step, and the commit point: written once the whole database is readable (its header
             // and migrations).
-            KeyEnvelope.WriteAtomically(keysPath, envelope.Serialize(), backupExisting: false);
+            KeyEnvelope.WriteAtomically(keysPath, envelope.Serialize(), replaceExisting: false);
             committed = true;
             return created;
         }

@@ -69,7 +69,7 @@ public sealed class DirhamRateBook
     /// has begun and nothing is written.
     /// </exception>
     /// <exception cref="UnauthorizedException">
-    /// The session's user lacks <see cref="Permission.DirhamPurchase"/>, or its account is
+    /// The session's user lacks <see cref="Permission.RecordDirhamRate"/>, or its account is
     /// inactive. No rate and no audit entry is written.
     /// </exception>
     public DirhamRate Record(UserSession session, long piastersPerDirham, string note)
@@ -83,7 +83,7 @@ public sealed class DirhamRateBook
         {
             // Authorized inside the write transaction. A refusal throws out of Write before
             // RecordWork runs, so no rate and no audit entry is written.
-            UserAccount actor = UserDirectory.Authorize(connection, session, Permission.DirhamPurchase);
+            UserAccount actor = UserDirectory.Authorize(connection, session, Permission.RecordDirhamRate);
             (long id, DirhamRateEntry entry) = RecordWork(connection, piastersPerDirham, note);
 
             // The audit entry carries the rate's own stamp, not a second read of the
@@ -91,7 +91,7 @@ public sealed class DirhamRateBook
             // entry into a day the rate never entered.
             AuditLog.Append(
                 connection,
-                new AuditRequest(actor.Id, AuditAction.RecordDirhamRate, TargetId: id, Amount: entry.PiastersPerDirham),
+                new AuditRequest(actor.Id, AuditAction.DirhamRateRecorded, SubjectId: id, Amount: entry.PiastersPerDirham),
                 entry.EnteredAtUtc);
             return id;
         });

@@ -34,7 +34,7 @@ public sealed class ExcelImportBook
     /// write transaction has begun.
     /// </exception>
     /// <exception cref="UnauthorizedException">
-    /// The session's user lacks <see cref="Permission.ManageInventory"/>,
+    /// The session's user lacks <see cref="Permission.ManageCatalog"/>,
     /// or its account is inactive. Nothing is recorded or created.
     /// </exception>
     /// <exception cref="ArgumentException">A line names neither a new item nor an item
@@ -55,7 +55,7 @@ public sealed class ExcelImportBook
         {
             // Authorized inside the transaction. A refusal throws before any line or item is
             // written.
-            UserAccount actor = UserDirectory.Authorize(connection, session, Permission.ManageInventory);
+            UserAccount actor = UserDirectory.Authorize(connection, session, Permission.ManageCatalog);
             // One instant for the whole workbook: the business day, every new item, every purchase
             // and every audit entry share it.
             DateTimeOffset now = _database.Clock.GetUtcNow();
@@ -90,8 +90,8 @@ public sealed class ExcelImportBook
                     itemId = CatalogBook.InsertInventory(connection);
                     CatalogBook.InsertCatalog(connection, itemId, request, now);
                     AuditLog.Append(connection, new AuditRequest(
-                        actor.Id, AuditAction.CreateCatalogItem, TargetId: itemId,
-                        Amount: request.SalePrice, Note: request.Name), now);
+                        actor.Id, AuditAction.CatalogItemCreated, SubjectId: itemId,
+                        Amount: request.SalePrice, Detail: request.Name), now);
                     created++;
                 }
                 else if (line.ItemId is not { } existingId)
@@ -121,7 +121,7 @@ public sealed class ExcelImportBook
                 // same item starts from this line's StockAfter.
                 _database.InventoryItems.Update(itemId, entry.StockAfter);
                 AuditLog.Append(connection, new AuditRequest(
-                    actor.Id, AuditAction.RecordPurchase, TargetId: id, Amount: entry.TotalCost), now);
+                    actor.Id, AuditAction.PurchaseRecorded, SubjectId: id, Amount: entry.TotalCost), now);
 
                 // Checked arithmetic. An overflow throws out of Write, and the whole workbook is
                 // recorded or none of it is.

@@ -9,4 +9,10 @@ public sealed class MigrationFailedException : Exception
 {
     /// <summary>適用に失敗した移行の番号。</summary>
     public int FailedVersion { get; }
+
+    internal MigrationFailedException(int version, Exception? inner)
+        : base($"Migration {version} failed.", inner)
+    {
+        FailedVersion = version;
+    }
 }

@@ -92,8 +92,8 @@ RETURNING id;";
             // same transaction. The ledger row, stock and audit entry commit or fail together.
             _database.InventoryItems.Update(itemId, entry.StockAfter);
             AuditLog.Append(connection, new AuditRequest(
-                actor.Id, AuditAction.RecordPurchase,
-                RecordId: generated, Amount: entry.TotalCost), now);
+                actor.Id, AuditAction.PurchaseRecorded,
+                SubjectId: generated, Amount: entry.TotalCost), now);
             return generated;
         });
 
@@ -120,8 +120,8 @@ RETURNING id;";
             var generated = Insert(connection, entry);
             _database.InventoryItems.Update(itemId, entry.StockAfter);
             AuditLog.Append(connection, new AuditRequest(
-                actor.Id, AuditAction.RecordPurchase,
-                RecordId: generated, Amount: entry.TotalCost), now);
+                actor.Id, AuditAction.PurchaseRecorded,
+                SubjectId: generated, Amount: entry.TotalCost), now);
             return generated;
         });
 
@@ -152,8 +152,8 @@ RETURNING id;";
             var generated = Insert(connection, reversal);
             _database.InventoryItems.Update(original.ItemId, reversal.StockAfter);
             AuditLog.Append(connection, new AuditRequest(
-                actor.Id, AuditAction.ReversePurchase,
-                RecordId: generated, Amount: reversal.TotalCost), now);
+                actor.Id, AuditAction.PurchaseReversed,
+                SubjectId: generated, Amount: reversal.TotalCost), now);
             return generated;
         });
 
@@ -237,7 +237,7 @@ RETURNING id;";
                 var last = Purchases.LastEffective(run.rows);
                 costs.Add(new ItemLastCost(
                     itemId,
-                    last?.Currency ?? PurchaseCurrency.Pounds,
+                    last?.Currency ?? PurchaseCurrency.Pound,
                     last?.UnitCostFils,
                     last?.UnitCostPiasters));
             }
@@ -348,18 +348,18 @@ RETURNING id;";
         {
             // Ordinals follow the Columns order.
             return new Purchase(
-                Id: reader.GetInt64(0),
-                ItemId: reader.GetInt64(1),
-                CreatedAtUtc: DateTimeOffset.FromUnixTimeMilliseconds(reader.GetInt64(2)),
-                Quantity: reader.GetInt64(3),
-                Currency: (PurchaseCurrency)reader.GetInt64(4),
-                UnitCostFils: reader.IsDBNull(5) ? null : reader.GetInt64(5),
-                PiastersPerDirham: reader.IsDBNull(6) ? null : reader.GetInt64(6),
-                DirhamRateId: reader.IsDBNull(7) ? null : reader.GetInt64(7),
-                UnitCostPiasters: reader.IsDBNull(8) ? null : reader.GetInt64(8),
-                TotalCost: reader.GetInt64(9),
-                Note: reader.IsDBNull(10) ? null : reader.GetString(10),
-                ReversesId: reader.IsDBNull(11) ? null : reader.GetInt64(11));
+                id: reader.GetInt64(0),
+                itemId: reader.GetInt64(1),
+                createdAtUtc: DateTimeOffset.FromUnixTimeMilliseconds(reader.GetInt64(2)),
+                quantity: reader.GetInt64(3),
+                currency: (PurchaseCurrency)reader.GetInt64(4),
+                unitCostFils: reader.IsDBNull(5) ? null : reader.GetInt64(5),
+                piastersPerDirham: reader.IsDBNull(6) ? null : reader.GetInt64(6),
+                dirhamRateId: reader.IsDBNull(7) ? null : reader.GetInt64(7),
+                unitCostPiasters: reader.IsDBNull(8) ? null : reader.GetInt64(8),
+                totalCost: reader.GetInt64(9),
+                note: reader.IsDBNull(10) ? null : reader.GetString(10),
+                reversesId: reader.IsDBNull(11) ? null : reader.GetInt64(11));
         }
         catch (ArgumentException)
         {

@@ -99,7 +99,7 @@ public sealed class ReportReader
             """, start, end))
         using (var reader = query.ExecuteReader())
         {
-            while (reader.Read()) sales.Add(CashLedger.ReadSaleRow(reader, voided: false));
+            while (reader.Read()) sales.Add(CashLedger.ReadSaleRow(reader, isVoid: false));
         }
         // Voids are read as sale entries flagged as voided and selected by void time, not invoice
         // time, so a void of an earlier sale lands in the period when it was voided.
@@ -111,7 +111,7 @@ public sealed class ReportReader
             """, start, end))
         using (var reader = query.ExecuteReader())
         {
-            while (reader.Read()) sales.Add(CashLedger.ReadSaleRow(reader, voided: true));
+            while (reader.Read()) sales.Add(CashLedger.ReadSaleRow(reader, isVoid: true));
         }
 
         var expenses = new List<Expense>();

@@ -89,9 +89,9 @@ public sealed class SalesLedger
     /// The discount defaults to <c>0</c>. An invalid discount is refused as a whole: nothing is recorded and no
     /// number is consumed.
     ///
-    /// A sale without discount needs <see cref="Permission.PostSales"/>, one with a discount
-    /// <see cref="Permission.GiveDiscounts"/>; when a catalog-linked line's unit price differs from its catalog
-    /// default, <see cref="Permission.ChangeItemPrice"/> is checked next and the change is audited with the sale.
+    /// A sale without discount needs <see cref="Permission.Sell"/>, one with a discount
+    /// <see cref="Permission.SellWithDiscount"/>; when a catalog-linked line's unit price differs from its catalog
+    /// default, <see cref="Permission.OverridePrice"/> is checked next and the change is audited with the sale.
     /// A custom line never consults the item's default.
     /// </remarks>
     /// <exception cref="UnknownItemException">A line names an item that does not exist.</exception>
@@ -103,7 +103,7 @@ public sealed class SalesLedger
     /// names an archived catalog item.</exception>
     /// <exception cref="PermissionDeniedException">The session's role lacks the permission the sale needs, or a
     /// catalog-linked line's unit price differs from the catalog and the role lacks
-    /// <see cref="Permission.ChangeItemPrice"/>; the order is the sale's permission first, then item.</exception>
+    /// <see cref="Permission.OverridePrice"/>; the order is the sale's permission first, then item.</exception>
     /// <exception cref="InvalidSessionException">The session is not active.</exception>
     public Invoice Post(
         UserSession session,
@@ -115,9 +115,9 @@ public sealed class SalesLedger
 
     /// <summary>
     /// Posts a cash sale with a discount; a non-zero discount requires
-    /// <see cref="Permission.GiveDiscounts"/>, and the missing-permission check runs before any line is touched.
+    /// <see cref="Permission.SellWithDiscount"/>, and the missing-permission check runs before any line is touched.
     /// A catalog-linked line whose unit price differs from its catalog default also requires
-    /// <see cref="Permission.ChangeItemPrice"/>, and the discount permission is checked first.
+    /// <see cref="Permission.OverridePrice"/>, and the discount permission is checked first.
     /// </summary>
     public Invoice Post(UserSession session, IReadOnlyList<SaleLineRequest> lines, long discount)
     {
@@ -128,7 +128,7 @@ public sealed class SalesLedger
     /// <summary>
     /// Posts a sale with a discount and its payment, written in the same unit as the invoice. The permission is
     /// checked first, so a missing one posts nothing. A per-item price change additionally requires
-    /// <see cref="Permission.ChangeItemPrice"/>, checked after the sale's permission and before the stock check.
+    /// <see cref="Permission.OverridePrice"/>, checked after the sale's permission and before the stock check.
     /// </summary>
     /// <exception cref="DuplicateBankTransferException">The transaction number was already used; nothing is recorded
     /// and no number is consumed.</exception>
@@ -163,7 +163,7 @@ public sealed class SalesLedger
             UserAccount user = UserDirectory.Authorize(
                 connection,
                 session,
-                discount == 0 ? Permission.PostSales : Permission.GiveDiscounts);
+                discount == 0 ? Permission.Sell : Permission.SellWithDiscount);
             // Price permissions are checked after the sale's permission and before any stock is
             // read or row written, which gives the documented order. An archived catalog item is
             // also refused here.
@@ -174,14 +174,14 @@ public sealed class SalesLedger
             // share the one instant read from the clock.
             AuditLog.Append(
                 connection,
-                new AuditRequest(user.Id, AuditAction.SalePosted, postedId, sale.TotalAmount, null),
+                new AuditRequest(user.Id, AuditAction.Sale, postedId, sale.TotalAmount, null),
                 sale.CreatedAtUtc);
             // A zero discount writes no discount entry.
             if (sale.Discount > 0)
             {
                 AuditLog.Append(
                     connection,
-                    new AuditRequest(user.Id, AuditAction.DiscountGiven, postedId, sale.Discount, null),
+                    new AuditRequest(user.Id, AuditAction.SaleDiscount, postedId, sale.Discount, null),
                     sale.CreatedAtUtc);
             }
 
@@ -195,7 +195,7 @@ public sealed class SalesLedger
                     connection,
                     new AuditRequest(
                         user.Id,
-                        AuditAction.ItemPriceChanged,
+                        AuditAction.SalePriceOverridden,
                         postedId,
                         soldPrice,
                         string.Create(CultureInfo.InvariantCulture, $"item {itemId} list {listPrice}")),
@@ -235,18 +235,18 @@ public sealed class SalesLedger
                 continue;
             }
 
-            if (catalogDefault.Value.Archived)
+            if (catalogDefault.Value.IsArchived)
             {
                 throw new InvalidOperationException("An archived catalog item cannot be sold.");
             }
 
             // The comparison is exact: a catalog price of 500 sold at 450 (or at 550) needs
             // ChangeItemPrice and yields (item, 500, 450).
-            if (line.UnitPrice != catalogDefault.Value.SellingPrice)
+            if (line.UnitPrice != catalogDefault.Value.SalePrice)
             {
                 // Authorize is called again for each differing line.
-                UserDirectory.Authorize(connection, session, Permission.ChangeItemPrice);
-                prices.Add((line.ItemId, catalogDefault.Value.SellingPrice, line.UnitPrice));
+                UserDirectory.Authorize(connection, session, Permission.OverridePrice);
+                prices.Add((line.ItemId, catalogDefault.Value.SalePrice, line.UnitPrice));
             }
         }
 
@@ -332,7 +332,7 @@ public sealed class SalesLedger
     /// <exception cref="KeyNotFoundException">The invoice does not exist.</exception>
     /// <exception cref="InvoiceAlreadyVoidedException">The invoice was already voided; nothing is restored twice.</exception>
     /// <exception cref="ItemUnavailableException">A line's item is missing or archived; nothing is changed.</exception>
-    /// <exception cref="PermissionDeniedException">The session's role lacks <see cref="Permission.VoidInvoices"/>; no invoice is found.</exception>
+    /// <exception cref="PermissionDeniedException">The session's role lacks <see cref="Permission.VoidInvoice"/>; no invoice is found.</exception>
     /// <exception cref="InvalidSessionException">The session is not active.</exception>
     public void Void(UserSession session, long invoiceId)
     {
@@ -340,7 +340,7 @@ public sealed class SalesLedger
         UserDirectory.RequireOpenSession(_database, session);
         LedgerTransaction.Write(_database, connection =>
         {
-            UserAccount user = UserDirectory.Authorize(connection, session, Permission.VoidInvoices);
+            UserAccount user = UserDirectory.Authorize(connection, session, Permission.VoidInvoice);
             var reversal = VoidWork(connection, invoiceId);
             AuditLog.Append(
                 connection,

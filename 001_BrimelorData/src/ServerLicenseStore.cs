@@ -133,7 +133,7 @@ public static class ServerLicenseStore
 
         // GetBytes writes no byte-order mark, so the stored bytes decode back to exactly the
         // installed text.
-        KeyEnvelope.WriteAtomically(path, Encoding.UTF8.GetBytes(encoded), flushToDisk: true);
+        KeyEnvelope.WriteAtomically(path, Encoding.UTF8.GetBytes(encoded), replaceExisting: true);
         return license;
     }
 

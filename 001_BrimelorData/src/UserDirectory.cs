@@ -123,7 +123,7 @@ public sealed class UserDirectory
                     var account = new UserAccount(id, normalizedLogin, normalizedName, UserRole.Manager, true);
                     var entry = AuditLog.Append(
                         connection,
-                        new AuditRequest(id, AuditAction.UserCreated, TargetUserId: id, Amount: (long)UserRole.Manager),
+                        new AuditRequest(id, AuditAction.UserCreated, SubjectId: id, Amount: (long)UserRole.Manager),
                         now
                     );
                     // The session's sign-in time is taken from the audit entry, so the two always
@@ -188,7 +188,7 @@ public sealed class UserDirectory
                         if (failure.LockedUntilUtc is not null)
                             AuditLog.Append(
                                 connection,
-                                new AuditRequest(id, AuditAction.UserLockedOut, TargetUserId: id),
+                                new AuditRequest(id, AuditAction.AccountLocked, SubjectId: id),
                                 now
                             );
                         // Returning instead of throwing lets the write transaction finish with the
@@ -200,7 +200,7 @@ public sealed class UserDirectory
                     UpdateAttempts(connection, id, 0, null);
                     var entry = AuditLog.Append(
                         connection,
-                        new AuditRequest(id, AuditAction.UserSignedIn, TargetUserId: id),
+                        new AuditRequest(id, AuditAction.SignedIn, SubjectId: id),
                         now
                     );
                     return NewSession(stored.Account, entry.AtUtc);
@@ -258,7 +258,7 @@ public sealed class UserDirectory
                 var account = new UserAccount(id, normalizedLogin, normalizedName, role, true);
                 AuditLog.Append(
                     connection,
-                    new AuditRequest(actor.Id, AuditAction.UserCreated, TargetUserId: id, Amount: (long)role),
+                    new AuditRequest(actor.Id, AuditAction.UserCreated, SubjectId: id, Amount: (long)role),
                     now
                 );
                 return account;
@@ -298,7 +298,7 @@ public sealed class UserDirectory
                 }
                 AuditLog.Append(
                     connection,
-                    new AuditRequest(actor.Id, AuditAction.UserRoleChanged, TargetUserId: userId, Amount: (long)role),
+                    new AuditRequest(actor.Id, AuditAction.UserRoleChanged, SubjectId: userId, Amount: (long)role),
                     now
                 );
                 return true;
@@ -325,7 +325,7 @@ public sealed class UserDirectory
                 var target = accounts.FirstOrDefault(a => a.Id == userId);
                 // Only the active flag changes here, so the target's current role is passed
                 // unchanged. An id with no row is passed as a storekeeper.
-                UserAccounts.RequireActiveManagerRemains(accounts, userId, target?.Role ?? UserRole.Storekeeper, active);
+                UserAccounts.RequireActiveManagerRemains(accounts, userId, target?.Role ?? UserRole.Seller, active);
                 if (target!.IsActive == active)
                     return false;
                 var now = _database.Clock.GetUtcNow();
@@ -338,7 +338,7 @@ public sealed class UserDirectory
                 }
                 AuditLog.Append(
                     connection,
-                    new AuditRequest(actor.Id, AuditAction.UserActiveChanged, TargetUserId: userId, Amount: active ? 1 : 0),
+                    new AuditRequest(actor.Id, AuditAction.UserActiveChanged, SubjectId: userId, Amount: active ? 1 : 0),
                     now
                 );
                 return true;
@@ -381,7 +381,7 @@ public sealed class UserDirectory
                 UpdateSecret(connection, id, newPassword);
                 AuditLog.Append(
                     connection,
-                    new AuditRequest(id, AuditAction.UserPasswordChanged, TargetUserId: id),
+                    new AuditRequest(id, AuditAction.PasswordChanged, SubjectId: id),
                     now
                 );
                 return true;
@@ -414,7 +414,7 @@ public sealed class UserDirectory
                 UpdateAttempts(connection, userId, 0, null);
                 AuditLog.Append(
                     connection,
-                    new AuditRequest(actor.Id, AuditAction.UserPasswordReset, TargetUserId: userId),
+                    new AuditRequest(actor.Id, AuditAction.PasswordReset, SubjectId: userId),
                     now
                 );
                 return true;

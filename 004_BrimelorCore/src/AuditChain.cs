@@ -135,6 +135,33 @@ public static class AuditChain
     }
 
     /// <summary>
+    /// Checks a chain read in id order: ids run 1, 2, 3, ..., each entry links to the hash before
+    /// it (the genesis hash for the first), and each stored hash is recomputed from its fields.
+    /// </summary>
+    /// <returns>The first entry that fails any of these, or an intact result.</returns>
+    public static AuditVerification Verify(IReadOnlyList<AuditEntry> entries)
+    {
+        ArgumentNullException.ThrowIfNull(entries);
+        ReadOnlySpan<byte> previous = GenesisHash();
+        for (var index = 0; index < entries.Count; index++)
+        {
+            var entry = entries[index];
+            var hash = ComputeHash(entry.Id, entry.AtUtc, entry.UserId, entry.Action,
+                entry.SubjectId, entry.Amount, entry.Detail, entry.PreviousHash.Span);
+            if (entry.Id != index + 1
+                || !entry.PreviousHash.Span.SequenceEqual(previous)
+                || !entry.Hash.Span.SequenceEqual(hash))
+            {
+                return new AuditVerification(false, index + 1, entry.Id);
+            }
+
+            previous = entry.Hash.Span;
+        }
+
+        return new AuditVerification(true, entries.Count, null);
+    }
+
+    /// <summary>
     /// The previous hash for the first entry. <b>Not a settled constant</b>: all zero is one of
     /// several reasonable choices. Kept as one named place to change.
     /// </summary>

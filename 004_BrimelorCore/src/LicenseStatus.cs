@@ -13,4 +13,5 @@ public enum LicenseStatus
     InvalidSignature,
     DeviceMismatch,
     Expired,
+    Damaged,
 }

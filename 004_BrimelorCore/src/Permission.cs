@@ -28,4 +28,5 @@ public enum Permission
     ReversePurchase,
     OverridePrice,
     ManageStoreSettings,
+    ManageCustomers,
 }

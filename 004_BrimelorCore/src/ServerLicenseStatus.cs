@@ -13,4 +13,5 @@ public enum ServerLicenseStatus
     InvalidSignature,
     DeviceMismatch,
     Expired,
+    Invalid,
 }
