@@ -193,6 +193,7 @@ public sealed class WindowsNativePrint : IWindowsNativePrint
             var offsetX = physicalOffsetX + Math.Max(0, (printableWidth - scaledWidthPx) / 2);
             var offsetY = physicalOffsetY + Math.Max(0, (printableHeight - scaledHeightPx) / 2);
 
+            var dib = ToDibRows(page);
             // A negative biHeight makes the bitmap top-down, so the first row of Pixels prints at
             // the top of the page.
             var bitmapInfo = new BITMAPINFO
@@ -205,13 +206,13 @@ public sealed class WindowsNativePrint : IWindowsNativePrint
                     biPlanes = 1,
                     biBitCount = 24,
                     biCompression = BiRgb,
-                    biSizeImage = (uint)page.Pixels.Length,
+                    biSizeImage = (uint)dib.Length,
                 },
             };
 
             // Pinned so the GC cannot move the array while GDI reads it through a raw pointer. It
             // is freed right after the call, even when the call fails.
-            var pixelHandle = GCHandle.Alloc(page.Pixels, GCHandleType.Pinned);
+            var pixelHandle = GCHandle.Alloc(dib, GCHandleType.Pinned);
             try
             {
                 // StretchDIBits returns the number of scan lines copied, so zero or less is
@@ -262,6 +263,29 @@ public sealed class WindowsNativePrint : IWindowsNativePrint
                 ClosePrinter(printerHandle);
             }
         }
+    }
+
+    /// <summary>
+    /// GDI reads a 24-bit DIB as BGR pixels in rows padded to a multiple of 4 bytes; the page holds
+    /// dense RGB rows.
+    /// </summary>
+    private static byte[] ToDibRows(RgbPage page)
+    {
+        var stride = (page.WidthPx * 3 + 3) & ~3;
+        var dib = new byte[checked(stride * page.HeightPx)];
+        for (var y = 0; y < page.HeightPx; y++)
+        {
+            for (var x = 0; x < page.WidthPx; x++)
+            {
+                var source = ((y * page.WidthPx) + x) * 3;
+                var target = (y * stride) + (x * 3);
+                dib[target] = page.Pixels[source + 2];
+                dib[target + 1] = page.Pixels[source + 1];
+                dib[target + 2] = page.Pixels[source];
+            }
+        }
+
+        return dib;
     }
 
     /// <summary>
@@ -354,11 +378,11 @@ public sealed class WindowsNativePrint : IWindowsNativePrint
         public short dmCopies;
         public short dmDefaultSource;
         public short dmPrintQuality;
-        public uint dmColor;
-        public uint dmDuplex;
-        public uint dmYResolution;
-        public uint dmTTOption;
-        public uint dmCollate;
+        public short dmColor;
+        public short dmDuplex;
+        public short dmYResolution;
+        public short dmTTOption;
+        public short dmCollate;
 
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
         public string dmFormName;
@@ -369,6 +393,14 @@ public sealed class WindowsNativePrint : IWindowsNativePrint
         public uint dmPelsHeight;
         public uint dmDisplayFlags;
         public uint dmDisplayFrequency;
+        public uint dmICMMethod;
+        public uint dmICMIntent;
+        public uint dmMediaType;
+        public uint dmDitherType;
+        public uint dmReserved1;
+        public uint dmReserved2;
+        public uint dmPanningWidth;
+        public uint dmPanningHeight;
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

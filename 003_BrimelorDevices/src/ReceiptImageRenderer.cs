@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using Brimelor.Core;
 using SkiaSharp;
 using SkiaSharp.HarfBuzz;
@@ -108,16 +109,28 @@ internal static MonochromeImage RenderMonochrome(ReceiptDocument document)
                 };
                 // HarfBuzz shaping joins the Arabic letters into their connected forms and
                 // supplies each glyph's position.
-                var result = shaper.Shape(row.Text, font);
+                var runs = ShapeRuns(shaper, row.Text, font);
+                var width = 0f;
+                foreach (var run in runs)
+                {
+                    width += run.Width;
+                }
 
                 // Text wider than 384 gives a negative x for Right or Center alignment, so its
                 // start is cut off.
-                float x = AlignX(row.Alignment, result.Width);
+                float x = AlignX(row.Alignment, width);
                 // The baseline sits one font size below the row top. At y = 30 with size 18, the
                 // baseline is 48 and the row advances ceil(18 × 1.35) = 25.
                 float baseline = y + row.Size;
-                using var blob = BuildBlob(font, result);
-                canvas.DrawText(blob, x, baseline, paint);
+                // The runs stand in reading order, which in a right-to-left row runs from the
+                // right edge leftwards.
+                float right = x + width;
+                foreach (var run in runs)
+                {
+                    right -= run.Width;
+                    using var blob = BuildBlob(font, run);
+                    canvas.DrawText(blob, right, baseline, paint);
+                }
                 y += LineHeight(row.Size);
                 break;
             }
@@ -338,6 +351,34 @@ internal static MonochromeImage RenderMonochrome(ReceiptDocument document)
         Align.Right => (float)Math.Round(ImageWidth - width),
         _ => 0f,
     };
+
+    /// <summary>
+    /// Shapes a row as runs in reading order. In a row with Arabic letters each run of digits and
+    /// Latin letters is shaped on its own, left to right, so "35,000" is not drawn reversed.
+    /// </summary>
+    internal static List<SKShaper.Result> ShapeRuns(SKShaper shaper, string text, SKFont font)
+    {
+        if (!ArabicLetter.IsMatch(text))
+        {
+            return [shaper.Shape(text, font)];
+        }
+
+        var runs = new List<SKShaper.Result>();
+        foreach (var part in LeftToRightRun.Split(text))
+        {
+            if (part.Length > 0)
+            {
+                runs.Add(shaper.Shape(part, font));
+            }
+        }
+
+        return runs;
+    }
+
+    private static readonly Regex ArabicLetter = new(@"\p{IsArabic}");
+
+    // The capture keeps the left-to-right runs in the split's result, between the Arabic parts.
+    private static readonly Regex LeftToRightRun = new(@"([0-9A-Za-z](?:[0-9A-Za-z.,:/+\- ]*[0-9A-Za-z])?)");
 
     /// <summary>Build a text blob from its shaped glyphs and positions.</summary>
     private static SKTextBlob BuildBlob(SKFont font, SKShaper.Result shaped)

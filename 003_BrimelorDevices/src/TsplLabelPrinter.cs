@@ -54,7 +54,7 @@ public sealed class TsplLabelPrinter : ILabelPrinter
         // The barcode uses EAN-13 only for exactly 13 ASCII digits; any other value is printed as
         // Code 128.
         script.Append(
-            $"BARCODE 24,32,0,2,64,0,0,{BarcodeCode(document.Barcode)},{document.Barcode}\n");
+            $"BARCODE 24,32,\"{BarcodeCode(document.Barcode)}\",64,0,0,2,2,\"{QuotedText(document.Barcode)}\"\n");
         // The name and price pass through QuotedText, so a null value prints as an empty string.
         script.Append($"TEXT 24,120,\"0\",0,2,2,\"{QuotedText(document.ItemName)}\"\n");
         script.Append($"TEXT 24,164,\"0\",0,3,2,\"{QuotedText(document.PriceText)}\"\n");

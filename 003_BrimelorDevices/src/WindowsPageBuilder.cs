@@ -19,7 +19,7 @@ public static class WindowsPageBuilder
     public static RgbPage Build(ReceiptDocument document, WindowsPageLayout layout, int dpi)
     {
         ArgumentNullException.ThrowIfNull(document);
-        if (layout is not (WindowsPageLayout.Draft or WindowsPageLayout.Layered))
+        if (layout is not (WindowsPageLayout.FullInvoice or WindowsPageLayout.ReceiptTop))
         {
             throw new ArgumentOutOfRangeException(nameof(layout), layout, "The Windows page layout is undefined.");
         }
@@ -43,7 +43,7 @@ public static class WindowsPageBuilder
 
         // One layout takes 40% of the page width; the other fills the width less a margin on each side.
         int destWidth;
-        if (layout == WindowsPageLayout.Layered)
+        if (layout == WindowsPageLayout.ReceiptTop)
         {
             destWidth = widthPx * 2 / 5;
         }

@@ -15,7 +15,7 @@ public sealed class WindowsReceiptPrinter : IReceiptPrinter
     public WindowsReceiptPrinter(WindowsPageLayout layout)
     {
         // Validated here too, so a bad layout fails at construction instead of on the first Build.
-        if (layout is not (WindowsPageLayout.Draft or WindowsPageLayout.Layered))
+        if (layout is not (WindowsPageLayout.FullInvoice or WindowsPageLayout.ReceiptTop))
         {
             throw new ArgumentOutOfRangeException(nameof(layout), layout, "The Windows page layout is undefined.");
         }
