@@ -53,7 +53,7 @@ public static class AppComposition
         LicenseSessionStore sessionStore = new(paths, new WindowsDpapiTokenProtector());
         LoopbackGoogleSignIn googleSignIn = new(new HttpClient());
 
-        StartupViewModel startup = new(paths, machine, activation, clock, progress: null, idleLock: idleLock, license: licenseClient, sessionStore: sessionStore, googleSignIn: googleSignIn);
+        StartupViewModel startup = new(paths, machine, activation, clock, idleLock: idleLock, licenseApi: licenseClient, sessionStore: sessionStore, googleSignIn: googleSignIn);
 
         // Best-effort: if restoring the saved session fails for any reason the user simply signs in.
         try
@@ -126,7 +126,8 @@ public sealed record HostComposition(
 /// <summary>The activation endpoint used by the desktop client.</summary>
 public static class ActivationEndpoint
 {
-    public static Uri BaseUrl { get; } = new("https://licensing.example/api/v1/");
+    public static Uri BaseUrl { get; } = new(
+        Environment.GetEnvironmentVariable("BRIMELOR_LICENSE_URL") ?? "https://licensing.example/api/v1/");
 }
 
 public sealed record ActivationResult(bool Succeeded, byte[]? LicenseContent, string? ErrorMessage);

@@ -17,21 +17,13 @@ public sealed partial class AuditViewModel : ObservableObject, IScreenLoad
     /// </summary>
     private static readonly HashSet<AuditAction> MoneyActions = new()
     {
-        AuditAction.SaleCommitted,
-        AuditAction.SalePaid,
-        AuditAction.CreditSettled,
-        AuditAction.PurchasePosted,
-        AuditAction.PosReturnPosted,
-        AuditAction.ShiftOpened,
-        AuditAction.ShiftClosed,
-        AuditAction.CardShiftOpened,
-        AuditAction.CardShiftClosed,
-        AuditAction.PosDepositEntered,
-        AuditAction.SupplierPaid,
-        AuditAction.SupplierReturnPosted,
+        AuditAction.Sale,
+        AuditAction.PurchaseRecorded,
+        AuditAction.InvoiceVoided,
+        AuditAction.OwnerMovementRecorded,
+        AuditAction.PurchaseReversed,
         AuditAction.ExpenseRecorded,
-        AuditAction.PosWithdrawalEntered,
-        AuditAction.CustomerDepositEntered,
+        AuditAction.OwnerMovementRecorded,
     };
 
     private readonly IAuditService _audit;

@@ -28,9 +28,9 @@ public sealed partial class CashViewModel : ObservableObject, IScreenLoad
     /// <summary>
     /// A null user denies every permission, so both flags read false when nobody is signed in.
     /// </summary>
-    public bool CanOwnerMove => _currentUser?.Allows(Permission.CashOwnerAndFinance) == true;
+    public bool CanOwnerMove => _currentUser?.Allows(Permission.RecordOwnerMovement) == true;
 
-    public bool ViewCashPosition => _currentUser?.Allows(Permission.CashViewPosition) == true;
+    public bool ViewCashPosition => _currentUser?.Allows(Permission.ViewCashPosition) == true;
 
     [ObservableProperty]
     private string? _expectedText;
@@ -171,7 +171,7 @@ public sealed partial class CashViewModel : ObservableObject, IScreenLoad
                 return;
             }
 
-            await _cash.RecordOwnerMovementAsync(CashMovementKind.Deposit, amount);
+            await _cash.RecordOwnerMovementAsync(CashMovementKind.OwnerDeposit, amount);
             MovementAmountText = string.Empty;
             // Reloaded from the service rather than appended, so the list shows what was actually
             // stored.
@@ -206,7 +206,7 @@ public sealed partial class CashViewModel : ObservableObject, IScreenLoad
                 return;
             }
 
-            await _cash.RecordOwnerMovementAsync(CashMovementKind.Withdrawal, amount);
+            await _cash.RecordOwnerMovementAsync(CashMovementKind.OwnerWithdrawal, amount);
             MovementAmountText = string.Empty;
             DayMovements = await LoadDayMovementsAsync();
         }
@@ -252,7 +252,7 @@ public sealed partial class CashViewModel : ObservableObject, IScreenLoad
         return today
             .Select(m => new CashMovementRow(
                 m.Id,
-                m.Kind == CashMovementKind.Deposit ? "إيداع" : "سحب",
+                m.Kind == CashMovementKind.OwnerDeposit ? "إيداع" : "سحب",
                 Money.FormatPounds(m.Amount),
                 m.IsReversal))
             .ToList();

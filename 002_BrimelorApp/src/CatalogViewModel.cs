@@ -93,13 +93,13 @@ public sealed partial class CatalogViewModel : ObservableObject, IScreenLoad
     }
 
     /// <summary><see langword="true"/> when the user may manage the catalogue.</summary>
-    public bool CanEdit => _currentUser?.Allows(Permission.CatalogManage) ?? false;
+    public bool CanEdit => _currentUser?.Allows(Permission.ManageCatalog) ?? false;
 
     /// <summary><see langword="true"/> when the user may import workbooks.</summary>
-    public bool CanExcelImport => _currentUser?.Allows(Permission.ImportRun) ?? false;
+    public bool CanExcelImport => _currentUser?.Allows(Permission.ManageCatalog) ?? false;
 
     /// <summary><see langword="true"/> when the user may see the stock section.</summary>
-    public bool CanViewStock => _currentUser?.Allows(Permission.ReportStock) ?? false;
+    public bool CanViewStock => _currentUser?.Allows(Permission.ViewReports) ?? false;
 
     /// <summary>Loads the catalogue and, where permitted, the stock view.</summary>
     public async Task LoadAsync()

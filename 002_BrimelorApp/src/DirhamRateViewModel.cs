@@ -35,7 +35,7 @@ public sealed partial class DirhamRateViewModel : ObservableObject, IScreenLoad
     }
 
     /// <summary>تسجيل السعر — امتياز السعر أكثر من مجرد النطاق.</summary>
-    public bool CanRecord => _currentUser?.Allows(Permission.RateRecord) ?? false;
+    public bool CanRecord => _currentUser?.Allows(Permission.RecordDirhamRate) ?? false;
 
     public IAsyncRelayCommand RecordCommand { get; }
 

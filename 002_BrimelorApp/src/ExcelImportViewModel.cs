@@ -68,7 +68,7 @@ public sealed partial class ExcelImportViewModel : ObservableObject, IScreenLoad
     }
 
     /// <summary>إدخال الفاتورة امتياز المسؤول إطلاقًا.</summary>
-    public bool CanImport => _currentUser?.Allows(Permission.InvoiceImport) == true;
+    public bool CanImport => _currentUser?.Allows(Permission.ManageCatalog) == true;
 
     /// <summary>تظهر الخطوة المناسبة.</summary>
     public bool IsChoosePhase => Phase == ExcelPhase.Choose;
@@ -401,7 +401,7 @@ public sealed partial class ExcelImportViewModel : ObservableObject, IScreenLoad
         string status = row.Status switch
         {
             ExcelRowStatus.New => "✓ جديد",
-            ExcelRowStatus.Existing => string.Format(
+            ExcelRowStatus.AddStock => string.Format(
                 "● موجود — تُضاف الكمية {0}",
                 row.Quantity),
             _ => $"✗ {Strings.ExcelError(row.ErrorCode ?? ExcelErrorCode.UnknownItemName)}",
@@ -410,7 +410,7 @@ public sealed partial class ExcelImportViewModel : ObservableObject, IScreenLoad
         IBrush bg = row.Status switch
         {
             ExcelRowStatus.New => ExcelPalette.Ok,
-            ExcelRowStatus.Existing => ExcelPalette.Warn,
+            ExcelRowStatus.AddStock => ExcelPalette.Warn,
             _ => ExcelPalette.Err,
         };
         return new ExcelRowRow(

@@ -40,6 +40,10 @@ public sealed partial class ExpensesViewModel : ObservableObject, IScreenLoad
     [ObservableProperty]
     private string _categoryNameText = string.Empty;
 
+    /// <summary>The kind a new category is added with; it cannot change afterwards.</summary>
+    [ObservableProperty]
+    private ExpenseKind _categoryKind = ExpenseKind.Fixed;
+
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsDayEmpty))]
     private IReadOnlyList<ExpenseRow> _dayExpenses = Array.Empty<ExpenseRow>();
@@ -70,9 +74,9 @@ public sealed partial class ExpensesViewModel : ObservableObject, IScreenLoad
     /// <summary>
     /// With no current user, reversing and category management are both denied.
     /// </summary>
-    public bool CanReverse => _currentUser?.Allows(Permission.ReverseEntry) ?? false;
+    public bool CanReverse => _currentUser?.Allows(Permission.ReverseExpense) ?? false;
 
-    public bool CanManageCategories => _currentUser?.Allows(Permission.ManageSetup) ?? false;
+    public bool CanManageCategories => _currentUser?.Allows(Permission.ManageExpenseCategories) ?? false;
 
     /// <summary>
     /// Being busy counts as not empty, so the empty-day message does not show while entries are
@@ -139,14 +143,14 @@ public sealed partial class ExpensesViewModel : ObservableObject, IScreenLoad
                 var piasters = Money.ParseDirhams(AmountText ?? string.Empty);
                 // _rate cannot be null here, because CanRecordInDirhams is only true when a rate
                 // was loaded.
-                var request = ExpenseRequest.InDirhams(SelectedCategoryId, piasters, _rate!.PiastersPerDirham);
+                var request = ExpenseRequest.InDirhams(SelectedCategoryId, piasters, _rate!.PiastersPerDirham, null);
                 await _expenses.RecordAsync(request);
             }
             else
             {
                 var piasters = Money.ParsePounds(AmountText ?? string.Empty);
                 // Pound expenses recorded from this screen are always paid from the drawer.
-                var request = ExpenseRequest.InPounds(SelectedCategoryId, piasters, PaymentSource.Drawer);
+                var request = ExpenseRequest.InPounds(SelectedCategoryId, piasters, PaymentSource.Cashbox, null);
                 await _expenses.RecordAsync(request);
             }
 
@@ -202,7 +206,7 @@ public sealed partial class ExpensesViewModel : ObservableObject, IScreenLoad
         try
         {
             Error = null;
-            await _expenses.AddCategoryAsync(CategoryNameText ?? string.Empty);
+            await _expenses.AddCategoryAsync(CategoryNameText ?? string.Empty, CategoryKind);
             CategoryNameText = string.Empty;
             await LoadCategoriesAsync();
         }
@@ -287,7 +291,7 @@ public sealed partial class ExpensesViewModel : ObservableObject, IScreenLoad
             e.Id,
             names.TryGetValue(e.CategoryId, out var name) ? name : string.Empty,
             Money.FormatPounds(e.Amount),
-            e.Source == PaymentSource.Drawer ? "من الدرج" : "خارج الدرج",
+            e.Source == PaymentSource.Cashbox ? "من الدرج" : "خارج الدرج",
             e.IsReversal)).ToList();
     }
 

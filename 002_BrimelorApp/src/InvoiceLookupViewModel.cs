@@ -56,7 +56,7 @@ public sealed partial class InvoiceLookupViewModel : ObservableObject
 
     public IRelayCommand CancelVoidCommand { get; }
 
-    public bool CanVoid => CurrentUser.Allows(Core.Permission.VoidInvoices)
+    public bool CanVoid => CurrentUser.Allows(Core.Permission.VoidInvoice)
                            && Receipt is { IsVoided: false };
 
     /// <summary>

@@ -47,7 +47,7 @@ public sealed partial class PasswordsViewModel : ObservableObject
 
     /// <summary>تغيير كلمة مرور المحل متاح فقط لمستخدم حالي يملك هذه الصلاحية؛ ومن دون مستخدم حالي
     /// لا يُتاح.</summary>
-    public bool CanChangeShopPassword => _currentUser?.Allows(Permission.ShopPasswordChange) ?? false;
+    public bool CanChangeShopPassword => _currentUser?.Allows(Permission.ManageUsers) ?? false;
 
     /// <summary>US3.9 — يغيّر المستخدم الحالي كلمة مروره بنفسه إثباتاً لكلمته الحالية؛ ومطابقة التأكيد
     /// يُتحقق منها هنا قبل الإرسال.</summary>

@@ -62,9 +62,9 @@ public sealed partial class PurchasesViewModel : ObservableObject, IScreenLoad
     /// <summary>
     /// Without a current user every permission is denied.
     /// </summary>
-    public bool CanReverse => _currentUser?.Allows(Permission.ReverseTransactions) ?? false;
+    public bool CanReverse => _currentUser?.Allows(Permission.ReversePurchase) ?? false;
 
-    public bool CanRecord => _currentUser?.Allows(Permission.RecordPurchases) ?? false;
+    public bool CanRecord => _currentUser?.Allows(Permission.RecordPurchase) ?? false;
 
     /// <summary>
     /// Change notifications for IsPounds come from IsDirhams.
@@ -91,7 +91,7 @@ public sealed partial class PurchasesViewModel : ObservableObject, IScreenLoad
         {
             IsBusy = true;
             Error = null;
-            IReadOnlyList<CatalogItem> catalog = await _catalog.ListAsync(includeInactive: false);
+            IReadOnlyList<CatalogItem> catalog = await _catalog.ListAsync(includeArchived: false);
             Items = catalog.ToList();
 
             // Without today's rate a dirham purchase cannot be converted into pounds,
@@ -135,7 +135,7 @@ public sealed partial class PurchasesViewModel : ObservableObject, IScreenLoad
         IReadOnlyList<Purchase> today = await _purchases.ForTodayAsync();
         // Inactive items are included so older purchases still show their names; ids missing from
         // the catalog get a fallback name.
-        IReadOnlyList<CatalogItem> catalog = await _catalog.ListAsync(includeInactive: true);
+        IReadOnlyList<CatalogItem> catalog = await _catalog.ListAsync(includeArchived: true);
         var names = catalog.ToDictionary(i => i.ItemId, i => i.Name);
 
         // A row whose id is some other row's ReversesId has already been undone
@@ -152,14 +152,13 @@ public sealed partial class PurchasesViewModel : ObservableObject, IScreenLoad
         DayPurchases = today
             .OrderBy(p => p.Id)
             .Select(p => new PurchaseRow(
-                id: p.Id,
-                itemName: names.GetValueOrDefault(p.ItemId, "صنف محذوف"),
-                quantity: p.Quantity,
-                unitCostText: PurchaseUnitCostText(p),
-                currency: p.Currency == PurchaseCurrency.InDirham ? "درهم" : "مصري",
-                totalText: Money.FormatPounds(p.TotalPiasters),
-                recordedAt: p.RecordedAt.ToString("HH:mm", CultureInfo.InvariantCulture),
-                isReversal: p.IsReversal))
+                Id: p.Id,
+                ItemId: p.ItemId,
+                Name: names.GetValueOrDefault(p.ItemId, "صنف محذوف"),
+                QuantityText: p.Quantity.ToString(CultureInfo.InvariantCulture),
+                UnitCostText: PurchaseUnitCostText(p),
+                TotalCostText: Money.FormatPounds(p.TotalCost),
+                IsReversal: p.ReversesId is not null))
             .ToList();
 
         ReverseCommand.NotifyCanExecuteChanged();
@@ -285,7 +284,7 @@ public sealed partial class PurchasesViewModel : ObservableObject, IScreenLoad
     /// Only the cost field matching the currency is read; a missing value shows as zero.
     /// </summary>
     private static string PurchaseUnitCostText(Purchase purchase) =>
-        purchase.Currency == PurchaseCurrency.InDirham
+        purchase.Currency == PurchaseCurrency.Dirham
             ? Money.FormatDirhams(purchase.UnitCostFils.GetValueOrDefault())
             : Money.FormatPounds(purchase.UnitCostPiasters.GetValueOrDefault());
 

@@ -16,6 +16,15 @@ public partial class SaleView : UserControl
     private T? Resource<T>(string key) =>
         this.TryFindResource(key, out var value) && value is T typed ? typed : default;
 
+    /// <summary>Picks the clicked customer for the sale.</summary>
+    private async void OnCustomerClick(object? sender, RoutedEventArgs e)
+    {
+        if (sender is Control { DataContext: CustomerRow row } && DataContext is SaleViewModel sale)
+        {
+            await sale.SelectCustomerAsync(row.Id);
+        }
+    }
+
     /// <summary>
     /// Builds one search-result row. Its bindings name no source, so they resolve against the row's
     /// DataContext, which must expose IsFirst, Name, Phone, IsWholesale and BalanceText.

@@ -12,16 +12,39 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Brimelor.Client;
-using Brimelor.Data.Models;
 using Brimelor.Data;
 using Brimelor.Devices;
-using Brimelor.App.ViewModels;
 using Avalonia.Media;
 
 namespace Brimelor.App;
 
 public partial class SaleView : UserControl
 {
+    public SaleView()
+    {
+        InitializeComponent();
+    }
+
+    /// <summary>Enter adds what the search box matches; F9 completes the sale.</summary>
+    private async void OnSearchKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (DataContext is not SaleViewModel sale)
+        {
+            return;
+        }
+
+        if (e.Key == Key.Enter)
+        {
+            e.Handled = true;
+            await sale.AddFromSearchAsync();
+        }
+        else if (e.Key == Key.F9 && sale.CompleteSaleCommand.CanExecute(null))
+        {
+            e.Handled = true;
+            await sale.CompleteSaleCommand.ExecuteAsync(null);
+        }
+    }
+
     /// <summary>
     /// Builds the whole tree in code. The view flows RightToLeft, so grid column 0 (the sale
     /// column) sits on the visual right and the 396-wide checkout column on the left. The glow
@@ -111,7 +134,7 @@ public partial class SaleView : UserControl
 
         var customerRows = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildCustomerRow()),
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildCustomerResultItem()),
         };
         BindPath(customerRows, ItemsControl.ItemsSourceProperty, "CustomerRows");
 
@@ -142,7 +165,7 @@ public partial class SaleView : UserControl
 
         var searchRows = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildSearchRow()),
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => new SaleSearchRowView()),
         };
         BindPath(searchRows, ItemsControl.ItemsSourceProperty, "SearchRows");
 
@@ -422,7 +445,7 @@ public partial class SaleView : UserControl
         totalHeader.HorizontalAlignment = HorizontalAlignment.Left;
         totalHeader.VerticalAlignment = VerticalAlignment.Center;
 
-        // Column widths *,180,110,140,32. Headers line up with the line rows only if BuildLineRow
+        // Column widths *,180,110,140,32. Headers line up with the line rows only if BuildSaleLine
         // uses the same widths. The last 32 column has no header.
         var columnHeaders = new Grid
         {
@@ -434,7 +457,7 @@ public partial class SaleView : UserControl
 
         var lines = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildLineRow()),
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildSaleLine()),
         };
         BindPath(lines, ItemsControl.ItemsSourceProperty, "Lines");
 

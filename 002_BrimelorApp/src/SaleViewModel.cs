@@ -72,8 +72,8 @@ public sealed partial class SaleViewModel : ObservableObject, ISaleActivity
         _settings = settings;
 
         // Without a user, id 0 with the cashier role is used, so permissions follow
-        // UserRole.Cashier.
-        CurrentUser = currentUser ?? new CurrentUser(0, string.Empty, string.Empty, UserRole.Cashier);
+        // UserRole.Seller.
+        CurrentUser = currentUser ?? new CurrentUser(0, string.Empty, string.Empty, UserRole.Seller);
 
         // The can-execute check reads a plain field, so every change to _canComplete must be
         // followed by NotifyCanExecuteChanged, as RecomputeQuote does on each path.
@@ -130,10 +130,10 @@ public sealed partial class SaleViewModel : ObservableObject, ISaleActivity
     /// <summary>
     /// Whether the cashier may type a price other than the list one here.
     /// </summary>
-    public bool CanEditPrice => CurrentUser.Allows(Permission.ChangeSalePrice);
+    public bool CanEditPrice => CurrentUser.Allows(Permission.OverridePrice);
 
     /// <summary>Whether the discount row should be offered to this user.</summary>
-    public bool CanDiscount => CurrentUser.Allows(Permission.GiveDiscount);
+    public bool CanDiscount => CurrentUser.Allows(Permission.SellWithDiscount);
 
     /// <summary>The booking command, exposed for tests to await.</summary>
     public IAsyncRelayCommand CompleteSaleCommand { get; }
@@ -878,6 +878,90 @@ public sealed partial class SaleViewModel : ObservableObject, ISaleActivity
         }
     }
 
+    /// <summary>
+    /// Books the basket as priced on screen, shows its receipt and starts a fresh basket.
+    /// </summary>
+    private async Task CompleteSaleAsync()
+    {
+        if (!_canComplete || IsBusy)
+        {
+            return;
+        }
+
+        IsBusy = true;
+        try
+        {
+            // The same lines RecomputeQuote priced, so the booked invoice is the quote shown.
+            var requests = Lines.Select(vm => new SaleLineRequest(
+                vm.ItemId,
+                long.Parse(vm.QuantityText, NumberStyles.None, CultureInfo.InvariantCulture),
+                Money.ParsePounds(vm.UnitPriceText))).ToList();
+            var discount = CanDiscount ? ParseMoney(DiscountText) : 0L;
+
+            SalePayment payment;
+            switch (SelectedMethod)
+            {
+                case Brimelor.Core.PaymentMethod.Bank:
+                    var transfer = ReadBankTransfer();
+                    if (transfer is null)
+                    {
+                        return;
+                    }
+
+                    payment = new SalePayment(Brimelor.Core.PaymentMethod.Bank, transfer);
+                    break;
+                case Brimelor.Core.PaymentMethod.Credit:
+                    if (CustomerId is not long customerId)
+                    {
+                        Error = Strings.CreditNeedsCustomer;
+                        return;
+                    }
+
+                    payment = new SalePayment(Brimelor.Core.PaymentMethod.Credit, customerId: customerId);
+                    break;
+                default:
+                    payment = SalePayment.Cash;
+                    break;
+            }
+
+            var invoice = await _sales.PostAsync(requests, discount, payment);
+            var names = Lines.ToDictionary(vm => vm.ItemId, vm => vm.Name);
+            LastReceipt = new ReceiptViewModel(invoice, names, await ReadShopNameAsync());
+
+            foreach (var line in Lines)
+            {
+                line.PropertyChanged -= OnLinePropertyChanged;
+            }
+
+            _byItem.Clear();
+            Lines.Clear();
+            DiscountText = null;
+            ReceivedText = null;
+            TransactionNumberText = null;
+            TransferredAmountText = null;
+            PaymentMethod = "cash";
+            RecomputeQuote();
+
+            if (_customers is not null && SelectedCustomer is not null)
+            {
+                _customerBalance = await _customers.CreditBalanceAsync(SelectedCustomer.Id);
+                CustomerBalanceText = Money.FormatPounds(_customerBalance);
+            }
+
+            Error = null;
+            SaleClosed?.Invoke(this, EventArgs.Empty);
+            await LoadNextNumberAsync();
+        }
+        catch (Exception ex)
+        {
+            Error = ErrorMessages.For(ex);
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+
     private async Task PrintAsync()
     {
         if (LastReceipt is null)
@@ -1164,19 +1248,3 @@ public sealed partial class SaleViewModel : ObservableObject, ISaleActivity
             throw new IOException("The printer is not available.");
     }
 }
-
-/// <summary>
-/// A customer hit in the search column.
-///
-/// <para>
-/// Balance travels as text, already grouped the way it will be shown — the
-/// row indicates, it does not compute.
-/// </para>
-/// </summary>
-public sealed record CustomerRow(
-    long Id,
-    string Name,
-    string Phone,
-    bool IsWholesale,
-    string BalanceText,
-    bool IsRecommended);

@@ -58,7 +58,6 @@ public sealed partial class SaleLineViewModel : ObservableObject
 
 public sealed record CustomerRow(long Id, string Name, string Phone, bool IsWholesale, string BalanceText, bool IsFirst);
 public sealed record SaleSearchRow(long ItemId, string Name, string PriceText, string StockText, bool IsLow, bool IsFirst);
-public sealed record ReceiptLine(string Name, string QuantityText, string UnitPriceText, string AmountText);
 
 public sealed class ReceiptViewModel
 {

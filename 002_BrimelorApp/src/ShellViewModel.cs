@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Brimelor.App.Services;
 using Brimelor.Core;
 using CommunityToolkit.Mvvm.Input;
 
@@ -56,15 +57,15 @@ public sealed class ShellViewModel
         Add(menu, "البيع", "sale", Permission.Sell);
         Add(menu, "الفواتير", "invoices", Permission.Sell);
         Add(menu, "الأصناف", "catalog", always: true);
-        Add(menu, "المشتريات", "purchases", Permission.BuyStock);
-        Add(menu, "المصروفات", "expenses", Permission.ManageExpenses);
-        Add(menu, "الصندوق", "cash", Permission.CashMovement);
+        Add(menu, "المشتريات", "purchases", Permission.RecordPurchase);
+        Add(menu, "المصروفات", "expenses", Permission.RecordExpense);
+        Add(menu, "الصندوق", "cash", Permission.CountCash);
         Add(menu, "التقارير", "reports", Permission.ViewReports);
         Add(menu, "سعر الدرهم", "rate", always: true);
         Add(menu, "المستخدمون", "users", Permission.ManageUsers);
         Add(menu, "سجل التدقيق", "audit", Permission.ViewAudit);
         Add(menu, "كلمات المرور", "passwords", always: true);
-        Add(menu, "إعدادات المتجر", "settings", Permission.ManageSettings);
+        Add(menu, "إعدادات المتجر", "settings", Permission.ManageStoreSettings);
         Add(menu, "التحديث", "update", Permission.ManageUsers); // المدير وحده
         return menu;
     }

@@ -90,7 +90,7 @@ public sealed class ShopHost : IShopHost, IDisposable
         {
             LicenseStatus.Expired => new ActivationOutcome(ActivationState.Expired, "انتهت صلاحية هذا الترخيص؛ تواصل مع الدعم"),
             LicenseStatus.DeviceMismatch => new ActivationOutcome(ActivationState.DeviceMismatch, "هذا الترخيص لجهاز آخر؛ فعّل هذا الجهاز أولًا"),
-            LicenseStatus.Active => new ActivationOutcome(ActivationState.Activated, null),
+            LicenseStatus.Activated => new ActivationOutcome(ActivationState.Activated, null),
             _ => new ActivationOutcome(ActivationState.Failed, "فشل التفعيل؛ تحقق من اتصال الإنترنت وحاول مرة أخرى"),
         };
     }

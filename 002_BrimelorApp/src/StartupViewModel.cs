@@ -245,12 +245,12 @@ public sealed partial class StartupViewModel : ObservableObject
         // this device's fingerprint shown. Only when there is no device license at all do the
         // server license and the database file get a say.
         var licensed = LicenseStore.Status(_paths.DatabasePath, fingerprint, _clock.GetUtcNow());
-        if (licensed == LicenseStatus.ValidForThisDevice)
+        if (licensed == LicenseStatus.Activated)
         {
             Stage = ChooseDatabaseStage();
             return Task.CompletedTask;
         }
-        if (licensed != LicenseStatus.NotLicensed)
+        if (licensed != LicenseStatus.Missing)
         {
             Activation.DeviceFingerprint = fingerprint;
             Stage = StartupStage.Activation;
@@ -359,13 +359,13 @@ public sealed partial class StartupViewModel : ObservableObject
                 Activation.Error = null;
                 return;
             }
-            if (after == LicenseStatus.WrongDevice)
+            if (after == LicenseStatus.DeviceMismatch)
             {
                 Activation.StatusText = "هذا الترخيص لجهاز آخر؛ فعّل هذا الجهاز أولًا";
                 Activation.Error = null;
                 return;
             }
-            if (after != LicenseStatus.ValidForThisDevice)
+            if (after != LicenseStatus.Activated)
             {
                 Activation.Error = "فشل التفعيل؛ تحقق من اتصال الإنترنت وحاول مرة أخرى";
                 return;
@@ -613,7 +613,7 @@ public sealed partial class StartupViewModel : ObservableObject
         // A valid device license enters directly and starts no server refresh loop. Only the
         // server-license path below keeps re-checking.
         if (LicenseStore.Status(_paths.DatabasePath, fingerprint, _clock.GetUtcNow())
-            == LicenseStatus.ValidForThisDevice)
+            == LicenseStatus.Activated)
         {
             EnterReadyCore();
             return;
@@ -663,7 +663,7 @@ public sealed partial class StartupViewModel : ObservableObject
         Phase = info.Status switch
         {
             LicenseAccountStatus.Trial => LicensePhase.Trial,
-            LicenseAccountStatus.Active => LicensePhase.Subscribed,
+            LicenseAccountStatus.Active => LicensePhase.Active,
             LicenseAccountStatus.Expired => LicensePhase.Expired,
             _ => LicensePhase.None,
         };
@@ -1321,8 +1321,8 @@ public sealed partial class StartupViewModel : ObservableObject
             new HttpClient(),
             UpdateEndpoint.BaseUrl,
             CurrentVersion,
-            currentDatabasePath: _paths.DatabasePath,
-            updateDownloadDirectory: Path.Combine(_paths.DataDirectory, "update-downloads"),
+            databasePath: _paths.DatabasePath,
+            downloadDirectory: Path.Combine(_paths.DataDirectory, "update-downloads"),
             authenticode: new PlatformAuthenticodeCheck());
 
         return new Dictionary<string, object?>

@@ -62,7 +62,7 @@ public sealed partial class StoreSettingsViewModel : ObservableObject, IScreenLo
     /// <summary>
     /// With no current user this is false, so the form opens read-only and saving is refused.
     /// </summary>
-    public bool CanEdit => _currentUser?.Allows(Permission.StoreSettingsEdit) ?? false;
+    public bool CanEdit => _currentUser?.Allows(Permission.ManageStoreSettings) ?? false;
 
     public bool IsReadOnly => !CanEdit;
 

@@ -5,6 +5,8 @@ using System.Text.Json;
 using Brimelor.Core;
 using Brimelor.Data;
 
+using Brimelor.App.Services;
+
 namespace Brimelor.App;
 
 /// <summary>

@@ -2,6 +2,8 @@ using Brimelor.Core;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
+using Brimelor.App.Services;
+
 namespace Brimelor.App;
 
 /// <summary>ViewModel of the settings/update section: shows the current version and

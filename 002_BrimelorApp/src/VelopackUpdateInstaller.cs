@@ -3,6 +3,8 @@ using Brimelor.Core;
 using Velopack;
 using Velopack.Locators;
 
+using Brimelor.App.Services;
+
 namespace Brimelor.App;
 
 /// <summary>

@@ -21,4 +21,6 @@ public enum ExcelErrorCode
     DirhamRateMissing,
     DuplicateName,
     DuplicateBarcode,
+    WrongHeaders,
+    UnknownItemName,
 }

@@ -6,7 +6,7 @@ namespace Brimelor.Client {
     public interface ICustomerService {
         Task<IReadOnlyList<Customer>> SearchAsync(string text);
         Task<Customer> AddAsync(CustomerRequest request);
-        Task<Customer> FindAsync(long customerId);
+        Task<Customer?> FindAsync(long customerId);
         Task<long> CreditBalanceAsync(long customerId);
         Task SetWholesaleApprovedAsync(long customerId, bool approved);
         Task<CustomerPayment> RecordPaymentAsync(CustomerPaymentRequest request);
@@ -38,7 +38,7 @@ namespace Brimelor.Client {
     }
     public interface ICatalogService {
         Task<IReadOnlyList<CatalogItem>> ListAsync(bool includeArchived);
-        Task<CatalogItem> FindAsync(long itemId);
+        Task<CatalogItem?> FindAsync(long itemId);
         Task<CatalogItem?> FindByBarcodeAsync(string barcode);
         Task<IReadOnlyList<CatalogItem>> SearchAsync(string text, bool includeArchived);
         Task<CatalogItem> AddAsync(CatalogItemRequest request);
@@ -132,7 +132,7 @@ namespace Brimelor.Client {
         Task<AuditVerification> VerifyAsync();
     }
     public interface IStoreSettingsService {
-        Task<StoreSettings> GetAsync();
+        Task<StoreSettings?> GetAsync();
         Task<StoreSettings> UpdateAsync(StoreSettings settings);
     }
     public interface IUsersService {

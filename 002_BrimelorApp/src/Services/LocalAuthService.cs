@@ -97,7 +97,7 @@ public sealed class LocalAuthService : IAuthService
     public Task ChangeShopPasswordAsync(string newPassword)
     {
         // This is checked before the gate turn, against the session at call time.
-        AccessPolicy.Require(Session.Role, Permission.ManageStaff);
+        AccessPolicy.Require(Session.Role, Permission.ManageUsers);
         return Gate.RunAsync(db => db.SetPassword(newPassword));
     }
 

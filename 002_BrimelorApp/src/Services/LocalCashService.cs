@@ -28,7 +28,7 @@ public sealed class LocalCashService : ICashService
     {
         // Each operation checks its own permission before queuing. Viewing, counting, owner
         // movements and reversals are granted separately.
-        AccessPolicy.Require(_session.Role, Permission.ViewCashDrawer);
+        AccessPolicy.Require(_session.Role, Permission.ViewCashPosition);
         return _gate.RunAsync(db => db.Cash.Position(_session));
     }
 
@@ -51,7 +51,7 @@ public sealed class LocalCashService : ICashService
     /// <inheritdoc/>
     public Task ReverseMovementAsync(long movementId)
     {
-        AccessPolicy.Require(_session.Role, Permission.ReverseCashMovement);
+        AccessPolicy.Require(_session.Role, Permission.ReverseOwnerMovement);
         // The movement is reversed by id. The service does not check the id itself.
         return _gate.RunAsync(db => db.Cash.Reverse(_session, movementId, null));
     }
@@ -59,7 +59,7 @@ public sealed class LocalCashService : ICashService
     /// <inheritdoc/>
     public Task<IReadOnlyList<CashMovement>> MovementsForTodayAsync()
     {
-        AccessPolicy.Require(_session.Role, Permission.ViewCashDrawer);
+        AccessPolicy.Require(_session.Role, Permission.ViewCashPosition);
         // "Today" is the business day of the call's instant, so movements after the day boundary
         // fall on the next day.
         var day = BusinessCalendar.DayOf(_clock.GetUtcNow());

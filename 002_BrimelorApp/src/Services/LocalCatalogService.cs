@@ -104,7 +104,7 @@ public sealed class LocalCatalogService : ICatalogService
     {
         // Stock needs ViewStock, not ManageCatalog, so staff who cannot edit items can still see
         // levels.
-        AccessPolicy.Require(Session.Role, Permission.ViewStock);
+        AccessPolicy.Require(Session.Role, Permission.ViewReports);
         return Gate.RunAsync(db => db.Catalog.Stock(Session));
     }
 }

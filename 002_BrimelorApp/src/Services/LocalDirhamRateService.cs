@@ -39,7 +39,7 @@ public sealed class LocalDirhamRateService : IDirhamRateService
     /// <inheritdoc/>
     public Task RecordAsync(long piastersPerDirham)
     {
-        AccessPolicy.Require(Session.Role, Permission.ChangeDirhamRate);
+        AccessPolicy.Require(Session.Role, Permission.RecordDirhamRate);
         // The third argument is fixed to null here.
         return Gate.RunAsync(db => db.DirhamRates.Record(Session, piastersPerDirham, null));
     }

@@ -38,7 +38,7 @@ public sealed class LocalExcelImportService : IExcelImportService
     public async Task<ExcelImportFile> AnalyzeAsync(byte[] content, string fileName)
     {
         // Permission is checked first, so a refused caller never has the spreadsheet parsed.
-        AccessPolicy.Require(Session.Role, Permission.ImportCatalogues);
+        AccessPolicy.Require(Session.Role, Permission.ManageCatalog);
         ArgumentNullException.ThrowIfNull(content);
         ArgumentNullException.ThrowIfNull(fileName);
         // Parsing happens outside the gate, so a large file does not hold up other database calls.
@@ -58,7 +58,7 @@ public sealed class LocalExcelImportService : IExcelImportService
     /// <inheritdoc/>
     public async Task ExportTemplateAsync(string path, bool fillCurrentItems)
     {
-        AccessPolicy.Require(Session.Role, Permission.ImportCatalogues);
+        AccessPolicy.Require(Session.Role, Permission.ManageCatalog);
         ArgumentNullException.ThrowIfNull(path);
 
         IReadOnlyList<ExcelTemplateRow> rows;
@@ -79,7 +79,7 @@ public sealed class LocalExcelImportService : IExcelImportService
                         i.Name,
                         i.Barcode,
                         i.SalePrice,
-                        cost?.Currency ?? PurchaseCurrency.Piaster,
+                        cost?.Currency ?? PurchaseCurrency.Pound,
                         cost?.UnitCostFils,
                         cost?.UnitCostPiasters);
                 }).ToList();
@@ -98,7 +98,7 @@ public sealed class LocalExcelImportService : IExcelImportService
     /// <inheritdoc/>
     public async Task ExportErrorsAsync(string path, IReadOnlyList<ExcelImportRow> rows)
     {
-        AccessPolicy.Require(Session.Role, Permission.ImportCatalogues);
+        AccessPolicy.Require(Session.Role, Permission.ManageCatalog);
         ArgumentNullException.ThrowIfNull(path);
         ArgumentNullException.ThrowIfNull(rows);
 
@@ -124,7 +124,7 @@ public sealed class LocalExcelImportService : IExcelImportService
     /// <inheritdoc/>
     public Task<ExcelImportResult> ImportAsync(string fileName, IReadOnlyList<ExcelImportRow> rows)
     {
-        AccessPolicy.Require(Session.Role, Permission.ImportCatalogues);
+        AccessPolicy.Require(Session.Role, Permission.ManageCatalog);
         ArgumentNullException.ThrowIfNull(fileName);
         ArgumentNullException.ThrowIfNull(rows);
 
@@ -177,7 +177,7 @@ public sealed class LocalExcelImportService : IExcelImportService
     /// <inheritdoc/>
     public Task<long?> TodayRateAsync()
     {
-        AccessPolicy.Require(Session.Role, Permission.ImportCatalogues);
+        AccessPolicy.Require(Session.Role, Permission.ManageCatalog);
         return Gate.RunAsync(db => db.DirhamRates.Today()?.PiastersPerDirham);
     }
 

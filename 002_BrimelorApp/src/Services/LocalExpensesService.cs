@@ -6,7 +6,7 @@ namespace Brimelor.App.Services;
 
 /// <summary>
 /// <see cref="IExpensesService"/> over the open database. Recording an expense
-/// requires <see cref="Permission.ExpenseWrite"/>; a reversal is its own
+/// requires <see cref="Permission.RecordExpense"/>; a reversal is its own
 /// permission. Every operation runs through the gate, and the workday is stamped
 /// from the injected clock, so a test can fix the instant.
 /// </summary>
@@ -29,7 +29,7 @@ public sealed class LocalExpensesService(DatabaseGate gate, UserSession session,
         // null request or a denied role throws from the call itself rather than through the
         // returned task.
         ArgumentNullException.ThrowIfNull(request);
-        AccessPolicy.Require(_session.Role, Permission.ExpenseWrite);
+        AccessPolicy.Require(_session.Role, Permission.RecordExpense);
         return _gate.RunAsync(db => db.Expenses.Record(_session, request));
     }
 
@@ -37,7 +37,7 @@ public sealed class LocalExpensesService(DatabaseGate gate, UserSession session,
     {
         // Reversal has its own permission, so a role may record expenses without being able to
         // undo them.
-        AccessPolicy.Require(_session.Role, Permission.ExpenseReverse);
+        AccessPolicy.Require(_session.Role, Permission.ReverseExpense);
         return _gate.RunAsync(db => db.Expenses.Reverse(_session, expenseId));
     }
 
@@ -45,7 +45,7 @@ public sealed class LocalExpensesService(DatabaseGate gate, UserSession session,
     {
         // The workday is a Sudan day (Asia/Khartoum) regardless of where the
         // till runs, and UtcNow comes from the clock so a test can fix it.
-        AccessPolicy.Require(_session.Role, Permission.ExpenseWrite);
+        AccessPolicy.Require(_session.Role, Permission.RecordExpense);
         var day = BusinessCalendar.DayOf(_clock.GetUtcNow());
         return _gate.RunAsync(db => db.Expenses.ForDay(day));
     }
@@ -54,20 +54,20 @@ public sealed class LocalExpensesService(DatabaseGate gate, UserSession session,
     {
         ArgumentNullException.ThrowIfNull(name);
         // Category changes need their own permission, separate from recording an expense.
-        AccessPolicy.Require(_session.Role, Permission.ExpenseManageCategory);
+        AccessPolicy.Require(_session.Role, Permission.ManageExpenseCategories);
         return _gate.RunAsync(db => db.Expenses.AddCategory(_session, name, kind));
     }
 
     public Task RenameCategoryAsync(long categoryId, string name)
     {
         ArgumentNullException.ThrowIfNull(name);
-        AccessPolicy.Require(_session.Role, Permission.ExpenseManageCategory);
+        AccessPolicy.Require(_session.Role, Permission.ManageExpenseCategories);
         return _gate.RunAsync(db => db.Expenses.RenameCategory(_session, categoryId, name));
     }
 
     public Task SetCategoryArchivedAsync(long categoryId, bool archived)
     {
-        AccessPolicy.Require(_session.Role, Permission.ExpenseManageCategory);
+        AccessPolicy.Require(_session.Role, Permission.ManageExpenseCategories);
         return _gate.RunAsync(db => db.Expenses.SetCategoryArchived(_session, categoryId, archived));
     }
 }

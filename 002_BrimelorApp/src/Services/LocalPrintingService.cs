@@ -51,7 +51,7 @@ public sealed class LocalPrintingService : IPrintingService
                 // A configured printer keeps its configured kind and target.
                 foreach (var name in _windows.ListInstalledPrinters())
                     if (printers.All(p => !string.Equals(p.Name, name, StringComparison.Ordinal)))
-                        printers.Add(new PrinterInfo(name, PrinterKind.WindowsNative, name));
+                        printers.Add(new PrinterInfo(name, PrinterKind.Windows, name));
             }
             catch (PlatformNotSupportedException) { }
             catch (IOException) { }

@@ -46,9 +46,9 @@ public sealed class LocalPurchasesService : IPurchasesService
 
     public Task RecordInDirhamsAsync(long itemId, long quantity, long unitCostFils)
     {
-        AccessPolicy.Require(Session.Role, Permission.PurchaseWrite);
+        AccessPolicy.Require(Session.Role, Permission.RecordPurchase);
         // Session is read again when the gate runs the lambda, not when the call is made.
-        return Gate.RunAsync(db => db.Purchases.RecordInDirhams(Session, itemId, quantity, unitCostFils));
+        return Gate.RunAsync(db => db.Purchases.RecordInDirhams(Session, itemId, quantity, unitCostFils, null));
     }
 
     /// <summary>
@@ -57,22 +57,22 @@ public sealed class LocalPurchasesService : IPurchasesService
     /// </summary>
     public Task RecordInPoundsAsync(long itemId, long quantity, long unitCostPiasters)
     {
-        AccessPolicy.Require(Session.Role, Permission.PurchaseWrite);
-        return Gate.RunAsync(db => db.Purchases.RecordInPounds(Session, itemId, quantity, unitCostPiasters));
+        AccessPolicy.Require(Session.Role, Permission.RecordPurchase);
+        return Gate.RunAsync(db => db.Purchases.RecordInPounds(Session, itemId, quantity, unitCostPiasters, null));
     }
 
     public Task ReverseAsync(long purchaseId)
     {
         // Reversal has its own permission, separate from recording a purchase.
-        AccessPolicy.Require(Session.Role, Permission.PurchaseReverse);
-        return Gate.RunAsync(db => db.Purchases.Reverse(Session, purchaseId));
+        AccessPolicy.Require(Session.Role, Permission.ReversePurchase);
+        return Gate.RunAsync(db => db.Purchases.Reverse(Session, purchaseId, null));
     }
 
     public Task<IReadOnlyList<Purchase>> ForTodayAsync()
     {
         // The workday is a Sudan day (Asia/Khartoum) regardless of where the
         // till runs, and UtcNow comes from the clock so a test can fix it.
-        AccessPolicy.Require(Session.Role, Permission.PurchaseWrite);
+        AccessPolicy.Require(Session.Role, Permission.RecordPurchase);
         var day = BusinessCalendar.DayOf(_clock.GetUtcNow());
         return Gate.RunAsync(db => db.Purchases.ForDay(Session, day));
     }

@@ -7,7 +7,7 @@ namespace Brimelor.App.Services;
 /// <summary>
 /// <see cref="IReportsService"/> over the open database: a business-day report
 /// and one for the calendar month the day falls in. Both need
-/// <see cref="Permission.ReportsRead"/> and run through the gate.
+/// <see cref="Permission.ViewReports"/> and run through the gate.
 /// </summary>
 public sealed class LocalReportsService(DatabaseGate gate, UserSession session, TimeProvider clock)
     : IReportsService
@@ -19,14 +19,14 @@ public sealed class LocalReportsService(DatabaseGate gate, UserSession session, 
     public Task<DailyReport> DailyAsync()
     {
         // Checked before the gate, so a denied caller gets the exception from the call itself.
-        AccessPolicy.Require(_session.Role, Permission.ReportsRead);
+        AccessPolicy.Require(_session.Role, Permission.ViewReports);
         var day = BusinessCalendar.DayOf(_clock.GetUtcNow());
         return _gate.RunAsync(db => db.Reports.Daily(_session, day));
     }
 
     public Task<MonthlyReport> MonthlyAsync()
     {
-        AccessPolicy.Require(_session.Role, Permission.ReportsRead);
+        AccessPolicy.Require(_session.Role, Permission.ViewReports);
         // The month is that of the Khartoum business day, not of UTC. With a two-hour offset,
         // 23:30 UTC on 31 January reports February.
         var day = BusinessCalendar.DayOf(_clock.GetUtcNow());

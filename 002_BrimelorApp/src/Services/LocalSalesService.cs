@@ -6,8 +6,8 @@ namespace Brimelor.App.Services;
 
 /// <summary>
 /// <see cref="ISalesService"/> over the open database. Posting an invoice needs
-/// <see cref="Permission.SaleWithDiscount"/> when it grants a discount and
-/// <see cref="Permission.SaleCreate"/> otherwise. Every operation runs through
+/// <see cref="Permission.SellWithDiscount"/> when it grants a discount and
+/// <see cref="Permission.Sell"/> otherwise. Every operation runs through
 /// the gate.
 /// </summary>
 public sealed class LocalSalesService : ISalesService
@@ -37,21 +37,21 @@ public sealed class LocalSalesService : ISalesService
     {
         // Only a positive discount needs SaleWithDiscount. All three overloads apply the same rule
         // before queuing anything.
-        AccessPolicy.Require(Session.Role, discount > 0 ? Permission.SaleWithDiscount : Permission.SaleCreate);
+        AccessPolicy.Require(Session.Role, discount > 0 ? Permission.SellWithDiscount : Permission.Sell);
         return Gate.RunAsync(db => db.Sales.Post(Session, lines, discount));
     }
 
     public Task<Invoice> PostAsync(
         IReadOnlyList<SaleLineRequest> lines, long discount, PaymentMethod paymentMethod)
     {
-        AccessPolicy.Require(Session.Role, discount > 0 ? Permission.SaleWithDiscount : Permission.SaleCreate);
+        AccessPolicy.Require(Session.Role, discount > 0 ? Permission.SellWithDiscount : Permission.Sell);
         return Gate.RunAsync(db => db.Sales.Post(Session, lines, discount, paymentMethod));
     }
 
     public Task<Invoice> PostAsync(
         IReadOnlyList<SaleLineRequest> lines, long discount, SalePayment payment)
     {
-        AccessPolicy.Require(Session.Role, discount > 0 ? Permission.SaleWithDiscount : Permission.SaleCreate);
+        AccessPolicy.Require(Session.Role, discount > 0 ? Permission.SellWithDiscount : Permission.Sell);
         return Gate.RunAsync(db => db.Sales.Post(Session, lines, discount, payment));
     }
 
@@ -63,7 +63,7 @@ public sealed class LocalSalesService : ISalesService
 
     public Task VoidAsync(long invoiceId)
     {
-        AccessPolicy.Require(Session.Role, Permission.SaleVoid);
+        AccessPolicy.Require(Session.Role, Permission.VoidInvoice);
         // The lambda returns a placeholder value, and the plain Task returned here discards it.
         return Gate.RunAsync(db => { db.Sales.Void(Session, invoiceId); return true; });
     }
@@ -71,13 +71,13 @@ public sealed class LocalSalesService : ISalesService
     public Task<Invoice?> FindByNumberAsync(long number)
     {
         // Anyone who may sell may look up invoices. A number or id with no invoice yields null.
-        AccessPolicy.Require(Session.Role, Permission.SaleCreate);
+        AccessPolicy.Require(Session.Role, Permission.Sell);
         return Gate.RunAsync(db => db.Invoices.FindByNumber(number));
     }
 
     public Task<Invoice?> FindAsync(long id)
     {
-        AccessPolicy.Require(Session.Role, Permission.SaleCreate);
+        AccessPolicy.Require(Session.Role, Permission.Sell);
         return Gate.RunAsync(db => db.Invoices.Find(id));
     }
 }

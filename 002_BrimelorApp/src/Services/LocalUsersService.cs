@@ -6,7 +6,7 @@ namespace Brimelor.App.Services;
 
 /// <summary>
 /// <see cref="IUsersService"/> over the open database. Managing the workforce
-/// requires <see cref="Permission.UserManage"/>; each operation re-checks that,
+/// requires <see cref="Permission.ManageUsers"/>; each operation re-checks that,
 /// so no caller depends on a view hiding the screen. Every operation runs
 /// through the gate.
 /// </summary>
@@ -26,7 +26,7 @@ public sealed class LocalUsersService : IUsersService
     {
         // The workforce roster carries every login, so it is reserved the same way
         // the mutators are.
-        AccessPolicy.Require(_session.Role, Permission.UserManage);
+        AccessPolicy.Require(_session.Role, Permission.ManageUsers);
         return _gate.RunAsync(db => db.Users.List(_session));
     }
 
@@ -34,7 +34,7 @@ public sealed class LocalUsersService : IUsersService
     {
         // Every mutator checks before queuing, and the check throws from the call itself, so a
         // denied request never reaches the database.
-        AccessPolicy.Require(_session.Role, Permission.UserManage);
+        AccessPolicy.Require(_session.Role, Permission.ManageUsers);
         // Login, display name and password are passed on unchecked here; validation is left to the
         // data layer.
         return _gate.RunAsync(db => db.Users.CreateUser(_session, login, displayName, role, password));
@@ -42,19 +42,19 @@ public sealed class LocalUsersService : IUsersService
 
     public Task ChangeRoleAsync(long userId, UserRole role)
     {
-        AccessPolicy.Require(_session.Role, Permission.UserManage);
+        AccessPolicy.Require(_session.Role, Permission.ManageUsers);
         return _gate.RunAsync(db => db.Users.ChangeRole(_session, userId, role));
     }
 
     public Task SetActiveAsync(long userId, bool isActive)
     {
-        AccessPolicy.Require(_session.Role, Permission.UserManage);
+        AccessPolicy.Require(_session.Role, Permission.ManageUsers);
         return _gate.RunAsync(db => db.Users.SetActive(_session, userId, isActive));
     }
 
     public Task ResetPasswordAsync(long userId, string? newPassword)
     {
-        AccessPolicy.Require(_session.Role, Permission.UserManage);
+        AccessPolicy.Require(_session.Role, Permission.ManageUsers);
         return _gate.RunAsync(db => db.Users.ResetPassword(_session, userId, newPassword));
     }
 }

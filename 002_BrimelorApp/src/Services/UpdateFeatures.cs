@@ -11,7 +11,8 @@ namespace Brimelor.App.Services;
 /// </summary>
 public static class UpdateEndpoint
 {
-    public static Uri BaseUrl { get; } = new("https://updates.example/pos/");
+    public static Uri BaseUrl { get; } = new(
+        Environment.GetEnvironmentVariable("BRIMELOR_UPDATE_URL") ?? "https://updates.example/pos/");
 }
 
 /// <summary>

@@ -1,4 +1,4 @@
-using Brimelor.App.ViewModels;
+using Brimelor.App;
 using Brimelor.Core;
 using Brimelor.Data;
 

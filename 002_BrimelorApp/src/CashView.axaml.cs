@@ -8,7 +8,7 @@ namespace Brimelor.App;
 /// <summary>
 /// واجهة الصندوق: إيداع أو سحب.
 /// </summary>
-public class CashView : UserControl
+public partial class CashView : UserControl
 {
     /// <summary>
     /// Initializes a new instance of the <see cref="CashView"/> class.
@@ -16,12 +16,5 @@ public class CashView : UserControl
     public CashView()
     {
         InitializeComponent();
-    }
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.6.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml) AvaloniaXamlLoader.Load(this);
     }
 }

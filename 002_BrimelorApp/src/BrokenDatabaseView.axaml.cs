@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Brimelor.App;
+
+public partial class BrokenDatabaseView : UserControl
+{
+    public BrokenDatabaseView()
+    {
+        InitializeComponent();
+    }
+}
