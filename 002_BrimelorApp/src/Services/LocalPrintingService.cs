@@ -106,8 +106,8 @@ public sealed class LocalPrintingService : IPrintingService
             return (loaded, names);
         });
 
-        // Settings may be null when none were saved, and each field below then falls back to empty
-        // or null.
+        // Settings may be null when none were saved: the receipt then carries the program's title
+        // as its header and no phone, since a receipt needs a shop name.
         var settings = await _settings.GetAsync();
 
         var lines = new List<ReceiptLine>(invoice.Lines.Count);
@@ -126,8 +126,8 @@ public sealed class LocalPrintingService : IPrintingService
         // A zero discount is passed as null so the receipt omits that line. A bank transfer with
         // no recorded amount shows the invoice total.
         return new ReceiptDocument(
-            settings?.ShopName ?? string.Empty,
-            settings?.ShopPhone,
+            settings?.ShopName ?? Strings.AppTitle,
+            settings?.ShopPhone ?? string.Empty,
             lines,
             invoice.Number,
             dateTime,
