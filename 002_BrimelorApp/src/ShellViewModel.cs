@@ -40,6 +40,7 @@ public sealed class ShellViewModel
     {
         // SignedOut is raised only after sign-out completes; if it throws, the event isn't raised.
         await _context.Gate.RunAsync(db => db.Users.SignOut(_context.Session));
+        _idleLock.Expired -= OnIdleExpired;
         SignedOut?.Invoke(this, EventArgs.Empty);
     }
 
@@ -47,6 +48,7 @@ public sealed class ShellViewModel
     {
         // The Expired handler is synchronous, so it waits for sign-out before raising SignedOut.
         _context.Gate.RunAsync(db => db.Users.SignOut(_context.Session)).GetAwaiter().GetResult();
+        _idleLock.Expired -= OnIdleExpired;
         SignedOut?.Invoke(this, EventArgs.Empty);
     }
 

@@ -324,8 +324,7 @@ public sealed partial class StartupViewModel : ObservableObject
             else
             {
                 // The live activation path.
-                result = await _activation.ActivateAsync(code, fingerprint, CancellationToken.None)
-                                          .ConfigureAwait(false);
+                result = await _activation.ActivateAsync(code, fingerprint, CancellationToken.None);
             }
 
             if (!result.Succeeded)
@@ -409,8 +408,7 @@ public sealed partial class StartupViewModel : ObservableObject
 
             // Key derivation runs on the thread pool so the window stays responsive during Argon2.
             var created = await Task.Run(
-                () => DatabaseFiles.Create(_paths.DatabasePath, password, _newDatabaseKdf))
-                .ConfigureAwait(false);
+                () => DatabaseFiles.Create(_paths.DatabasePath, password, _newDatabaseKdf));
 
             // All later access to the database goes through this one gate.
             _database = created.Database;
@@ -456,14 +454,13 @@ public sealed partial class StartupViewModel : ObservableObject
         try
         {
             // A wrong password surfaces as an exception and is shown through ErrorMessages.
-            var database = await Task.Run(() => DatabaseFiles.OpenWithPassword(_paths.DatabasePath, password))
-                .ConfigureAwait(false);
+            var database = await Task.Run(() => DatabaseFiles.OpenWithPassword(_paths.DatabasePath, password));
             _database = database;
             _gate = new DatabaseGate(database);
 
             // The stage is not stored anywhere — it is read (SPEC §٥.١۰): a database with no user
             // yet must reach the First-Manager screen.
-            var hasUsers = await _gate.RunAsync(db => db.Users.HasUsers()).ConfigureAwait(false);
+            var hasUsers = await _gate.RunAsync(db => db.Users.HasUsers());
 
             Unlock.Error = null;
             Unlock.Password = string.Empty;
@@ -513,11 +510,11 @@ public sealed partial class StartupViewModel : ObservableObject
                 var opened = DatabaseFiles.OpenWithRecoveryKey(_paths.DatabasePath, key);
                 opened.SetPassword(password);
                 return opened;
-            }).ConfigureAwait(false);
+            });
 
             _database = database;
             _gate = new DatabaseGate(database);
-            var hasUsers = await _gate.RunAsync(db => db.Users.HasUsers()).ConfigureAwait(false);
+            var hasUsers = await _gate.RunAsync(db => db.Users.HasUsers());
 
             Recover.Error = null;
             Recover.RecoveryKey = string.Empty;
@@ -553,8 +550,7 @@ public sealed partial class StartupViewModel : ObservableObject
             // A null gate means no database was opened. The exception message reaches the user
             // through ErrorMessages.
             var gate = _gate ?? throw new InvalidOperationException("The database is not open.");
-            var session = await gate.RunAsync(db => db.Users.CreateFirstManager(login, name, password))
-                .ConfigureAwait(false);
+            var session = await gate.RunAsync(db => db.Users.CreateFirstManager(login, name, password));
 
             // Context must be set before entering, because EnterReady reads it with a
             // null-forgiving operator.
@@ -584,7 +580,7 @@ public sealed partial class StartupViewModel : ObservableObject
         try
         {
             var gate = _gate ?? throw new InvalidOperationException("The database is not open.");
-            var session = await gate.RunAsync(db => db.Users.SignIn(login, password)).ConfigureAwait(false);
+            var session = await gate.RunAsync(db => db.Users.SignIn(login, password));
 
             Context = new ShopContext(gate, session, _clock);
             SignIn.Error = null;
@@ -609,6 +605,14 @@ public sealed partial class StartupViewModel : ObservableObject
     /// SPEC §۵.١۰: routes by the device license first, then by the stored server license.</summary>
     private async Task EnterAfterSessionAsync()
     {
+        // Before anyone has signed in there is no cabinet to enter: back to the shop-file stages,
+        // or to sign-in while the file is already open.
+        if (Context is null)
+        {
+            Stage = _gate is null ? ChooseDatabaseStage() : StartupStage.SignIn;
+            return;
+        }
+
         var fingerprint = DeviceFingerprint.Compute(_machine.MachineGuid());
         // A valid device license enters directly and starts no server refresh loop. Only the
         // server-license path below keeps re-checking.
@@ -1390,6 +1394,7 @@ public sealed partial class StartupViewModel : ObservableObject
         SignIn.Login = string.Empty;
         SignIn.Password = string.Empty;
         SignIn.Error = null;
+        ShowTrialBar = false;
 
         Stage = StartupStage.SignIn;
     }
