@@ -501,7 +501,9 @@ public partial class SaleView : UserControl
         // which absorbs spare height), payment methods in row 6, the bank panel in row 7 and the
         // complete button in row 9. Rows 1, 3, 5 and 8 are 16 spacers, so the bank panel sits
         // flush under the methods.
-        var column = new Grid { RowDefinitions = new RowDefinitions("Auto,16,Auto,16,*,16,Auto,Auto,16,Auto") };
+        // The cash panel shares row 7 with the bank panel, and the last receipt sits in row 11 under
+        // the complete button.
+        var column = new Grid { RowDefinitions = new RowDefinitions("Auto,16,Auto,16,*,16,Auto,Auto,16,Auto,16,Auto") };
 
         var customerName = new TextBlock { FontSize = 16, FontWeight = FontWeight.Medium };
         BindPath(customerName, TextBlock.TextProperty, "CustomerName");
@@ -541,13 +543,27 @@ public partial class SaleView : UserControl
         BindPath(settleButton, IsVisibleProperty, "HasCustomer");
         BindPath(settleButton, Button.CommandProperty, "ToggleSettleCommand");
 
+        var clearCustomerButton = new Button
+        {
+            Classes = { "ghost" },
+            HorizontalAlignment = HorizontalAlignment.Left,
+            Content = "زبون نقدي",
+        };
+        // Back to a cash customer, shown only while a customer is picked.
+        BindPath(clearCustomerButton, IsVisibleProperty, "HasCustomer");
+        BindPath(clearCustomerButton, Button.CommandProperty, "ClearCustomerCommand");
+
         var customerButton = new Button
         {
             Classes = { "customer" },
             Content = new StackPanel
             {
                 Spacing = 4,
-                Children = { MutedText("الزبون", 12), customerName, wholesaleChip, balanceRow, settleButton },
+                Children =
+                {
+                    MutedText("الزبون", 12), customerName, wholesaleChip, balanceRow,
+                    new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { settleButton, clearCustomerButton } },
+                },
             },
         };
         Grid.SetRow(customerButton, 0);
@@ -669,6 +685,10 @@ public partial class SaleView : UserControl
         Grid.SetRow(bankPanel, 7);
         column.Children.Add(bankPanel);
 
+        var cashPanel = BuildCashPanel();
+        Grid.SetRow(cashPanel, 7);
+        column.Children.Add(cashPanel);
+
         var completeLabel = new TextBlock
         {
             Text = "إتمام البيع",
@@ -705,7 +725,113 @@ public partial class SaleView : UserControl
         BindPath(completeButton, Button.CommandProperty, "CompleteSaleCommand");
         column.Children.Add(completeButton);
 
+        var receiptPanel = BuildReceiptPanel();
+        Grid.SetRow(receiptPanel, 11);
+        column.Children.Add(receiptPanel);
+
         return column;
+    }
+
+    /// <summary>
+    /// What the customer handed over for a cash sale, and the change that is due.
+    /// </summary>
+    private Border BuildCashPanel()
+    {
+        var receivedLabel = new TextBlock { Text = "المدفوع", FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
+        SetResource(receivedLabel, TextBlock.ForegroundProperty, "AccentBrush");
+
+        var receivedBox = new TextBox { Classes = { "numberText" } };
+        Grid.SetColumn(receivedBox, 2);
+        BindPath(receivedBox, TextBox.TextProperty, "ReceivedText");
+        AutomationProperties.SetName(receivedBox, "المدفوع");
+
+        var change = new TextBlock { Classes = { "numberText" }, FontSize = 16, VerticalAlignment = VerticalAlignment.Center };
+        Grid.SetColumn(change, 2);
+        BindPath(change, TextBlock.TextProperty, "ChangeText");
+        SetResource(change, TextBlock.ForegroundProperty, "OkBrush");
+
+        var changeLabel = MutedText("الباقي", 12);
+        changeLabel.VerticalAlignment = VerticalAlignment.Center;
+
+        var panel = new Border
+        {
+            Classes = { "glass" },
+            Padding = new Thickness(14, 10, 14, 10),
+            Margin = new Thickness(0, 12, 0, 0),
+            Child = new StackPanel
+            {
+                Spacing = 8,
+                Children =
+                {
+                    new Grid { ColumnDefinitions = new ColumnDefinitions("110,8,*"), Children = { receivedLabel, receivedBox } },
+                    new Grid { ColumnDefinitions = new ColumnDefinitions("110,8,*"), Children = { changeLabel, change } },
+                },
+            },
+        };
+        // The received amount matters only when the sale is paid in cash.
+        BindPath(panel, IsVisibleProperty, "IsCash");
+        return panel;
+    }
+
+    /// <summary>
+    /// The receipt of the sale just booked, with the printer to send it to.
+    /// </summary>
+    private Border BuildReceiptPanel()
+    {
+        var number = new TextBlock { Classes = { "numberText" }, FontSize = 14, VerticalAlignment = VerticalAlignment.Center };
+        BindPath(number, TextBlock.TextProperty, "LastReceipt.Number");
+
+        var total = new TextBlock { Classes = { "numberText" }, FontSize = 14, VerticalAlignment = VerticalAlignment.Center };
+        BindPath(total, TextBlock.TextProperty, "LastReceipt.TotalText");
+        SetResource(total, TextBlock.ForegroundProperty, "AccentBrush");
+
+        var lines = new ItemsControl
+        {
+            ItemTemplate = new FuncDataTemplate<object>((_, _) =>
+            {
+                var name = new TextBlock { FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis };
+                BindPath(name, TextBlock.TextProperty, "Name");
+                var quantity = new TextBlock { Classes = { "numberText" }, FontSize = 12, Margin = new Thickness(8, 0, 8, 0) };
+                Grid.SetColumn(quantity, 1);
+                BindPath(quantity, TextBlock.TextProperty, "QuantityText");
+                var amount = new TextBlock { Classes = { "numberText" }, FontSize = 12 };
+                Grid.SetColumn(amount, 2);
+                BindPath(amount, TextBlock.TextProperty, "AmountText");
+                return new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto"), Children = { name, quantity, amount } };
+            }),
+        };
+        BindPath(lines, ItemsControl.ItemsSourceProperty, "LastReceipt.Lines");
+
+        var printers = new ComboBox
+        {
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            DisplayMemberBinding = new ReflectionBinding("Name"),
+            PlaceholderText = "طابعة",
+        };
+        BindPath(printers, ItemsControl.ItemsSourceProperty, "Printers");
+        printers.Bind(SelectingItemsControl.SelectedItemProperty, new ReflectionBinding("SelectedPrinter") { Mode = BindingMode.TwoWay });
+
+        var print = new Button { Classes = { "outline" }, Content = "طباعة" };
+        Grid.SetColumn(print, 2);
+        BindPath(print, Button.CommandProperty, "PrintCommand");
+
+        var panel = new Border
+        {
+            Classes = { "glass" },
+            Padding = new Thickness(14, 10, 14, 10),
+            Child = new StackPanel
+            {
+                Spacing = 8,
+                Children =
+                {
+                    new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { MutedText("رقم الفاتورة", 12), number, total } },
+                    lines,
+                    new Grid { ColumnDefinitions = new ColumnDefinitions("*,8,Auto"), Children = { printers, print } },
+                },
+            },
+        };
+        panel.Bind(IsVisibleProperty, new ReflectionBinding("LastReceipt") { Converter = ObjectConverters.IsNotNull });
+        return panel;
     }
 
     /// <summary>
