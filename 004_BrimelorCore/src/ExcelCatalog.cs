@@ -60,14 +60,13 @@ public static class ExcelCatalog
             var currencyText = raw.CurrencyText.Trim();
             var quantityText = raw.QuantityText.Trim();
 
-            // An absent quantity cell and its literal "0" are one: both mean a quantity of zero.
-            long quantity = 0;
-            // NumberStyles.None refuses signs, separators and spaces, so "-3" and "1,000" are
-            // invalid quantities. Quantity is checked before the name, so it is the error reported
-            // first.
-            if (quantityText.Length != 0 && quantityText != "0"
-                && !long.TryParse(quantityText, System.Globalization.NumberStyles.None,
-                    System.Globalization.CultureInfo.InvariantCulture, out quantity))
+            // An empty or zero quantity buys nothing, and the purchase refuses it, so it is an
+            // invalid quantity. NumberStyles.None refuses signs, separators and spaces, so "-3" and
+            // "1,000" are invalid quantities too. Quantity is checked before the name, so it is the
+            // error reported first.
+            if (!long.TryParse(quantityText, System.Globalization.NumberStyles.None,
+                    System.Globalization.CultureInfo.InvariantCulture, out var quantity)
+                || quantity == 0)
             {
                 errorCount++;
                 rows.Add(ErrorRow(raw, itemName, device, barcode, priceText, costText, currencyText, quantityText,
@@ -261,7 +260,7 @@ public static class ExcelCatalog
             if (costMissing)
             {
                 // Device, price and duplicate checks do not apply here. Several rows may add stock
-                // to the same item, and a quantity of zero is accepted.
+                // to the same item.
                 errorCount++;
                 rows.Add(ErrorRow(raw, itemName, device, barcode, priceText, costText, currencyText, quantityText,
                     quantity, currency.Value, unitFils, unitPiasters, saleAmount, ExcelErrorCode.MissingCostExisting));

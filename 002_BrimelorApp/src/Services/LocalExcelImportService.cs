@@ -140,9 +140,11 @@ public sealed class LocalExcelImportService : IExcelImportService
             var quantity = row.Quantity;
             if (row.Status == ExcelRowStatus.New)
             {
-                // Item and device names are joined with a space and then trimmed. A null part
-                // concatenates as empty, so a missing device name leaves only the item name.
-                var name = (row.ItemName + " " + row.DeviceName).Trim();
+                // The name the classification matched and checked for duplicates: the device joins
+                // the item name unless the name already holds it.
+                var name = string.IsNullOrEmpty(row.DeviceName) || row.ItemName.Contains(row.DeviceName, StringComparison.OrdinalIgnoreCase)
+                    ? row.ItemName
+                    : (row.ItemName + " " + row.DeviceName).Trim();
                 // New rows carry a creation request and no item id. The other non-error rows carry
                 // the matched id and no request.
                 lines.Add(new ExcelImportLine(
