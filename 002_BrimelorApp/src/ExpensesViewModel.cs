@@ -44,6 +44,14 @@ public sealed partial class ExpensesViewModel : ObservableObject, IScreenLoad
     [ObservableProperty]
     private ExpenseKind _categoryKind = ExpenseKind.Fixed;
 
+    /// <summary>The kinds the category form offers, with their labels.</summary>
+    public IReadOnlyList<KeyValuePair<ExpenseKind, string>> CategoryKinds { get; } =
+    [
+        new(ExpenseKind.Fixed, "ثابت"),
+        new(ExpenseKind.Recurring, "متكرر"),
+        new(ExpenseKind.Incidental, "طارئ"),
+    ];
+
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsDayEmpty))]
     private IReadOnlyList<ExpenseRow> _dayExpenses = Array.Empty<ExpenseRow>();
