@@ -1186,13 +1186,17 @@ public sealed partial class StartupViewModel : ObservableObject
     /// never handed a picker object, only the action (SPEC §٥.١٠).</summary>
     private async Task<byte[]?> PickReceiptBytesAsync()
     {
+        return await PickFileBytesAsync("صورة الإشعار", new[] { "*.png", "*.jpg", "*.jpeg", "*.webp" });
+    }
+
+    private async Task<byte[]?> PickFileBytesAsync(string fileTypeName, string[] patterns)
+    {
         // Null means nothing was picked, whether there is no picker or the user cancelled.
         if (_filePicker is null)
         {
             return null;
         }
-        var path = await _filePicker.OpenAsync("صورة الإشعار",
-            new[] { "*.png", "*.jpg", "*.jpeg", "*.webp" });
+        var path = await _filePicker.OpenAsync(fileTypeName, patterns);
 
         return path is null ? null : await _filePicker.ReadAllBytesAsync(path);
     }
@@ -1343,7 +1347,8 @@ public sealed partial class StartupViewModel : ObservableObject
             ["users"] = new UsersViewModel(users, user),
             ["audit"] = new AuditViewModel(audit, users, user),
             ["passwords"] = new PasswordsViewModel(auth, user),
-            ["settings"] = new StoreSettingsViewModel(settings, user, null),
+            ["settings"] = new StoreSettingsViewModel(settings, user,
+                which => PickFileBytesAsync(which, new[] { "*.png", "*.jpg", "*.jpeg" })),
             ["update"] = new UpdateViewModel(update),
         };
     }

@@ -34,6 +34,7 @@ public class PrintingServiceTests
             using (var image = SKBitmap.Decode(png))
                 Assert.Equal(ReceiptImageRenderer.ImageWidth, image.Width);
 
+            await services.Settings().UpdateAsync(new StoreSettings("Nile Shop", "0912", null));
             var output = new StringWriter();
             var console = Console.Out;
             Console.SetOut(output);
@@ -46,6 +47,7 @@ public class PrintingServiceTests
                 Console.SetOut(console);
             }
 
+            Assert.StartsWith("Nile Shop\r\n0912\r\n", output.ToString());
             Assert.Contains("Kettle  2  350  700\r\n", output.ToString());
             await Assert.ThrowsAsync<IOException>(() => printing.PrintReceiptAsync(invoice.Id, "Missing"));
         }
