@@ -118,11 +118,11 @@ public sealed class UpdateInstallCoordinator
     /// </summary>
     private void Install(UpdateCheckResult ready)
     {
-        // Release the database before handing over to the installer.
-        _database.Dispose();
         _installer.Apply(ready.PackagePath!, ready.Manifest!);
-        // These steps run only if Apply returns. If Apply throws, IsInstalled stays false and the
-        // update store is not cleared.
+        // The installer replaces the program only once it has exited, so the shop file is released
+        // after Apply accepted the package. These steps run only if Apply returns: if it refuses,
+        // the file stays open, IsInstalled stays false and the update store is not cleared.
+        _database.Dispose();
         UpdateStore.Clear(_databasePath);
         IsInstalled = true;
         // Once installed, later sale closes do nothing here.
