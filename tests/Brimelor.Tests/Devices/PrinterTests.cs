@@ -97,7 +97,8 @@ public class PrinterTests
     [Fact]
     public void Digits_in_an_arabic_row_are_shaped_left_to_right()
     {
-        using var typeface = SKTypeface.Default;
+        using var stream = typeof(ReceiptImageRenderer).Assembly.GetManifestResourceStream("Brimelor.Devices.Fonts.ReadexPro[HEXP,wght].ttf")!;
+        using var typeface = SKTypeface.FromStream(stream);
         using var shaper = new SKShaper(typeface);
         using var font = new SKFont(typeface, 18);
         var runs = ReceiptImageRenderer.ShapeRuns(shaper, "رقم الفاتورة: 42", font);
