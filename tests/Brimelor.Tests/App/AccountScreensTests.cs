@@ -51,6 +51,38 @@ public class AccountScreensTests
     }
 
     [Fact]
+    public async Task Store_name_and_subscription_payment_end_in_the_servers_refusal()
+    {
+        using var folder = new TempShop(create: false);
+        var receipt = Path.Combine(folder.Folder, "receipt.png");
+        File.WriteAllBytes(receipt, [0x89, 0x50, 0x4E, 0x47]);
+        var startup = Startup.Create(folder);
+        startup.SetFilePicker(new ChosenFiles(open: receipt));
+        await startup.InitializeAsync();
+
+        startup.StoreName.StoreName = " ";
+        await startup.StoreName.StartCommand.ExecuteAsync(null);
+        Assert.Equal(Strings.StoreNameRequired, startup.StoreName.Error);
+        startup.StoreName.StoreName = "Nile";
+        await startup.StoreName.StartCommand.ExecuteAsync(null);
+        Assert.Equal("refused here", startup.StoreName.Error);
+
+        await startup.OpenSubscribeCommand.ExecuteAsync(null);
+        Assert.Equal((StartupStage.Subscribe, "refused here"), (startup.Stage, startup.Subscribe.Error));
+        startup.Subscribe.SelectMonthlyCommand.Execute(null);
+        startup.Subscribe.Reference = "TX-77";
+        await startup.Subscribe.PickReceiptCommand.ExecuteAsync(null);
+        Assert.Equal(4, startup.Subscribe.Receipt!.Length);
+        await startup.Subscribe.SubmitCommand.ExecuteAsync(null);
+        Assert.Equal((StartupStage.Subscribe, "refused here"), (startup.Stage, startup.Subscribe.Error));
+
+        // Back before any shop exists leads to the shop-file stages, not into the cabinet.
+        await startup.Subscribe.BackCommand.ExecuteAsync(null);
+        Assert.Equal(StartupStage.CreateDatabase, startup.Stage);
+        Assert.Null(startup.Shell);
+    }
+
+    [Fact]
     public async Task Google_loopback_flow_returns_the_id_token_for_the_returned_code()
     {
         Environment.SetEnvironmentVariable("BRIMELOR_GOOGLE_CLIENT_ID", "client-1");
