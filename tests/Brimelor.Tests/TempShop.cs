@@ -26,6 +26,12 @@ public sealed class TempShop : IDisposable
     public BrimelorDatabase Database { get; set; } = null!;
     public string RecoveryKey { get; } = "";
 
+    /// <summary>The open file's own connection, for tests that alter stored rows behind the books.</summary>
+    public static Microsoft.Data.Sqlite.SqliteConnection ConnectionOf(BrimelorDatabase database) =>
+        (Microsoft.Data.Sqlite.SqliteConnection)typeof(BrimelorDatabase)
+            .GetProperty("Connection", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .GetValue(database)!;
+
     public UserSession Manager() => Database.Users.HasUsers()
         ? Database.Users.SignIn("owner@shop.test", ManagerPassword)
         : Database.Users.CreateFirstManager("owner@shop.test", "Owner", ManagerPassword);

@@ -138,9 +138,7 @@ public class MoneyScreensTests
         Assert.Equal(string.Format(Strings.AuditIntact, audit.Lines.Count), audit.VerifyText);
         await services.Gate.RunAsync(db =>
         {
-            var connection = (SqliteConnection)typeof(BrimelorDatabase)
-                .GetProperty("Connection", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-                .GetValue(db)!;
+            var connection = TempShop.ConnectionOf(db);
             using var command = connection.CreateCommand();
             command.CommandText = "DROP TRIGGER audit_log_no_update; UPDATE audit_log SET detail = 'x' WHERE id = 3;";
             command.ExecuteNonQuery();

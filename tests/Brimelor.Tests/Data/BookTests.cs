@@ -153,9 +153,7 @@ public class BookTests
         Assert.Contains(entries, e => e.Action == AuditAction.CatalogItemCreated);
         Assert.True(shop.Database.Audit.Verify(manager).IsIntact);
 
-        var connection = (SqliteConnection)typeof(BrimelorDatabase)
-            .GetProperty("Connection", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-            .GetValue(shop.Database)!;
+        var connection = TempShop.ConnectionOf(shop.Database);
         using (var command = connection.CreateCommand())
         {
             command.CommandText = "DROP TRIGGER audit_log_no_update; UPDATE audit_log SET amount = 1 WHERE id = 2;";

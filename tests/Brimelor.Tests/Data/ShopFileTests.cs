@@ -55,9 +55,7 @@ public class ShopFileTests
     public void File_from_a_newer_version_is_refused()
     {
         using var shop = new TempShop();
-        var connection = (SqliteConnection)typeof(BrimelorDatabase)
-            .GetProperty("Connection", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-            .GetValue(shop.Database)!;
+        var connection = TempShop.ConnectionOf(shop.Database);
         using (var command = connection.CreateCommand())
         {
             command.CommandText = $"PRAGMA user_version = {shop.Database.SchemaVersion + 1};";
