@@ -82,10 +82,7 @@ public static class ExcelCatalog
                 continue;
             }
 
-            // The device joins the name unless the name already holds it.
-            var fullName = device.Length == 0 || itemName.Contains(device, StringComparison.OrdinalIgnoreCase)
-                ? itemName
-                : string.Concat(itemName, " ", device).Trim();
+            var fullName = FullName(itemName, device);
 
             // Only an empty cell or one of the two exact words is accepted. Any other spelling is
             // UnknownCurrency.
@@ -294,6 +291,15 @@ public static class ExcelCatalog
         // exactly one.
         return new ExcelImportFile(string.Empty, rows, rawRows.Count, newCount, addCount, errorCount, totalFils, piastersPerDirham);
     }
+
+    /// <summary>
+    /// The name a row's item is matched, checked and stored under: the device joins the name unless
+    /// the name already holds it.
+    /// </summary>
+    public static string FullName(string itemName, string device) =>
+        device.Length == 0 || itemName.Contains(device, StringComparison.OrdinalIgnoreCase)
+            ? itemName
+            : string.Concat(itemName, " ", device).Trim();
 
     /// <summary>This row's purchase total in piasters; a dirham row converts at the shop's rate.</summary>
     private static long RowTotal(long quantity, PurchaseCurrency currency, long? unitFils, long? unitPiasters, long? piastersPerDirham)

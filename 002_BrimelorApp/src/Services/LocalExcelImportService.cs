@@ -140,11 +140,8 @@ public sealed class LocalExcelImportService : IExcelImportService
             var quantity = row.Quantity;
             if (row.Status == ExcelRowStatus.New)
             {
-                // The name the classification matched and checked for duplicates: the device joins
-                // the item name unless the name already holds it.
-                var name = string.IsNullOrEmpty(row.DeviceName) || row.ItemName.Contains(row.DeviceName, StringComparison.OrdinalIgnoreCase)
-                    ? row.ItemName
-                    : (row.ItemName + " " + row.DeviceName).Trim();
+                // The name the classification matched and checked for duplicates.
+                var name = ExcelCatalog.FullName(row.ItemName, row.DeviceName);
                 // New rows carry a creation request and no item id. The other non-error rows carry
                 // the matched id and no request.
                 lines.Add(new ExcelImportLine(
