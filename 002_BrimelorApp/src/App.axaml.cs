@@ -273,7 +273,7 @@ public sealed class AppPaths
     public string DatabasePath { get; }
 
     public static AppPaths Default() => new(Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         "GarroVik",
         "Brimelor"));
 }

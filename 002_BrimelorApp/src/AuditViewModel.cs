@@ -23,7 +23,9 @@ public sealed partial class AuditViewModel : ObservableObject, IScreenLoad
         AuditAction.OwnerMovementRecorded,
         AuditAction.PurchaseReversed,
         AuditAction.ExpenseRecorded,
-        AuditAction.OwnerMovementRecorded,
+        AuditAction.ExpenseReversed,
+        AuditAction.OwnerMovementReversed,
+        AuditAction.CashCounted,
     };
 
     private readonly IAuditService _audit;

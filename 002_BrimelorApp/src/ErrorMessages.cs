@@ -25,6 +25,7 @@ public static class ErrorMessages
         DuplicateBankTransferException => Strings.BankakTransactionNumberUsed,
         PaymentExceedsBalanceException => Strings.PaymentExceedsBalance,
         CustomerRequiredException => Strings.CreditNeedsCustomer,
+        InvalidOperationException => Strings.OperationNotAllowed,
         KeyNotFoundException => Strings.NotFound,
         FormatException => Strings.InvalidNumber,
         OverflowException => Strings.NumberTooLarge,

@@ -48,7 +48,7 @@ public sealed class LoopbackGoogleSignIn : IGoogleSignIn
 
     /// <summary>Opens the browser; a test or another shell may replace it.</summary>
     public Action<Uri> OpenBrowser { get; set; } = uri =>
-        Process.Start(new ProcessStartInfo(uri.ToString()) { UseShellExecute = true });
+        Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
 
     public async Task<GoogleSignInResult> SignInAsync(CancellationToken cancellationToken)
     {

@@ -25,7 +25,7 @@ public partial class SaleView : UserControl
         InitializeComponent();
     }
 
-    /// <summary>Enter adds what the search box matches; F9 completes the sale.</summary>
+    /// <summary>Enter adds what the search box matches.</summary>
     private async void OnSearchKeyDown(object? sender, KeyEventArgs e)
     {
         if (DataContext is not SaleViewModel sale)
@@ -38,7 +38,13 @@ public partial class SaleView : UserControl
             e.Handled = true;
             await sale.AddFromSearchAsync();
         }
-        else if (e.Key == Key.F9 && sale.CompleteSaleCommand.CanExecute(null))
+    }
+
+    /// <summary>F9 completes the sale from anywhere on the screen.</summary>
+    protected override async void OnKeyDown(KeyEventArgs e)
+    {
+        base.OnKeyDown(e);
+        if (e.Key == Key.F9 && DataContext is SaleViewModel sale && sale.CompleteSaleCommand.CanExecute(null))
         {
             e.Handled = true;
             await sale.CompleteSaleCommand.ExecuteAsync(null);

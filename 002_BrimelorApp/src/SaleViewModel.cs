@@ -920,6 +920,12 @@ public sealed partial class SaleViewModel : ObservableObject, ISaleActivity
                     payment = new SalePayment(Brimelor.Core.PaymentMethod.Credit, customerId: customerId);
                     break;
                 default:
+                    // A received amount short of the total is refused; an empty box means the exact amount.
+                    if (!string.IsNullOrWhiteSpace(ReceivedText))
+                    {
+                        _quote!.ChangeDue(Money.ParsePounds(ReceivedText));
+                    }
+
                     payment = SalePayment.Cash;
                     break;
             }

@@ -1389,6 +1389,8 @@ public sealed partial class StartupViewModel : ObservableObject
         _licenseRefreshCts = null;
         _resendCts?.Cancel();
         _resendCts = null;
+        // The coordinator watches this session's sale screen; the next session builds its own.
+        _updateCoordinator = null;
         // Only the session state is dropped. _database and _gate stay open for the next sign-in.
         Context = null;
         Shell = null;

@@ -19,7 +19,7 @@ public static class PrinterRegistry
 
     /// <summary>printers.json in the program's data folder, beside the shop file.</summary>
     public static string DefaultPath() => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         "GarroVik",
         "Brimelor",
         "printers.json");

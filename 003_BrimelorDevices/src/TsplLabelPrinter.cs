@@ -58,7 +58,7 @@ public sealed class TsplLabelPrinter : ILabelPrinter
         // The name and price pass through QuotedText, so a null value prints as an empty string.
         script.Append($"TEXT 24,120,\"0\",0,2,2,\"{QuotedText(document.ItemName)}\"\n");
         script.Append($"TEXT 24,164,\"0\",0,3,2,\"{QuotedText(document.PriceText)}\"\n");
-        script.Append($"PRINT 1,{document.Copies}");
+        script.Append($"PRINT 1,{document.Copies}\n");
 
         // The script is UTF-8 encoded, so Arabic names and prices reach the printer as multibyte
         // sequences.

@@ -127,11 +127,15 @@ public class MoneyScreensTests
         using var services = new ShopServices();
         var item = services.Stock();
         await services.Sales().PostAsync([new SaleLineRequest(item.ItemId, 1, 35_000)], 0);
+        var cash = Cash(services);
+        cash.CountedText = "340";
+        await cash.CountCommand.ExecuteAsync(null);
         var audit = new AuditViewModel(new LocalAuditService(services.Gate, services.Session, services.Clock),
             new LocalUsersService(services.Gate, services.Session), services.User);
         await audit.LoadAsync();
         var sale = audit.Lines.Single(l => l.ActionText == AuditLabels.For(AuditAction.Sale));
         Assert.Equal(("Owner", "350"), (sale.ActorName, sale.AmountText));
+        Assert.Equal("-10", audit.Lines.Single(l => l.ActionText == AuditLabels.For(AuditAction.CashCounted)).AmountText);
         Assert.Equal(string.Empty, audit.Lines.Single(l => l.ActionText == AuditLabels.For(AuditAction.UserCreated)).AmountText);
 
         await audit.VerifyCommand.ExecuteAsync(null);

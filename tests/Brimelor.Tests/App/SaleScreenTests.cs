@@ -35,6 +35,9 @@ public class SaleScreenTests
         await sale.AddItemAsync(item.ItemId);
         Assert.Equal("4", Assert.Single(sale.Lines).QuantityText);
         sale.Lines[0].DecrementCommand.Execute(null);
+        sale.ReceivedText = "5";
+        await sale.CompleteSaleCommand.ExecuteAsync(null);
+        Assert.Equal((Strings.InvalidValue, 1, null), (sale.Error, sale.Lines.Count, sale.LastReceipt));
         sale.ReceivedText = "2000";
         Assert.Equal("950", sale.ChangeText);
 

@@ -47,6 +47,7 @@ public class StartupRoutingTests
         Assert.Equal(Strings.EntryAlreadyReversed, ErrorMessages.For(new EntryAlreadyReversedException(1)));
         Assert.Equal(Strings.InvalidValue, ErrorMessages.For(new ArgumentOutOfRangeException("x")));
         Assert.Equal(Strings.NumberTooLarge, ErrorMessages.For(new OverflowException()));
-        Assert.Equal(Strings.UnexpectedError, ErrorMessages.For(new InvalidOperationException()));
+        Assert.Equal(Strings.OperationNotAllowed, ErrorMessages.For(new InvalidOperationException()));
+        Assert.Equal(Strings.UnexpectedError, ErrorMessages.For(new Exception()));
     }
 }

@@ -35,7 +35,7 @@ public class StockScreensTests
         catalog.SelectedItem = catalog.Items.Single(r => r.Name == "Kettle");
         catalog.NameText = "Charger";
         await catalog.SaveCommand.ExecuteAsync(null);
-        Assert.Equal(Strings.UnexpectedError, catalog.Error);
+        Assert.Equal(Strings.OperationNotAllowed, catalog.Error);
         catalog.NameText = "Kettle 2L";
         await catalog.SaveCommand.ExecuteAsync(null);
         Assert.Contains(catalog.Items, r => r.Name == "Kettle 2L");

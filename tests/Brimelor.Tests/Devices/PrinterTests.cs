@@ -75,7 +75,7 @@ public class PrinterTests
         var label = new LabelDocument("Nile", "Kettle", "35,000", "6221234567890", 2);
         var tspl = Encoding.UTF8.GetString(new TsplLabelPrinter(50, 30).Build(label));
         Assert.Contains("BARCODE 24,32,\"EAN13\",64,0,0,2,2,\"6221234567890\"\n", tspl);
-        Assert.EndsWith("PRINT 1,2", tspl);
+        Assert.EndsWith("PRINT 1,2\n", tspl);
         var zpl = Encoding.UTF8.GetString(new ZplLabelPrinter(400, 240).Build(label));
         Assert.StartsWith("^XA\n", zpl);
         Assert.Contains("^BE^FD6221234567890^FS", zpl);
