@@ -50,8 +50,6 @@ public sealed class WindowsNativePrint : IWindowsNativePrint
     private const int VerticalRes = 10;
     private const int LogPixelsX = 88;
     private const int LogPixelsY = 90;
-    private const int PhysicalOffsetX = 112;
-    private const int PhysicalOffsetY = 113;
 
     [DllImport("winspool.drv", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern bool OpenPrinter(string pPrinterName, out nint phPrinter, nint pDefault);
@@ -176,22 +174,21 @@ public sealed class WindowsNativePrint : IWindowsNativePrint
                 throw new IOException("The print page could not be started.");
             }
 
-            var physicalOffsetX = GetDeviceCaps(deviceContext, PhysicalOffsetX);
-            var physicalOffsetY = GetDeviceCaps(deviceContext, PhysicalOffsetY);
             var logicalPixelsX = GetDeviceCaps(deviceContext, LogPixelsX);
             var logicalPixelsY = GetDeviceCaps(deviceContext, LogPixelsY);
             var printableWidth = GetDeviceCaps(deviceContext, HorizontalRes);
             var printableHeight = GetDeviceCaps(deviceContext, VerticalRes);
 
-            // The page is scaled to the device resolution and centered on the printable area.
+            // The page is scaled to the device resolution and centered on the printable area, where
+            // the device context's origin already lies.
             var scaledWidthPx = Math.Max(1, (int)Math.Round(page.WidthPx * (double)logicalPixelsX / page.Dpi));
             // Example: a 1654 x 2339 px page at 200 dpi on a 600 dpi device becomes 4962 x 7017
             // px. Math.Max keeps a tiny page from scaling to zero.
             var scaledHeightPx = Math.Max(1, (int)Math.Round(page.HeightPx * (double)logicalPixelsY / page.Dpi));
             // If the scaled image is larger than the printable area, the centering term clamps to
             // 0 and the image is not shrunk to fit.
-            var offsetX = physicalOffsetX + Math.Max(0, (printableWidth - scaledWidthPx) / 2);
-            var offsetY = physicalOffsetY + Math.Max(0, (printableHeight - scaledHeightPx) / 2);
+            var offsetX = Math.Max(0, (printableWidth - scaledWidthPx) / 2);
+            var offsetY = Math.Max(0, (printableHeight - scaledHeightPx) / 2);
 
             var dib = ToDibRows(page);
             // A negative biHeight makes the bitmap top-down, so the first row of Pixels prints at
@@ -431,6 +428,10 @@ public sealed class WindowsNativePrint : IWindowsNativePrint
         public nint pComment;
         public nint pLocation;
         public nint pDevMode;
+        public nint pSepFile;
+        public nint pPrintProcessor;
+        public nint pDatatype;
+        public nint pParameters;
         public nint pSecurityDescriptor;
         public uint Attributes;
         public uint Priority;

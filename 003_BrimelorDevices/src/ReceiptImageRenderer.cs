@@ -74,7 +74,7 @@ internal static MonochromeImage RenderMonochrome(ReceiptDocument document)
 
     // The font bytes are copied into native memory, so the typeface does not rely on the managed
     // array.
-    var fontData = SKData.CreateCopy(LoadReadexPro());
+    using var fontData = SKData.CreateCopy(LoadReadexPro());
     using var typeface = SKTypeface.FromData(fontData)
         ?? throw new InvalidOperationException("The embedded Readex Pro font could not be loaded.");
 

@@ -48,6 +48,8 @@ public sealed class ZplLabelPrinter : ILabelPrinter
 
         var builder = new StringBuilder();
         builder.Append("^XA\n");
+        // ^CI28 tells the printer the field data is UTF-8, which is how the bytes are encoded below.
+        builder.Append("^CI28\n");
         // Module width 3, ratio 3, bar height 80 dots. The barcode at y=10 ends near y=90, above
         // the name at y=120 and the price at y=164.
         builder.Append("^BY3,3,80\n");

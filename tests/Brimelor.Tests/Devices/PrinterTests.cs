@@ -77,7 +77,7 @@ public class PrinterTests
         Assert.Contains("BARCODE 24,32,\"EAN13\",64,0,0,2,2,\"6221234567890\"\n", tspl);
         Assert.EndsWith("PRINT 1,2\n", tspl);
         var zpl = Encoding.UTF8.GetString(new ZplLabelPrinter(400, 240).Build(label));
-        Assert.StartsWith("^XA\n", zpl);
+        Assert.StartsWith("^XA\n^CI28\n", zpl);
         Assert.Contains("^BE^FD6221234567890^FS", zpl);
     }
 
