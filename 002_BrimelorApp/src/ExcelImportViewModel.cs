@@ -366,10 +366,10 @@ public sealed partial class ExcelImportViewModel : ObservableObject, IScreenLoad
     {
         // A missing rate is shown as text rather than treated as an error.
         string rate = file.RatePiastersPerDirham is { } r
-            ? Money.FormatPounds(r)
-            : "سعر الدرهم غير مسجّل";
+            ? Money.FormatPounds(r) + " جنيه"
+            : "غير مسجّل";
         return string.Format(
-            "الورقة الأولى · {0} صف · سعر الدرهم {1} جنيه",
+            "الورقة الأولى · {0} صف · سعر الدرهم {1}",
             file.RowCount,
             rate);
     }

@@ -305,14 +305,14 @@ public sealed partial class ExpensesViewModel : ObservableObject, IScreenLoad
 
     partial void OnSelectedCategoryChanged(ExpenseCategory? value)
     {
-        // A null selection is ignored, so clearing the combo box does not reset
-        // SelectedCategoryId. The Record command stays enabled for the last category picked.
-        if (_syncingCategory || value is null)
+        // A cleared combo box, such as after a reload that no longer holds its category, clears
+        // SelectedCategoryId too, so Record stays disabled until a category is picked again.
+        if (_syncingCategory)
         {
             return;
         }
 
-        SelectedCategoryId = value.Id;
+        SelectedCategoryId = value?.Id ?? 0;
     }
 
     partial void OnSelectedCategoryIdChanged(long value)

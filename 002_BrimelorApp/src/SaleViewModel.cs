@@ -47,6 +47,9 @@ public sealed partial class SaleViewModel : ObservableObject, ISaleActivity
 
     private long _customerBalance;
 
+    /// <summary>The catalogue search for the box's latest text.</summary>
+    private Task _search = Task.CompletedTask;
+
     [ObservableProperty]
     public partial string InvoiceNumberText { get; set; } = string.Empty;
 
@@ -518,6 +521,8 @@ public sealed partial class SaleViewModel : ObservableObject, ISaleActivity
             // the list is then the piece meant.
             if (exact is null || exact.IsArchived)
             {
+                // The list is read once the search for the current text has finished.
+                await _search;
                 exact = SearchResults.FirstOrDefault(r => !r.IsArchived);
             }
 
@@ -1037,7 +1042,7 @@ public sealed partial class SaleViewModel : ObservableObject, ISaleActivity
         // A count typed ahead of the text sticks until the box changes, so a scan or a tapped hit
         // after "20*" adds 20.
         PendingQuantity = quantity;
-        _ = SearchAsync(text);
+        _search = SearchAsync(text);
     }
 
     partial void OnSearchResultsChanged(IReadOnlyList<CatalogItem> value)
@@ -1178,6 +1183,7 @@ public sealed partial class SaleViewModel : ObservableObject, ISaleActivity
     /// </para>
     /// </summary>
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(BalanceAfterText))]
     public partial string CustomerBalanceText { get; set; } = string.Empty;
 
     /// <summary>

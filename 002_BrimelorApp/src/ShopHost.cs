@@ -118,8 +118,17 @@ public sealed class ShopHost : IShopHost, IDisposable
     public async Task<BootOutcome> RecoverAsync(string recoveryKey, string newPassword)
     {
         BrimelorDatabase database = DatabaseFiles.OpenWithRecoveryKey(_paths.DatabasePath, recoveryKey);
-        // The new password is set on the recovered database before it is opened for use.
-        database.SetPassword(newPassword);
+        // The new password is set on the recovered database before it is opened for use; if that
+        // fails, the recovered database is closed again.
+        try
+        {
+            database.SetPassword(newPassword);
+        }
+        catch
+        {
+            database.Dispose();
+            throw;
+        }
         Open(database);
         return new BootOutcome(await _state.Gate.RunAsync(db => db.Users.HasUsers()));
     }

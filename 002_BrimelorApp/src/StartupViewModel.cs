@@ -504,11 +504,19 @@ public sealed partial class StartupViewModel : ObservableObject
             // costs no key derivation.
             ShopPasswordPolicy.Validate(password);
             // Opening with the key and setting the new password run together. If SetPassword
-            // throws, the opened database is never assigned to _database.
+            // throws, the opened database is closed and never assigned to _database.
             var database = await Task.Run(() =>
             {
                 var opened = DatabaseFiles.OpenWithRecoveryKey(_paths.DatabasePath, key);
-                opened.SetPassword(password);
+                try
+                {
+                    opened.SetPassword(password);
+                }
+                catch
+                {
+                    opened.Dispose();
+                    throw;
+                }
                 return opened;
             });
 

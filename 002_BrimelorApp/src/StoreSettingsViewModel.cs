@@ -79,8 +79,8 @@ public sealed partial class StoreSettingsViewModel : ObservableObject, IScreenLo
         try
         {
             IsBusy = true;
-            // This also clears the permission message set in the constructor.
-            Error = null;
+            // A user without permission keeps the message set in the constructor.
+            Error = CanEdit ? null : "ليست لديك صلاحية لهذه العملية";
             var current = await _settings.GetAsync();
             // A null result empties every field rather than keeping earlier values.
             NameText = current?.ShopName;

@@ -111,8 +111,11 @@ public class SaleScreenTests
 
         await sale.AddItemAsync(item.ItemId);
         sale.SelectPaymentCommand.Execute("credit");
+        var changed = new List<string?>();
+        sale.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
         await sale.CompleteSaleCommand.ExecuteAsync(null);
         Assert.Equal("350", sale.CustomerBalanceText);
+        Assert.Contains(nameof(sale.BalanceAfterText), changed);
 
         sale.ToggleSettleCommand.Execute(null);
         sale.SettleAmountText = "351";
