@@ -80,7 +80,7 @@ public sealed partial class StoreSettingsViewModel : ObservableObject, IScreenLo
         {
             IsBusy = true;
             // A user without permission keeps the message set in the constructor.
-            Error = CanEdit ? null : "ليست لديك صلاحية لهذه العملية";
+            Error = CanEdit ? null : Strings.PermissionDenied;
             var current = await _settings.GetAsync();
             // A null result empties every field rather than keeping earlier values.
             NameText = current?.ShopName;
