@@ -52,7 +52,7 @@ VALUES ($id, $at, $user, $action, $subject, $amount, $detail, $prev, $hash);";
 
     /// <summary>Gets every line whose business day is <paramref name="businessDay"/>.</summary>
     /// <returns>The lines, oldest first.</returns>
-    /// <exception cref="AuthorizationException">
+    /// <exception cref="PermissionDeniedException">
     /// The session holds no account, or the account cannot read the audit trail.
     /// </exception>
     public IReadOnlyList<AuditEntry> ForDay(UserSession session, DateOnly businessDay)
@@ -89,7 +89,7 @@ VALUES ($id, $at, $user, $action, $subject, $amount, $detail, $prev, $hash);";
     /// Where the chain breaks, if it does: the first broken line, or else the
     /// first line that could not be read.
     /// </returns>
-    /// <exception cref="AuthorizationException">
+    /// <exception cref="PermissionDeniedException">
     /// The session holds no account, or the account cannot read the audit trail.
     /// </exception>
     public AuditVerification Verify(UserSession session)

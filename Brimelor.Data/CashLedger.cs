@@ -4,7 +4,7 @@ using Microsoft.Data.Sqlite;
 namespace Brimelor.Data;
 
 /// <summary>
-/// Owner corrections and the drawer (ARCHITECTURE.md §§11-15): manual cash
+/// Owner corrections and the drawer: manual cash
 /// movements, reversal, and cash counts. Every movement and reversal is
 /// validated by the domain before storage, then stored within one immediate
 /// transaction.
@@ -154,7 +154,7 @@ public sealed class CashLedger
 
     // --- Movements -----------------------------------------------------------
 
-    /// <summary>Records an owner cash adjustment (ARCHITECTURE.md §15.1).</summary>
+    /// <summary>Records an owner cash adjustment.</summary>
     public CashMovement RecordOwnerMovement(
         UserSession session,
         CashMovementKind kind,
@@ -192,8 +192,7 @@ public sealed class CashLedger
     }
 
     // The CashLedger inside the transaction performs nothing but these
-    // statements, so the time it captures is the transaction's
-    // (constitution §17 item 4; ARCHITECTURE.md §14.4).
+    // statements, so the time it captures is the transaction's.
     private (long Id, CashMovementEntry Entry) RecordMovementWork(
         SqliteConnection connection, CashMovementKind kind, long amount, string? note)
     {
@@ -203,7 +202,7 @@ public sealed class CashLedger
         return (Insert(connection, entry), entry);
     }
 
-    /// <summary>Reverses a movement by new, immutable opposite entry (§15.2).</summary>
+    /// <summary>Reverses a movement by new, immutable opposite entry.</summary>
     public CashMovement Reverse(UserSession session, long movementId, string? note)
     {
         ArgumentNullException.ThrowIfNull(session);
@@ -282,8 +281,8 @@ public sealed class CashLedger
     // --- Position and counts -------------------------------------------------
 
     /// <summary>
-    /// The drawer since the latest cash count, derived from the ledgers
-    /// (ARCHITECTURE.md §15.3) - expected only, no count is recorded. Needs
+    /// The drawer since the latest cash count, derived from the ledgers:
+    /// expected only, no count is recorded. Needs
     /// <see cref="Permission.ViewCashPosition" />.
     /// </summary>
     public CashPosition Position(UserSession session)
@@ -306,7 +305,7 @@ public sealed class CashLedger
     /// <summary>
     /// Records a cash count: <paramref name="counted" /> is what was found in
     /// the drawer. The difference is recorded, never silently corrected; a
-    /// difference cannot be an invoice (ARCHITECTURE.md §15.4).
+    /// difference cannot be an invoice.
     /// </summary>
     public CashCount Count(UserSession session, long counted, string? note)
     {
@@ -381,7 +380,7 @@ public sealed class CashLedger
 
     // Expected(last count, current high-water marks): the last movements after
     // it, and the sales, voids, expenses and owner payments since its
-    // watermark, all within upTo - constitution §17 item 4.
+    // watermark, all within upTo.
     private static CashPosition ReadPosition(SqliteConnection connection)
     {
         CashCount? last = ReadLastCount(connection);

@@ -24,10 +24,6 @@ public sealed class CatalogBook
     /// </summary>
     private const string InconsistentMessage = "A stored catalog item is not consistent; the database may be damaged.";
 
-    // Item and stock together: every catalog item has exactly one inventory row.
-    private const string Columns =
-        "c.item_id, c.name, c.barcode, c.sale_price, c.margin_percent, c.is_archived, i.quantity, i.total_cost";
-
     /// <summary>
     /// The inner join drops a catalog item that has no inventory row. ReadRow and Stock read
     /// columns by position, so this column order must stay as it is.

@@ -9,7 +9,7 @@ public sealed class CustomerBook
     /// <summary>Cap on how many customers one search returns, so a screenful of names stays small.</summary>
     public const int MaxSearchResults = 20;
 
-    // Customers are remembered for every sale and never removed (CON-17).
+    // Customers are remembered for every sale and never removed.
     private const string InsertSql = """
         INSERT INTO customers (name, phone, is_wholesale, created_at_utc_ms)
         VALUES ($name, $phone, 0, $createdAt) RETURNING id;
@@ -55,7 +55,7 @@ public sealed class CustomerBook
 
     internal CustomerBook(BrimelorDatabase database) => _database = database;
 
-    /// <summary>Stores a new customer; names are unique (CON-17).</summary>
+    /// <summary>Stores a new customer; names are unique.</summary>
     public Customer Add(UserSession session, CustomerRequest request)
     {
         ArgumentNullException.ThrowIfNull(session);
@@ -69,7 +69,7 @@ public sealed class CustomerBook
             UserDirectory.Authorize(connection, session, Permission.Sell);
             using (var nameCheck = connection.CreateCommand())
             {
-                nameCheck.CommandText = NameUsedSql; // exact, case-sensitive (CON-17)
+                nameCheck.CommandText = NameUsedSql; // exact, case-sensitive
                 nameCheck.Parameters.Add("$name", SqliteType.Text).Value = request.Name;
                 // EXISTS yields 0 or 1 as a 64-bit integer, so the cast cannot fail on a present
                 // row.
@@ -118,7 +118,7 @@ public sealed class CustomerBook
         });
     }
 
-    /// <summary>Looks one customer up by id; null when absent (CON-17).</summary>
+    /// <summary>Looks one customer up by id; null when absent.</summary>
     public Customer? Find(long customerId)
     {
         using var command = _database.Connection.CreateCommand();
@@ -141,7 +141,7 @@ public sealed class CustomerBook
         command.CommandText = term.Length == 0
             ? $"SELECT {SelectColumns} FROM customers ORDER BY name LIMIT {MaxSearchResults};"
             : $"SELECT {SelectColumns} FROM customers WHERE instr(lower(name), lower($t)) > 0 OR instr(phone, $t) > 0 " +
-              $"ORDER BY name LIMIT {MaxSearchResults};"; // $t is bound text, not spliced text (CON-16)
+              $"ORDER BY name LIMIT {MaxSearchResults};"; // $t is bound text, not spliced text
         command.Parameters.Add("$t", SqliteType.Text).Value = term;
         using var reader = command.ExecuteReader();
         var result = new List<Customer>();
@@ -153,7 +153,7 @@ public sealed class CustomerBook
         return result;
     }
 
-    /// <summary>The customer's current credit (>= 0, CON-24): credit sales minus credit payments.</summary>
+    /// <summary>The customer's current credit (>= 0): credit sales minus credit payments.</summary>
     public long CreditBalance(long customerId)
     {
         // One read transaction, so invoices, voids and payments are counted from the same state.
@@ -294,7 +294,7 @@ public sealed class CustomerBook
         }
     }
 
-    // One connection's balance: credit sales, their voids and the payments made (CON-24).
+    // One connection's balance: credit sales, their voids and the payments made.
     private static long ReadBalance(SqliteConnection connection, long customerId)
     {
         var entries = new List<SaleLedgerEntry>();

@@ -3,7 +3,7 @@ using Microsoft.Data.Sqlite;
 namespace Brimelor.Data;
 
 /// <summary>
-/// The database is busy: it is in use by another window or program (CON-22 family).
+/// The database is busy: it is in use by another window or program.
 /// </summary>
 public sealed class DatabaseBusyException : Exception
 {

@@ -5,12 +5,12 @@ using Microsoft.Data.Sqlite;
 namespace Brimelor.Data;
 
 /// <summary>
-/// Creates and opens encrypted database files together with their keys files (CON-22).
+/// Creates and opens encrypted database files together with their keys files.
 /// </summary>
 public static class DatabaseFiles
 {
     private const int SqliteCantOpen = 14;     // SQLITE_CANTOPEN
-    private const int SqliteNotADatabase = 26; // SQLITE_NOTADB (also wrong key or corruption: CON-22)
+    private const int SqliteNotADatabase = 26; // SQLITE_NOTADB (also wrong key or corruption)
 
     /// <summary>
     /// Creates the database file and its keys file: a random recovery key, its data key, the schema
@@ -19,7 +19,7 @@ public static class DatabaseFiles
     /// </summary>
     /// <param name="path">Path of the database file; it must not already exist, and neither must its keys file.</param>
     /// <param name="password">The password the envelope is wrapped under; must not be empty.</param>
-    /// <param name="kdf">Derivation work factors for the envelope (TST-37); null uses the defaults.</param>
+    /// <param name="kdf">Derivation work factors for the envelope; null uses the defaults.</param>
     /// <exception cref="IOException">A file already exists at the path or at its keys path.</exception>
     public static CreatedDatabase Create(string path, string password, Argon2Parameters? kdf = null)
     {
@@ -83,7 +83,7 @@ public static class DatabaseFiles
     }
 
     /// <summary>
-    /// Opens the database file and its keys file with the password (CON-22). Every credential failure
+    /// Opens the database file and its keys file with the password. Every credential failure
     /// is <see cref="InvalidCredentialsException"/>; a missing file is a <see cref="FileNotFoundException"/>
     /// so the interface can report it separately.
     /// </summary>
@@ -115,7 +115,7 @@ public static class DatabaseFiles
         return OpenExisting(fullPath, keysPath, dataKey);
     }
 
-    /// <summary>Opens the database with the recovery key, formatted or bare (CON-23).</summary>
+    /// <summary>Opens the database with the recovery key, formatted or bare.</summary>
     public static BrimelorDatabase OpenWithRecoveryKey(string path, string recoveryKey)
     {
         EncryptedConnection.ValidatePath(path);
@@ -125,7 +125,7 @@ public static class DatabaseFiles
 
         // Filled by RecoveryKey.TryParse and zeroed in the finally whether or not parsing
         // succeeds.
-        var entropy = new byte[20];
+        var entropy = new byte[RecoveryKey.RawLength];
         var dataKey = KeyDerivation.NewDataKeyBuffer();
         try
         {
@@ -152,7 +152,7 @@ public static class DatabaseFiles
         try
         {
             // An empty (zero-byte) database would take a new cipher header under any key, a wrong one
-            // included, so it is refused as a credential failure before any key is written (CON-22).
+            // included, so it is refused as a credential failure before any key is written.
             if (new FileInfo(databasePath).Length == 0)
             {
                 throw new InvalidCredentialsException();
@@ -186,7 +186,7 @@ public static class DatabaseFiles
         }
     }
 
-    // A fixed statement with no user input (CON-16); running it writes the encrypted header.
+    // A fixed statement with no user input; running it writes the encrypted header.
     private static void WriteEncryptedHeader(SqliteConnection connection)
     {
         using var command = connection.CreateCommand();

@@ -1,8 +1,8 @@
 namespace Brimelor.Data;
 
 /// <summary>
-/// The database file was created by a newer version of the program, so it is refused before any work
-/// (CON-10). The fixed message names no version.
+/// The database file was created by a newer version of the program, so it is refused before any work.
+/// The fixed message names no version.
 /// </summary>
 public sealed class DatabaseTooNewException : Exception
 {

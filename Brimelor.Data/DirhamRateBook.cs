@@ -64,11 +64,11 @@ public sealed class DirhamRateBook
     /// <exception cref="ArgumentNullException">
     /// <paramref name="session"/> is null.
     /// </exception>
-    /// <exception cref="SessionClosedException">
+    /// <exception cref="SessionNotValidException">
     /// <paramref name="session"/> is not the database's open session. No write transaction
     /// has begun and nothing is written.
     /// </exception>
-    /// <exception cref="UnauthorizedException">
+    /// <exception cref="PermissionDeniedException">
     /// The session's user lacks <see cref="Permission.RecordDirhamRate"/>, or its account is
     /// inactive. No rate and no audit entry is written.
     /// </exception>

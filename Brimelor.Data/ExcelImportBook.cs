@@ -29,11 +29,11 @@ public sealed class ExcelImportBook
     /// <paramref name="session"/>, <paramref name="lines"/>, or
     /// <paramref name="note"/> is null.
     /// </exception>
-    /// <exception cref="SessionClosedException">
+    /// <exception cref="SessionNotValidException">
     /// <paramref name="session"/> is not the open session; no
     /// write transaction has begun.
     /// </exception>
-    /// <exception cref="UnauthorizedException">
+    /// <exception cref="PermissionDeniedException">
     /// The session's user lacks <see cref="Permission.ManageCatalog"/>,
     /// or its account is inactive. Nothing is recorded or created.
     /// </exception>

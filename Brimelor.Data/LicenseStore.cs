@@ -7,7 +7,7 @@ using Brimelor.Core;
 namespace Brimelor.Data;
 
 /// <summary>
-/// ファイル形式での計算機ライセンスの保管と置き換え (specs/licensing.md §10.3.2)。
+/// ファイル形式での計算機ライセンスの保管と置き換え。
 /// ライセンスは <c>&lt;数値データベースパス&gt;.license</c> に JSON ひとつとして保つ。
 /// </summary>
 public static class LicenseStore
@@ -16,13 +16,12 @@ public static class LicenseStore
     // メモリ上の負荷を防ぐ。
     private const int MaxFileLength = 65536;
 
-    // 画面へ出さないように固定文言にする (specs/licensing.md §10.3.2) ための文言。
+    // 画面へ出さないように固定文言にするための文言。
     private const string DamagedFileMessage = "The license file is damaged or not a license file.";
     private const string RefusedContentMessage = "The license is not valid for this program.";
 
     /// <summary>
-    /// 数値データベースパスから対応するライセンスファイルのパスを求める
-    /// (specs/licensing.md §10.3.2)。
+    /// 数値データベースパスから対応するライセンスファイルのパスを求める。
     /// </summary>
     public static string PathFor(string databasePath)
     {
@@ -34,14 +33,14 @@ public static class LicenseStore
     /// <summary>
     /// 保管場所からライセンスを読み出す。ファイルが無ければ null を返す。読めない
     /// ファイルや形式を識別できないファイルの場合、画面へ出さないように固定文言
-    /// だけを示す例外を投げる (specs/licensing.md §10.3.2)。
+    /// だけを示す例外を投げる。
     /// </summary>
     public static ActivationLicense? Read(string databasePath)
     {
         byte[]? content = ReadFile(PathFor(databasePath));
         if (content is null)
         {
-            // ファイルが無い場合は購入前の初回状態に戻す (specs/licensing.md §10.3.2)。
+            // ファイルが無い場合は購入前の初回状態に戻す。
             return null;
         }
 
@@ -55,8 +54,7 @@ public static class LicenseStore
     }
 
     /// <summary>
-    /// 渡されたバイト列を解析して検証にかけ、通ったときだけ保管場所へ置く
-    /// (specs/licensing.md §10.3.2)。失敗したときは保管場所に何も書かれない。
+    /// 渡されたバイト列を解析して検証にかけ、通ったときだけ保管場所へ置く。失敗したときは保管場所に何も書かれない。
     /// </summary>
     public static ActivationLicense Install(string databasePath, byte[] content)
     {
@@ -68,7 +66,7 @@ public static class LicenseStore
         if (!TryParse(content, out ActivationLicense? license)
             || !LicenseVerifier.VerifySignature(license))
         {
-            // 拒否理由の区別を画面へ出さない (specs/licensing.md §9)。
+            // 拒否理由の区別を画面へ出さない。
             throw new InvalidDataException(RefusedContentMessage);
         }
 
@@ -85,7 +83,7 @@ public static class LicenseStore
     }
 
     /// <summary>
-    /// ライセンスファイルを読み、判定に渡す共通経路 (specs/licensing.md §7)。
+    /// ライセンスファイルを読み、判定に渡す共通経路。
     /// ファイルが無い場合は null として <see cref="LicenseVerifier.Status"/> に渡す。
     /// </summary>
     public static LicenseStatus Status(string databasePath, string deviceFingerprint, DateTimeOffset nowUtc)
@@ -97,8 +95,7 @@ public static class LicenseStore
         }
 
         // 形式を満たさないファイルは Damaged 判定にして判定層に渡す。
-        // 指紋と時刻が壊れていてもその判定が保たれるように、先に両者を検証する
-        // (specs/licensing.md §10.3.2)。この順序が Read と違う点は、画面へ固定文言を
+        // 指紋と時刻が壊れていてもその判定が保たれるように、先に両者を検証する。この順序が Read と違う点は、画面へ固定文言を
         // 出すか判定結果として機能を止めるかにある。
         if (!TryParse(content, out ActivationLicense? license))
         {
@@ -162,7 +159,7 @@ public static class LicenseStore
 
     /// <summary>
     /// バイト列を厳格な JSON として解析し、形式・時刻の表現・署名の格式を満たすかを
-    /// 判定する (specs/licensing.md §10.2)。形式を満たさない内容は既定値を補わずに
+    /// 判定する。形式を満たさない内容は既定値を補わずに
     /// 拒否し、<paramref name="license"/> に何も入れない。
     /// </summary>
     private static bool TryParse(byte[] content, out ActivationLicense? license)
@@ -245,7 +242,7 @@ public static class LicenseStore
     }
 
     /// <summary>
-    /// 子要素のうち文字列要素に値があるかを判定する (specs/licensing.md §10.2)。
+    /// 子要素のうち文字列要素に値があるかを判定する。
     /// </summary>
     private static bool TryGetString(JsonElement parent, string name, out string value)
     {
@@ -261,7 +258,7 @@ public static class LicenseStore
     }
 
     /// <summary>
-    /// 子要素のうち整数要素に値があるかを判定する (specs/licensing.md §10.2)。
+    /// 子要素のうち整数要素に値があるかを判定する。
     /// 小数点付きの要素や真偽値は整数要素に含めない。
     /// </summary>
     private static bool TryGetInt64(JsonElement parent, string name, out long value)
@@ -273,7 +270,7 @@ public static class LicenseStore
     }
 
     /// <summary>
-    /// 署名の文字列を 64 バイトの生バイト列に戻す (specs/licensing.md §4.7)。64 バイトの
+    /// 署名の文字列を 64 バイトの生バイト列に戻す。64 バイトの
     /// 生バイト列を符号化した文字列のうち、戻したバイト列を符号化し直すと元の文字列と
     /// 完全に一致するものだけを受理する。これで、書式は違うが検証する者には同じ
     /// 署名が通って見える、という化かし方の経路を避ける。

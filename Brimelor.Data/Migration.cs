@@ -1,7 +1,7 @@
 namespace Brimelor.Data;
 
 /// <summary>
-/// スキーマ移行の 1 件 (specs/schema.md §6.2)。
+/// スキーマ移行の 1 件。
 /// </summary>
 /// <param name="Version">この移行を適用すると上がる版の番号。</param>
 /// <param name="Sql">この移行で実行する SQL 文。</param>

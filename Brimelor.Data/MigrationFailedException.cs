@@ -3,7 +3,7 @@ using System;
 namespace Brimelor.Data;
 
 /// <summary>
-/// 移行の適用が失敗したときの例外 (specs/schema.md §6.2)。
+/// 移行の適用が失敗したときの例外。
 /// </summary>
 public sealed class MigrationFailedException : Exception
 {

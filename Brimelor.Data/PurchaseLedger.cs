@@ -323,18 +323,18 @@ RETURNING id;";
         command.Parameters.Add("$currency", SqliteType.Integer).Value = (long)entry.Currency;
         // Absent optional fields are stored as SQL NULL, and ReadRow maps NULL back to null.
         command.Parameters.Add("$unitFils", SqliteType.Integer).Value =
-            entry.UnitCostFils is { } f ? f : (object)DBNull.Value;
+            entry.UnitCostFils is { } f ? f : DBNull.Value;
         command.Parameters.Add("$rate", SqliteType.Integer).Value =
-            entry.PiastersPerDirham is { } r ? r : (object)DBNull.Value;
+            entry.PiastersPerDirham is { } r ? r : DBNull.Value;
         command.Parameters.Add("$rateId", SqliteType.Integer).Value =
-            entry.DirhamRateId is { } rateId ? rateId : (object)DBNull.Value;
+            entry.DirhamRateId is { } rateId ? rateId : DBNull.Value;
         command.Parameters.Add("$unitPiasters", SqliteType.Integer).Value =
-            entry.UnitCostPiasters is { } p ? p : (object)DBNull.Value;
+            entry.UnitCostPiasters is { } p ? p : DBNull.Value;
         command.Parameters.Add("$totalCost", SqliteType.Integer).Value = entry.TotalCost;
         command.Parameters.Add("$note", SqliteType.Text).Value =
             entry.Note is null ? DBNull.Value : entry.Note;
         command.Parameters.Add("$reversesId", SqliteType.Integer).Value =
-            entry.ReversesId is { } reverses ? reverses : (object)DBNull.Value;
+            entry.ReversesId is { } reverses ? reverses : DBNull.Value;
 
         // The scalar is the id from RETURNING.
         return (long)command.ExecuteScalar()!;

@@ -5,7 +5,7 @@ namespace Brimelor.Data;
 /// <summary>
 /// The recovery key's form: <see cref="RawLength"/> random bytes (160 bits) shown as 32
 /// characters in Crockford base32 — uppercase, no I/L/O/U, so it survives being written down
-/// (spec §4.2). <see cref="TryParse"/> treats ASCII hyphens and whitespace as decoration, folds
+/// <see cref="TryParse"/> treats ASCII hyphens and whitespace as decoration, folds
 /// I/L to 1 and O to 0, and decodes a key that was typed in any case along the way.
 /// </summary>
 internal static class RecoveryKey

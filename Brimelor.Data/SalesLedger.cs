@@ -94,8 +94,7 @@ public sealed class SalesLedger
     /// default, <see cref="Permission.OverridePrice"/> is checked next and the change is audited with the sale.
     /// A custom line never consults the item's default.
     /// </remarks>
-    /// <exception cref="UnknownItemException">A line names an item that does not exist.</exception>
-    /// <exception cref="ItemArchivedException">A line names an archived item.</exception>
+    /// <exception cref="KeyNotFoundException">A line names an item that does not exist.</exception>
     /// <exception cref="ArgumentException">A line has a non-positive quantity or a negative price.</exception>
     /// <exception cref="InsufficientStockException">A line asks for more units than are held; nothing is changed.</exception>
     /// <exception cref="ArgumentOutOfRangeException">The discount is negative.</exception>
@@ -104,7 +103,7 @@ public sealed class SalesLedger
     /// <exception cref="PermissionDeniedException">The session's role lacks the permission the sale needs, or a
     /// catalog-linked line's unit price differs from the catalog and the role lacks
     /// <see cref="Permission.OverridePrice"/>; the order is the sale's permission first, then item.</exception>
-    /// <exception cref="InvalidSessionException">The session is not active.</exception>
+    /// <exception cref="SessionNotValidException">The session is not active.</exception>
     public Invoice Post(
         UserSession session,
         IReadOnlyList<SaleLineRequest> lines)
@@ -331,9 +330,9 @@ public sealed class SalesLedger
     /// </summary>
     /// <exception cref="KeyNotFoundException">The invoice does not exist.</exception>
     /// <exception cref="InvoiceAlreadyVoidedException">The invoice was already voided; nothing is restored twice.</exception>
-    /// <exception cref="ItemUnavailableException">A line's item is missing or archived; nothing is changed.</exception>
+    /// <exception cref="KeyNotFoundException">A line's item is missing; nothing is changed.</exception>
     /// <exception cref="PermissionDeniedException">The session's role lacks <see cref="Permission.VoidInvoice"/>; no invoice is found.</exception>
-    /// <exception cref="InvalidSessionException">The session is not active.</exception>
+    /// <exception cref="SessionNotValidException">The session is not active.</exception>
     public void Void(UserSession session, long invoiceId)
     {
         ArgumentNullException.ThrowIfNull(session);

@@ -226,7 +226,7 @@ public sealed class UserDirectory
     }
 
     /// <summary>Creates another account, which signs in with its own login and password.</summary>
-    /// <exception cref="AccessDeniedException">The actor is a storekeeper.</exception>
+    /// <exception cref="PermissionDeniedException">The actor is a storekeeper.</exception>
     /// <exception cref="ArgumentException">The login, the name or the password is not valid.</exception>
     /// <exception cref="InvalidOperationException">The login is taken.</exception>
     public UserAccount CreateUser(UserSession session, string login, string displayName, UserRole role, string password)
@@ -269,7 +269,7 @@ public sealed class UserDirectory
     /// <summary>
     /// Changes an account's role.
     /// </summary>
-    /// <exception cref="AccessDeniedException">The actor is a storekeeper.</exception>
+    /// <exception cref="PermissionDeniedException">The actor is a storekeeper.</exception>
     /// <exception cref="KeyNotFoundException">No account has this id.</exception>
     /// <exception cref="InvalidOperationException"> The change would leave the database with no active manager.</exception>
     public void ChangeRole(UserSession session, long userId, UserRole role)
@@ -310,7 +310,7 @@ public sealed class UserDirectory
     /// Activates or deactivates an account. Deactivating an account with open sessions
     /// closes them, so that the change takes effect without waiting for a sign-out.
     /// </summary>
-    /// <exception cref="AccessDeniedException">The actor is a storekeeper.</exception>
+    /// <exception cref="PermissionDeniedException">The actor is a storekeeper.</exception>
     /// <exception cref="KeyNotFoundException">No account has this id.</exception>
     /// <exception cref="InvalidOperationException"> The change would leave the database with no active manager.</exception>
     public void SetActive(UserSession session, long userId, bool active)
@@ -390,7 +390,7 @@ public sealed class UserDirectory
     }
 
     /// <summary>Sets another account's password, replaces its salt, and clears its failure count.</summary>
-    /// <exception cref="AccessDeniedException">The actor is a storekeeper.</exception>
+    /// <exception cref="PermissionDeniedException">The actor is a storekeeper.</exception>
     /// <exception cref="KeyNotFoundException">No account has this id.</exception>
     /// <exception cref="ArgumentException">The new password is not valid.</exception>
     public void ResetPassword(UserSession session, long userId, string newPassword)
@@ -423,7 +423,7 @@ public sealed class UserDirectory
     }
 
     /// <summary>All accounts including inactive ones, ordered by id.</summary>
-    /// <exception cref="AccessDeniedException">The actor is a storekeeper.</exception>
+    /// <exception cref="PermissionDeniedException">The actor is a storekeeper.</exception>
     public IReadOnlyList<UserAccount> List(UserSession session)
     {
         RequireOpenSession(_database, session);
