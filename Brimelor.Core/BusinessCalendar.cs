@@ -1,8 +1,7 @@
 namespace Brimelor.Core;
 
 /// <summary>
-/// The owner's 24-hour fixed calendar (time contract v2, law 1 of the
-/// redesigned plan): the business day of a UTC instant is
+/// The owner's 24-hour fixed calendar: the business day of a UTC instant is
 /// floor((utcTicks + 72,000,000,000) / 864,000,000,000) as an exact day
 /// number — a pure function of the instant, with no zone, no leap
 /// anomalies and no DST. A day is thereby "24 hours starting at 00:00
@@ -78,7 +77,7 @@ public static class BusinessCalendar
     {
         // Local midnight of the day is the UTC start minus two hours. For day number 0 this is
         // negative, so DateOnly.MinValue is rejected.
-        long firstTicks = checked((long)firstDay.DayNumber * TimeSpan.TicksPerDay - OffsetTicks);
+        long firstTicks = checked(firstDay.DayNumber * TimeSpan.TicksPerDay - OffsetTicks);
         if (firstTicks < 0)
         {
             throw new ArgumentOutOfRangeException(
@@ -87,7 +86,7 @@ public static class BusinessCalendar
 
         // The end is exclusive: it is the next local midnight after the last day, and no instant
         // on that midnight belongs to the period.
-        long endTicks = checked(firstTicks + (long)dayCount * TimeSpan.TicksPerDay);
+        long endTicks = checked(firstTicks + dayCount * TimeSpan.TicksPerDay);
         if (endTicks > MaxTicks)
         {
             throw new ArgumentOutOfRangeException(

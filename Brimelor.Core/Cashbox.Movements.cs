@@ -3,9 +3,9 @@ using System.Diagnostics.CodeAnalysis;
 namespace Brimelor.Core;
 
 /// <summary>
-/// One cashbox movement row (cash inventory V2): an owner deposit, an owner
+/// One cashbox movement row: an owner deposit, an owner
 /// withdrawal, or a reversal of an earlier movement. None ever has a
-/// business-day field (time contract v2, law 9).
+/// business-day field.
 /// </summary>
 public sealed class CashMovement
 {

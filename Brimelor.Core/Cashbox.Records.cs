@@ -1,8 +1,7 @@
 namespace Brimelor.Core;
 
 /// <summary>
-/// One cashbox count (cashbox inventory), with no business-day field
-/// (time contract v2, law 9).
+/// One cashbox count (cashbox inventory), with no business-day field.
 /// </summary>
 public sealed class CashCount
 {

@@ -2,9 +2,9 @@ namespace Brimelor.Core;
 
 /// <summary>
 /// The cashbox position on one watermark: the last count's counted amount plus
-/// the signed effect of everything settled since, per category (time contract
-/// v2 laws 8 and 9: the ranges are independent per-column counts, and a count
-/// record carries no business-day field).
+/// the signed effect of everything settled since, per category (the ranges are
+/// independent per-column counts, and a count record carries no business-day
+/// field).
 /// </summary>
 public sealed class CashPosition
 {

@@ -1,7 +1,7 @@
 namespace Brimelor.Core;
 
 /// <summary>
-/// The read watermark (time contract v2, law 9): the largest entry id, per
+/// The read watermark: the largest entry id, per
 /// category — invoices, voids, cashbox expenses, cash movements and customer
 /// payments each have their own id sequence.
 /// </summary>
@@ -13,9 +13,8 @@ public sealed class CashWatermark
     /// </summary>
     public CashWatermark(long lastInvoiceId, long lastVoidId, long lastExpenseId, long lastMovementId, long lastPaymentId = 0)
     {
-        // Payment column — appended (ledger-API appendix, laws 1/4): 0 when
-        // the store has no payment rows; an older four-argument caller keeps
-        // its exact constructor.
+        // Payment column: 0 when the store has no payment rows; a
+        // four-argument caller keeps its exact constructor.
         ArgumentOutOfRangeException.ThrowIfNegative(lastPaymentId);
         LastPaymentId = lastPaymentId;
         // Ids are never negative, so 0 always lies below the first real id.

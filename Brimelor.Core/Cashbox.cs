@@ -19,9 +19,8 @@ public static class Cashbox
         IReadOnlyList<CashMovement> movements,
         IReadOnlyList<CustomerPayment>? payments = null)
     {
-        // The customer-payment columns are the additive appendix of the ledger
-        // API: absent means none — every pre-existing caller computes exactly
-        // as before the appendix.
+        // The customer payments are optional: absent means none, so a caller
+        // without them computes exactly as before.
         payments ??= Array.Empty<CustomerPayment>();
         ArgumentNullException.ThrowIfNull(upTo);
         ArgumentNullException.ThrowIfNull(sales);
@@ -43,7 +42,7 @@ public static class Cashbox
                 "The new watermark is below the last count's watermark.", nameof(upTo));
         }
 
-        // Defensive per-column range enforcement (time contract v2, law 8):
+        // Defensive per-column range enforcement:
         // only rows above its own counted column enter the period.
         var seenInvoices = new HashSet<long>();
         var seenVoids = new HashSet<long>();
@@ -115,7 +114,7 @@ public static class Cashbox
 
     /// <summary>
     /// Read-only: the cashbox count record the given counted amount produces
-    /// (time contract v2, law 9 — the record no longer carries a business day).
+    /// (the record no longer carries a business day).
     /// </summary>
     public static CashCountEntry Count(CashPosition position, long counted, string? note, DateTimeOffset nowUtc)
     {

@@ -4,7 +4,7 @@ namespace Brimelor.Core;
 
 /// <summary>
 /// One parsed Excel workbook used to bulk-load items: its rows in sheet order, with counts and cost
-/// totals over them. A row that is not importable records <see cref="ExcelImportRowStatus.Error"/>
+/// totals over them. A row that is not importable records <see cref="ExcelRowStatus.Error"/>
 /// rather than failing the whole workbook.
 /// </summary>
 /// <param name="FileName">The uploaded workbook's file name, carried through for display.</param>
@@ -12,7 +12,7 @@ namespace Brimelor.Core;
 /// <param name="RowCount">How many <paramref name="Rows"/> there are.</param>
 /// <param name="NewCount">How many are brand-new items.</param>
 /// <param name="AddStockCount">How many are existing-item stock additions.</param>
-/// <param name="ErrorCount">How many are not importable (<see cref="ExcelImportRowStatus.Error"/>).</param>
+/// <param name="ErrorCount">How many are not importable (<see cref="ExcelRowStatus.Error"/>).</param>
 /// <param name="TotalCostPiasters">Total cost, in piasters.</param>
 /// <param name="RatePiastersPerDirham">
 /// The conversion rate in piasters per dirham, when there is one, else <c>null</c>.

@@ -85,8 +85,8 @@ public static class Money
             ? long.MinValue
             : minorUnits < 0 ? -minorUnits : minorUnits;
         // For example, -123456789 gives whole 1234567 and fraction 89, printed "-1,234,567.89".
-        var wholePart = (ulong)magnitude / (ulong)PiastersPerPound;
-        var fraction = (ulong)magnitude % (ulong)PiastersPerPound;
+        var wholePart = (ulong)magnitude / PiastersPerPound;
+        var fraction = (ulong)magnitude % PiastersPerPound;
 
         // Render the magnitude into a stack buffer with thousands separators, then
         // prepend a sign.
