@@ -7,7 +7,7 @@ using Brimelor.Core;
 
 namespace Brimelor.App;
 
-/// <summary>واجهة كلمتي المرور (US3): كلمة مرور المستخدم يغيّرها كل مستخدم لنفسه؛ وكلمة مرور المحل
+/// <summary>واجهة كلمتي المرور: كلمة مرور المستخدم يغيّرها كل مستخدم لنفسه؛ وكلمة مرور المحل
 /// يغيّرها من يملك الصلاحية. لا يعرض هذا النموذج أي خطوة لاسترجاع كلمة مرور المحل بعد نسيانها.</summary>
 public sealed partial class PasswordsViewModel : ObservableObject
 {
@@ -49,7 +49,7 @@ public sealed partial class PasswordsViewModel : ObservableObject
     /// لا يُتاح.</summary>
     public bool CanChangeShopPassword => _currentUser?.Allows(Permission.ManageUsers) ?? false;
 
-    /// <summary>US3.9 — يغيّر المستخدم الحالي كلمة مروره بنفسه إثباتاً لكلمته الحالية؛ ومطابقة التأكيد
+    /// <summary>يغيّر المستخدم الحالي كلمة مروره بنفسه إثباتاً لكلمته الحالية؛ ومطابقة التأكيد
     /// يُتحقق منها هنا قبل الإرسال.</summary>
     public IAsyncRelayCommand ChangeOwnPasswordCommand { get; }
 

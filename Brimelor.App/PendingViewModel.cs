@@ -3,7 +3,7 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace Brimelor.App;
 
-/// <summary>شاشة انتظار تأكيد الاشتراك (US11.6/US11.7): تظهر ما دام الاشتراك غير مؤكَّد بعد، وتبيّن
+/// <summary>شاشة انتظار تأكيد الاشتراك: تظهر ما دام الاشتراك غير مؤكَّد بعد، وتبيّن
 /// حال البيع على الجهاز حتى التأكيد: فترة تجربة جارية أم توقّف كامل.</summary>
 public sealed partial class PendingViewModel : ObservableObject
 {

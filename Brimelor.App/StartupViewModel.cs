@@ -103,22 +103,22 @@ public sealed partial class StartupViewModel : ObservableObject
 
     /// <summary>Applies an update only while the shop's single database is closed, then leaves
     /// through the app's own shutdown path (which closes the database) — never replaces a
-    /// program that still holds it (SPEC §٦).</summary>
+    /// program that still holds it.</summary>
     private UpdateInstallCoordinator? _updateCoordinator;
 
-    /// <summary>Applies a downloaded, verified update (SPEC §٦).</summary>
+    /// <summary>Applies a downloaded, verified update.</summary>
     public IUpdateInstaller UpdateInstaller { get; set; } =
         new VelopackUpdateInstaller();
 
-    /// <summary>The own "تسجيل الدخول / إنشاء حساب" screen (SPEC §٥.١۰) — the first thing a brand-new
+    /// <summary>The own "تسجيل الدخول / إنشاء حساب" screen — the first thing a brand-new
     /// user sees, before any email is sent and before any code or shop is asked for.</summary>
     public SignupViewModel Signup { get; }
 
-    /// <summary>The six-digit-code step of the shop signup (SPEC §٥.۹): send a code to an email,
+    /// <summary>The six-digit-code step of the shop signup: send a code to an email,
     /// enter it, get a bearer token the rest of the flow uses.</summary>
     public VerifyCodeViewModel VerifyCode { get; }
 
-    /// <summary>The store-name step of the shop signup (SPEC §٥.۹): name the shop, get a signed
+    /// <summary>The store-name step of the shop signup: name the shop, get a signed
     /// license from the server, enter the database flow.</summary>
     public StoreNameViewModel StoreName { get; }
 
@@ -128,32 +128,32 @@ public sealed partial class StartupViewModel : ObservableObject
     /// <summary>The "تحت المراجعة" screen shown after a payment is submitted.</summary>
     public PendingViewModel Pending { get; }
 
-    /// <summary>The credential-free activation form (SPEC §٥.۹).</summary>
+    /// <summary>The credential-free activation form.</summary>
     public ActivationViewModel Activation { get; }
 
-    /// <summary>The first-run database creation form (SPEC §٥.۹).</summary>
+    /// <summary>The first-run database creation form.</summary>
     public CreateDatabaseViewModel CreateDatabase { get; }
 
-    /// <summary>The give-this-back-to-me key screen that follows creation (SPEC §٥.۹).</summary>
+    /// <summary>The give-this-back-to-me key screen that follows creation.</summary>
     public RecoveryKeyViewModel RecoveryKey { get; }
 
     /// <summary>The returning-run password gate.</summary>
     public UnlockViewModel Unlock { get; }
 
-    /// <summary>The recovery-key form (SPEC §٥.۹).</summary>
+    /// <summary>The recovery-key form.</summary>
     public RecoverWithKeyViewModel Recover { get; }
 
     /// <summary>The actionable "nothing is wrong with the app" screen a damaged database gets
-    /// instead of a generic sign-in (SPEC §٥.۹).</summary>
+    /// instead of a generic sign-in.</summary>
     public BrokenDatabaseViewModel BrokenDatabase { get; } = new();
 
-    /// <summary>Creating the first manager of an existing shop (SPEC §٥.۹).</summary>
+    /// <summary>Creating the first manager of an existing shop.</summary>
     public FirstManagerViewModel FirstManager { get; }
 
-    /// <summary>An ordinary sign-in (SPEC §٥.۹).</summary>
+    /// <summary>An ordinary sign-in.</summary>
     public SignInViewModel SignIn { get; }
 
-    /// <summary>The shop the user is working in — empty until a sign-in (SPEC §٥.۹).</summary>
+    /// <summary>The shop the user is working in — empty until a sign-in.</summary>
     public ShopContext? Context { get; private set; }
 
     public bool IsReady => Stage == StartupStage.Ready;
@@ -166,7 +166,7 @@ public sealed partial class StartupViewModel : ObservableObject
     public bool IsCreateFirstManager => Stage == StartupStage.CreateFirstManager;
     public bool IsSignIn => Stage == StartupStage.SignIn;
 
-    // The own named sign-in (SPEC §٥.١۰) — each step visible only on its own stage.
+    // The own named sign-in — each step visible only on its own stage.
     public bool IsSignup => Stage == StartupStage.Signup;
     public bool IsVerifyCode => Stage == StartupStage.VerifyCode;
     public bool IsStoreName => Stage == StartupStage.StoreName;
@@ -265,7 +265,7 @@ public sealed partial class StartupViewModel : ObservableObject
             Stage = ChooseDatabaseStage();
             return Task.CompletedTask;
         }
-        // No license and no shop — the first-run sign-in (SPEC §٥.١۰) is §Signup (email +
+        // No license and no shop — the first-run sign-in is Signup (email +
         // verify-code + store-name).
         Stage = StartupStage.Signup;
         return Task.CompletedTask;
@@ -286,7 +286,7 @@ public sealed partial class StartupViewModel : ObservableObject
         return File.Exists(path) ? StartupStage.Unlock : StartupStage.CreateDatabase;
     }
 
-    /// <summary>The bearer-token endpoints — the shop server (SPEC §٥.٩). Constructed lazily
+    /// <summary>The bearer-token endpoints — the shop server. Constructed lazily
     /// around a single <see cref="HttpClient"/>; tests inject their own instance.</summary>
     private LicenseApiClient LicenseApi => _licenseApi ??= new LicenseApiClient(
         new HttpClient(), LicenseEndpoint.BaseUrl);
@@ -296,7 +296,7 @@ public sealed partial class StartupViewModel : ObservableObject
 
     private IGoogleSignIn GoogleSignIn => _googleSignIn ??= new LoopbackGoogleSignIn(new HttpClient());
 
-    /// <summary>Verifies the license on this device — every mode (SPEC §۵.۹). An activation
+    /// <summary>Verifies the license on this device — every mode. An activation
     /// code (offline or live) carries the license and needs no token.</summary>
     private async Task ActivateAsync()
     {
@@ -373,7 +373,7 @@ public sealed partial class StartupViewModel : ObservableObject
             Activation.Error = null;
             Activation.StatusText = null;
 
-            // A shop must never be replaced (SPEC §۵.۶): without a database it routes to
+            // A shop must never be replaced: without a database it routes to
             // creation; otherwise it unlocks.
             Stage = File.Exists(_paths.DatabasePath)
                   ? StartupStage.Unlock
@@ -440,7 +440,7 @@ public sealed partial class StartupViewModel : ObservableObject
 
     private Task ContinueAsync()
     {
-        // The key never outlives the screen (SPEC §٥.۹) — clear before leaving.
+        // The key never outlives the screen — clear before leaving.
         RecoveryKey.KeyGroups = string.Empty;
         RecoveryKey.Confirmed = false;
         Stage = StartupStage.CreateFirstManager;
@@ -458,7 +458,7 @@ public sealed partial class StartupViewModel : ObservableObject
             _database = database;
             _gate = new DatabaseGate(database);
 
-            // The stage is not stored anywhere — it is read (SPEC §٥.١۰): a database with no user
+            // The stage is not stored anywhere — it is read: a database with no user
             // yet must reach the First-Manager screen.
             var hasUsers = await _gate.RunAsync(db => db.Users.HasUsers());
 
@@ -610,7 +610,7 @@ public sealed partial class StartupViewModel : ObservableObject
     private static string GroupKey(string recoveryKey) => recoveryKey.Replace('-', ' ');
 
     /// <summary>Shared exit for both sign-in paths (create-first-manager and ordinary sign-in).
-    /// SPEC §۵.١۰: routes by the device license first, then by the stored server license.</summary>
+    /// routes by the device license first, then by the stored server license.</summary>
     private async Task EnterAfterSessionAsync()
     {
         // Before anyone has signed in there is no cabinet to enter: back to the shop-file stages,
@@ -712,7 +712,7 @@ public sealed partial class StartupViewModel : ObservableObject
         return at > 0 && email.IndexOf('.', at + 1) > at + 1;
     }
 
-    /// <summary>رمز جديد يُرسَل إلى بريد وينتظره على شاشة التحقق (SPEC §٥.۹).</summary>
+    /// <summary>رمز جديد يُرسَل إلى بريد وينتظره على شاشة التحقق.</summary>
     private async Task SendEmailAsync()
     {
         var email = Signup.Email?.Trim() ?? string.Empty;
@@ -746,7 +746,7 @@ public sealed partial class StartupViewModel : ObservableObject
     }
 
     /// <summary>Opens the browser sign-in when an OAuth client is configured; otherwise says so
-    /// plainly — never a silent failure (SPEC §٥.١۰).</summary>
+    /// plainly — never a silent failure.</summary>
     private async Task GoogleAsync()
     {
         // When Google sign-in is not configured, no browser opens and the user is pointed to
@@ -815,7 +815,7 @@ public sealed partial class StartupViewModel : ObservableObject
         }
     }
 
-    /// <summary>رمز جديد (SPEC §٥.۹)؛ يحترم مهلة إعادة الإرسال.</summary>
+    /// <summary>رمز جديد؛ يحترم مهلة إعادة الإرسال.</summary>
     private async Task ResendAsync()
     {
         // Repeats the command's CanExecute rule in case the command is invoked while it is
@@ -842,7 +842,7 @@ public sealed partial class StartupViewModel : ObservableObject
         }
     }
 
-    /// <summary>من دون أي حفظ (SPEC §٥.۹) — يعود إلى شاشة البريد.</summary>
+    /// <summary>من دون أي حفظ — يعود إلى شاشة البريد.</summary>
     private Task ChangeEmailAsync()
     {
         // Stops the countdown. The stage change alone sends nothing and saves nothing.
@@ -882,7 +882,7 @@ public sealed partial class StartupViewModel : ObservableObject
         }
     }
 
-    /// <summary>يسمّي المحل ويبدأ التجربة (SPEC §٥.١۰).</summary>
+    /// <summary>يسمّي المحل ويبدأ التجربة.</summary>
     private async Task StartStoreAsync()
     {
         var name = StoreName.StoreName?.Trim() ?? string.Empty;
@@ -907,7 +907,7 @@ public sealed partial class StartupViewModel : ObservableObject
                 // arrival.
                 if (created.TrialAlreadyUsed)
                 {
-                    // The shop's trial already ran (SPEC §۵.۱۰): the subscribe screen is
+                    // The shop's trial already ran: the subscribe screen is
                     // the only way in.
                     await LoadPricesIfNeededAsync();
                     StoreName.Error = null;
@@ -935,7 +935,7 @@ public sealed partial class StartupViewModel : ObservableObject
             CreateDatabase.ConfirmPassword = string.Empty;
             CreateDatabase.Error = null;
             StoreName.Error = null;
-            Stage = StartupStage.CreateDatabase; // الخطوة الثانية قائمة بذاتها (SPEC §٥.١۰)
+            Stage = StartupStage.CreateDatabase; // الخطوة الثانية قائمة بذاتها
         }
         finally
         {
@@ -944,7 +944,7 @@ public sealed partial class StartupViewModel : ObservableObject
     }
 
     /// <summary>"اشترك" — stops any pending poll, loads the prices and shows the subscribe
-    /// screen (SPEC §٥.۹).</summary>
+    /// screen.</summary>
     private async Task SubscribeAsync()
     {
         // Stops the pending poll so it cannot route the user away from the subscribe screen.
@@ -983,7 +983,7 @@ public sealed partial class StartupViewModel : ObservableObject
         }
     }
 
-    /// <summary>Submits the receipt for the chosen plan (SPEC §٥.۹): the request carries the
+    /// <summary>Submits the receipt for the chosen plan: the request carries the
     /// token when one exists and the device fingerprint; a refusal is said plainly instead
     /// of faking success.</summary>
     private async Task SubmitPaymentAsync()
@@ -1103,7 +1103,7 @@ public sealed partial class StartupViewModel : ObservableObject
     }
 
     /// <summary>Re-checks the SERVER-issued trial/subscription state while the cabinet is
-    /// open — over the stored bearer token (SPEC §۵.۹). Each fetched record is installed
+    /// open — over the stored bearer token. Each fetched record is installed
     /// into the license file, and an expired result routes to subscribe.</summary>
     private async Task RefreshServerLicenseAsync()
     {
@@ -1161,8 +1161,8 @@ public sealed partial class StartupViewModel : ObservableObject
     }
 
     /// <summary>"لدي رمز تفعيل" — straight from the signup screen, with this device's
-    /// fingerprint for OFFLINE codes (no internet at all) and no prices round-trip
-    /// (SPEC §۵.۵). The fingerprint is computed, never invented.</summary>
+    /// fingerprint for OFFLINE codes (no internet at all) and no prices round-trip.
+    /// The fingerprint is computed, never invented.</summary>
     private Task OpenActivationAsync()
     {
         // If the fingerprint cannot be computed, the activation screen still opens, just with an
@@ -1184,14 +1184,14 @@ public sealed partial class StartupViewModel : ObservableObject
     /// <summary>Invoked once an update is installed, so the host can close the app.</summary>
     public System.Action? ExitForUpdate { get; set; }
 
-    /// <summary>Injects the platform file picker for the Excel import (SPEC §٥.۱۱).</summary>
+    /// <summary>Injects the platform file picker for the Excel import.</summary>
     public void SetFilePicker(IFilePicker picker)
     {
         _filePicker = picker ?? throw new ArgumentNullException(nameof(picker));
     }
 
     /// <summary>Reads image bytes through the injected picker, if any — the cabinet is
-    /// never handed a picker object, only the action (SPEC §٥.١٠).</summary>
+    /// never handed a picker object, only the action.</summary>
     private async Task<byte[]?> PickReceiptBytesAsync()
     {
         return await PickFileBytesAsync("صورة الإشعار", new[] { "*.png", "*.jpg", "*.jpeg", "*.webp" });
@@ -1209,7 +1209,7 @@ public sealed partial class StartupViewModel : ObservableObject
         return path is null ? null : await _filePicker.ReadAllBytesAsync(path);
     }
 
-    /// <summary>Opens the Excel import inside the «الأصناف» screen (SPEC §٥.۱۱).</summary>
+    /// <summary>Opens the Excel import inside the «الأصناف» screen.</summary>
     public void OpenExcelImport()
     {
         // Before sign-in the dictionary is empty, so this does nothing.
@@ -1232,7 +1232,7 @@ public sealed partial class StartupViewModel : ObservableObject
     private CancellationTokenSource? _updateLoop;
 
     /// <summary>Wires the cabinet's updates entry: it checks after a first delay and then
-    /// periodically, and a ready release is installed through the coordinator (SPEC §٦).
+    /// periodically, and a ready release is installed through the coordinator.
     /// A re-entry cancels the previous loop first.
     /// </summary>
     private void WireUpdates(ShopContext context)
@@ -1252,7 +1252,7 @@ public sealed partial class StartupViewModel : ObservableObject
         update.UpdateReady += (_, _) =>
         {
             // The install goes through the coordinator, which is handed the sale screen and
-            // the database gate (SPEC §۵.۷).
+            // the database gate.
             var ready = update.LastReady;
             if (ready is null)
             {
@@ -1281,7 +1281,7 @@ public sealed partial class StartupViewModel : ObservableObject
     }
 
     /// <summary>After an update is installed, asks the host to leave through its own
-    /// shutdown path (SPEC §٦).</summary>
+    /// shutdown path.</summary>
     private void OnUpdateInstalled(object? sender, EventArgs e)
     {
         ExitForUpdate?.Invoke();
@@ -1384,7 +1384,7 @@ public sealed partial class StartupViewModel : ObservableObject
             : ActiveNavItem;
     }
 
-    /// <summary>The cabinet's sign-out path: back to the own named sign-in (SPEC §٥.١۰). The
+    /// <summary>The cabinet's sign-out path: back to the own named sign-in. The
     /// shop's single database is still open, so no second connection is ever opened.</summary>
     public void ReturnToSignIn()
     {
@@ -1414,7 +1414,7 @@ public sealed partial class StartupViewModel : ObservableObject
         Stage = StartupStage.SignIn;
     }
 
-    /// <summary>Loads a screen's own list each time it is shown (SPEC §٥.١٠).</summary>
+    /// <summary>Loads a screen's own list each time it is shown.</summary>
     private async void LoadCurrentScreen()
     {
         // Screens without their own load step are shown as they are.
