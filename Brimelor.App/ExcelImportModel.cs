@@ -5,7 +5,7 @@ namespace Brimelor.App;
 /// <summary>
 /// Preview row for the import grid; every cell arrives as ready-to-show text.
 /// </summary>
-public sealed record ExcelRowRow(
+public sealed record ExcelPreviewRow(
     int RowNumber,
     string NameText,
     string DeviceText,

@@ -33,7 +33,7 @@ public sealed partial class ExcelImportViewModel : ObservableObject, IScreenLoad
     private string? _message;
 
     [ObservableProperty]
-    private IReadOnlyList<ExcelRowRow> _rows = [];
+    private IReadOnlyList<ExcelPreviewRow> _rows = [];
 
     [ObservableProperty]
     private string _fileTitle = string.Empty;
@@ -374,7 +374,7 @@ public sealed partial class ExcelImportViewModel : ObservableObject, IScreenLoad
             rate);
     }
 
-    private static ExcelRowRow ToRow(ExcelImportRow row)
+    private static ExcelPreviewRow ToRow(ExcelImportRow row)
     {
         // A negative amount means no usable price was parsed. The raw cell text is shown instead,
         // or a dash when it is empty. Zero counts as a real price.
@@ -413,7 +413,7 @@ public sealed partial class ExcelImportViewModel : ObservableObject, IScreenLoad
             ExcelRowStatus.AddStock => ExcelPalette.Warn,
             _ => ExcelPalette.Err,
         };
-        return new ExcelRowRow(
+        return new ExcelPreviewRow(
             row.RowNumber,
             row.ItemName ?? string.Empty,
             row.DeviceName ?? string.Empty,
