@@ -7,21 +7,21 @@ using Brimelor.Core;
 namespace Brimelor.Data;
 
 /// <summary>
-/// ファイル形式での計算機ライセンスの保管と置き換え。
-/// ライセンスは <c>&lt;数値データベースパス&gt;.license</c> に JSON ひとつとして保つ。
+/// Stores and replaces the machine licence as a file.
+/// The licence is kept as one JSON document in <c>&lt;database path&gt;.license</c>.
 /// </summary>
 public static class LicenseStore
 {
-    // ライセンスファイルの大きさの上限。過大なファイルを読み込む前に却下して
-    // メモリ上の負荷を防ぐ。
+    // The largest licence file accepted. An oversized file is refused before it is read, so it
+    // cannot load memory.
     private const int MaxFileLength = 65536;
 
-    // 画面へ出さないように固定文言にするための文言。
+    // Fixed messages, so that no detail reaches the screen.
     private const string DamagedFileMessage = "The license file is damaged or not a license file.";
     private const string RefusedContentMessage = "The license is not valid for this program.";
 
     /// <summary>
-    /// 数値データベースパスから対応するライセンスファイルのパスを求める。
+    /// The path of the licence file that belongs to the database path.
     /// </summary>
     public static string PathFor(string databasePath)
     {
@@ -31,22 +31,22 @@ public static class LicenseStore
     }
 
     /// <summary>
-    /// 保管場所からライセンスを読み出す。ファイルが無ければ null を返す。読めない
-    /// ファイルや形式を識別できないファイルの場合、画面へ出さないように固定文言
-    /// だけを示す例外を投げる。
+    /// Reads the stored licence; null when there is no file. A file that cannot be read or
+    /// whose format is not recognised throws an exception that carries only a fixed message,
+    /// so no detail reaches the screen.
     /// </summary>
     public static ActivationLicense? Read(string databasePath)
     {
         byte[]? content = ReadFile(PathFor(databasePath));
         if (content is null)
         {
-            // ファイルが無い場合は購入前の初回状態に戻す。
+            // No file means the first state, before any purchase.
             return null;
         }
 
         if (!TryParse(content, out ActivationLicense? license))
         {
-            // 画面へ出さないように固定文言だけを示す例外を投げる。
+            // Only the fixed message is thrown, so no detail reaches the screen.
             throw new InvalidDataException(DamagedFileMessage);
         }
 
@@ -54,7 +54,7 @@ public static class LicenseStore
     }
 
     /// <summary>
-    /// 渡されたバイト列を解析して検証にかけ、通ったときだけ保管場所へ置く。失敗したときは保管場所に何も書かれない。
+    /// Parses and verifies the given bytes and stores them only when they pass. On failure nothing is written.
     /// </summary>
     public static ActivationLicense Install(string databasePath, byte[] content)
     {
@@ -66,7 +66,7 @@ public static class LicenseStore
         if (!TryParse(content, out ActivationLicense? license)
             || !LicenseVerifier.VerifySignature(license))
         {
-            // 拒否理由の区別を画面へ出さない。
+            // Which reason refused it is not shown on screen.
             throw new InvalidDataException(RefusedContentMessage);
         }
 
@@ -76,15 +76,15 @@ public static class LicenseStore
             Directory.CreateDirectory(directory);
         }
 
-        // 一時ファイルへ書いてから置き換えるので、途中で電源が切れても古いファイルが
-        // 残る。
+        // Written to a temporary file and then swapped in, so a power cut part way leaves the old
+        // file in place.
         KeyEnvelope.WriteAtomically(path, content, true);
         return license;
     }
 
     /// <summary>
-    /// ライセンスファイルを読み、判定に渡す共通経路。
-    /// ファイルが無い場合は null として <see cref="LicenseVerifier.Status"/> に渡す。
+    /// The common path that reads the licence file and hands it to the verdict.
+    /// A missing file is passed to <see cref="LicenseVerifier.Status"/> as null.
     /// </summary>
     public static LicenseStatus Status(string databasePath, string deviceFingerprint, DateTimeOffset nowUtc)
     {
@@ -94,9 +94,9 @@ public static class LicenseStore
             return LicenseVerifier.Status(null, deviceFingerprint, nowUtc, LicenseKeys.ProductionPublicKey.Span);
         }
 
-        // 形式を満たさないファイルは Damaged 判定にして判定層に渡す。
-        // 指紋と時刻が壊れていてもその判定が保たれるように、先に両者を検証する。この順序が Read と違う点は、画面へ固定文言を
-        // 出すか判定結果として機能を止めるかにある。
+        // A file whose format does not hold becomes the Damaged verdict.
+        // The fingerprint and the time are validated first, so bad arguments are refused as they are for a sound file. Unlike Read,
+        // which throws a fixed message for the screen, a damaged file here is a verdict that stops the features.
         if (!TryParse(content, out ActivationLicense? license))
         {
             DeviceFingerprint.Validate(deviceFingerprint);
@@ -112,8 +112,8 @@ public static class LicenseStore
     }
 
     /// <summary>
-    /// ファイルの内容を、存在しない場合は null として読む。読むのは
-    /// <see cref="MaxFileLength"/> を 1 バイト越えるところまでで、上限の判定は呼び出し側に任せる。
+    /// Reads the file's content, or null when it does not exist. Reading stops one byte past
+    /// <see cref="MaxFileLength"/>; the caller judges the limit.
     /// </summary>
     private static byte[]? ReadFile(string path)
     {
@@ -137,7 +137,7 @@ public static class LicenseStore
 
         using (stream)
         {
-            // 上限を 1 バイト越えて読む。上限を超えたと分かるためだけの余分な 1 バイト。
+            // One byte past the limit is read, only to tell that the limit was exceeded.
             var buffer = new byte[MaxFileLength + 1];
             int used = 0;
             // At most MaxFileLength + 1 bytes are read. A 70000-byte file comes back as 65537
@@ -158,9 +158,9 @@ public static class LicenseStore
     }
 
     /// <summary>
-    /// バイト列を厳格な JSON として解析し、形式・時刻の表現・署名の格式を満たすかを
-    /// 判定する。形式を満たさない内容は既定値を補わずに
-    /// 拒否し、<paramref name="license"/> に何も入れない。
+    /// Parses the bytes as strict JSON and checks the format, the time values and the
+    /// signature's form. Content that does not hold is refused without filling in defaults,
+    /// and nothing is put in <paramref name="license"/>.
     /// </summary>
     private static bool TryParse(byte[] content, out ActivationLicense? license)
     {
@@ -173,7 +173,7 @@ public static class LicenseStore
 
         try
         {
-            // 重複プロパティを弾いて、読み取り側と保管側が常に同じように解ることを使う。
+            // Duplicate properties are refused, so the reader and the store always read the same values.
             var options = new JsonDocumentOptions { AllowDuplicateProperties = false };
             using JsonDocument document = JsonDocument.Parse(content, options);
             JsonElement root = document.RootElement;
@@ -232,7 +232,7 @@ public static class LicenseStore
         }
         catch (InvalidOperationException)
         {
-            // JsonElement の取り出し種別の食い違いを、形式を満たさない内容の拒否にまとめる。
+            // A JsonElement read as the wrong kind is refused like any other malformed content.
             return false;
         }
         catch (ArgumentException)
@@ -242,7 +242,7 @@ public static class LicenseStore
     }
 
     /// <summary>
-    /// 子要素のうち文字列要素に値があるかを判定する。
+    /// Whether the named child holds a string value.
     /// </summary>
     private static bool TryGetString(JsonElement parent, string name, out string value)
     {
@@ -258,8 +258,8 @@ public static class LicenseStore
     }
 
     /// <summary>
-    /// 子要素のうち整数要素に値があるかを判定する。
-    /// 小数点付きの要素や真偽値は整数要素に含めない。
+    /// Whether the named child holds an integer value.
+    /// Numbers with a fraction and booleans are not integers.
     /// </summary>
     private static bool TryGetInt64(JsonElement parent, string name, out long value)
     {
@@ -270,10 +270,9 @@ public static class LicenseStore
     }
 
     /// <summary>
-    /// 署名の文字列を 64 バイトの生バイト列に戻す。64 バイトの
-    /// 生バイト列を符号化した文字列のうち、戻したバイト列を符号化し直すと元の文字列と
-    /// 完全に一致するものだけを受理する。これで、書式は違うが検証する者には同じ
-    /// 署名が通って見える、という化かし方の経路を避ける。
+    /// Decodes the signature text into its 64 raw bytes. Only text that re-encodes to
+    /// exactly the same string is accepted, which closes the path where differently written
+    /// text would pass as the same signature.
     /// </summary>
     private static bool TryDecodeSignature(string text, out byte[] signature)
     {

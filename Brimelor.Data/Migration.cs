@@ -1,8 +1,8 @@
 namespace Brimelor.Data;
 
 /// <summary>
-/// スキーマ移行の 1 件。
+/// One schema migration.
 /// </summary>
-/// <param name="Version">この移行を適用すると上がる版の番号。</param>
-/// <param name="Sql">この移行で実行する SQL 文。</param>
+/// <param name="Version">The version number the schema reaches once this migration is applied.</param>
+/// <param name="Sql">The SQL this migration runs.</param>
 internal sealed record Migration(int Version, string Sql);

@@ -3,11 +3,11 @@ using System;
 namespace Brimelor.Data;
 
 /// <summary>
-/// 移行の適用が失敗したときの例外。
+/// Thrown when applying a migration fails.
 /// </summary>
 public sealed class MigrationFailedException : Exception
 {
-    /// <summary>適用に失敗した移行の番号。</summary>
+    /// <summary>The version of the migration that failed.</summary>
     public int FailedVersion { get; }
 
     internal MigrationFailedException(int version, Exception? inner)
