@@ -110,7 +110,7 @@ public sealed partial class ExcelImportViewModel : ObservableObject, IScreenLoad
     public string TotalCostText => _file is null
         ? string.Empty
         : Money.FormatPounds(
-            ((_file.TotalCostPiasters + 50) / 100) * 100);
+            (_file.TotalCostPiasters + Money.PiastersPerPound / 2) / Money.PiastersPerPound * Money.PiastersPerPound);
 
     /// <summary>زر الصفوف التي فيها خطأ ظاهر إطلاقًا.</summary>
     public bool HasErrors => ErrorCount > 0;

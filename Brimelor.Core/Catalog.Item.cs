@@ -29,7 +29,7 @@ public sealed class CatalogItem
         }
         ArgumentOutOfRangeException.ThrowIfNegative(salePrice);
         // Both bounds are inclusive.
-        if (marginPercent is < -100 or > 1000)
+        if (marginPercent is < CatalogRules.MinMarginPercent or > CatalogRules.MaxMarginPercent)
         {
             throw new ArgumentOutOfRangeException(
                 nameof(marginPercent), marginPercent,
